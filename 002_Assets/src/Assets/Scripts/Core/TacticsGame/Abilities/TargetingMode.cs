@@ -1,0 +1,11 @@
+namespace TacticsGame.Abilities.Targeting
+{
+    public enum TargetingMode : byte
+    {
+        Self,
+        UnitTarget,
+        CellTarget,
+        DirectionPick,
+        GlobalEffect = 5,
+    }
+}

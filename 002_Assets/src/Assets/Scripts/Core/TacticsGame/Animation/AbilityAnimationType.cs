@@ -1,0 +1,9 @@
+namespace TacticsGame.Animation
+{
+    public enum AbilityAnimationType
+    {
+        Melee,
+        Cast,
+        AoE,
+    }
+}

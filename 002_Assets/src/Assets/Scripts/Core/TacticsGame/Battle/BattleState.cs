@@ -1,0 +1,11 @@
+namespace TacticsGame.Battle
+{
+    public enum BattleState
+    {
+        WaitingForPlayers,
+        Deployment,
+        InProgress,
+        Ended,
+        Teardown,
+    }
+}

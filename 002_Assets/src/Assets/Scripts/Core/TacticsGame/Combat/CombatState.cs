@@ -1,0 +1,10 @@
+namespace TacticsGame.Combat
+{
+    public enum CombatState
+    {
+        WaitingForPlayers,
+        Deployment,
+        InProgress,
+        Ended,
+    }
+}

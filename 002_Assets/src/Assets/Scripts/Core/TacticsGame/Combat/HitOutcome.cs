@@ -1,0 +1,9 @@
+namespace TacticsGame.Combat
+{
+    public enum HitOutcome
+    {
+        Normal,
+        StrongHit,
+        Fumble,
+    }
+}

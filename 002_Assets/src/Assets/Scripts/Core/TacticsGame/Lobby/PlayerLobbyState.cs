@@ -1,0 +1,9 @@
+namespace TacticsGame.Lobby
+{
+    public enum PlayerLobbyState
+    {
+        InLobby,
+        InBattle,
+        Spectating,
+    }
+}

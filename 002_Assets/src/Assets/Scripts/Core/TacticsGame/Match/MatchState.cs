@@ -1,0 +1,11 @@
+namespace TacticsGame.Match
+{
+    public enum MatchState
+    {
+        WaitingForPlayers,
+        InBattle,
+        BetweenBattles,
+        Ended,
+        Teardown,
+    }
+}

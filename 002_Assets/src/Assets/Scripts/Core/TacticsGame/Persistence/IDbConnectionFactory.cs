@@ -1,0 +1,10 @@
+using System.Data.Common;
+
+namespace TacticsGame.Persistence
+{
+    public interface IDbConnectionFactory
+    {
+        DbConnection Create();
+        string ProviderName { get; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace TacticsGame.VFX
+{
+    public enum DamagePopupType
+    {
+        Physical,
+        Magical,
+        StrongHit,
+        Fumble,
+        Heal,
+    }
+}
