@@ -221,8 +221,8 @@ namespace TacticsGame.AI
                     continue;
                 }
 
-                u.Pathfinding.CachePaths(u.CurrentCell, stampBlockers: true, owner: u,
-                    verbose: false, hypotheticalUnit: hypotheticalUnit,
+                u.Pathfinding.CachePaths(u.CurrentCell, ignoreOccupancy: false, movingUnit: u,
+                    hypotheticalUnit: hypotheticalUnit,
                     hypotheticalPos: hypotheticalPos);
 
                 if (verbose)
@@ -288,7 +288,7 @@ namespace TacticsGame.AI
             }
 
             _engagedRatio = total > 0 ? (float)engaged / total : 0f;
-            _teamPhase = engaged > 0 ? TeamPhase.CombatPressing : TeamPhase.Patrol;
+            _teamPhase = engaged > 0 ? TeamPhase.Engage : TeamPhase.Approach;
         }
 
         private IEnumerator ProcessUnit(NetworkUnit unit)
@@ -487,13 +487,13 @@ namespace TacticsGame.AI
                 var defenseBonus = new Dictionary<Vector2Int, float>();
                 AIUtilityScorer.ComputeDefenseBonusByCell(
                     unit, defenseCandidates, unit.CellManager, context,
-                    prewarmHypothetical: (hypoUnit, hypoPos) =>
+                    preWarmWithHypothetical: (hypoUnit, hypoPos) =>
                     {
                         defensePrewarmCalls++;
                         PreWarmEnemyPathfinding(verbose: false,
                             hypotheticalUnit: hypoUnit, hypotheticalPos: hypoPos);
                     },
-                    restoreBaseline: () =>
+                    preWarmBaseline: () =>
                     {
                         defensePrewarmCalls++;
                         PreWarmEnemyPathfinding(verbose: false);

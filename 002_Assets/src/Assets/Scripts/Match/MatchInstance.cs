@@ -77,7 +77,7 @@ namespace TacticsGame.Match
     }
 
     /// <summary>True if match can accept new players.</summary>
-    public bool IsJoinable => _state == MatchState.Lobby && _players.Count < _maxPlayers ||
+    public bool IsJoinable => _state == MatchState.WaitingForPlayers && _players.Count < _maxPlayers ||
                               _state == MatchState.InBattle && _players.Count < _maxPlayers &&
                               CurrentBattle != null && CurrentBattle.State == BattleState.Deployment;
 
@@ -177,7 +177,7 @@ namespace TacticsGame.Match
       }
 
       // Start first battle if this is the first player
-      if (_state == MatchState.Lobby)
+      if (_state == MatchState.WaitingForPlayers)
       {
         StartFirstBattle();
       }

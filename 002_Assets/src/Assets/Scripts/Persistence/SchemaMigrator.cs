@@ -125,7 +125,7 @@ namespace TacticsGame.Persistence
             {
                 if (asset == null || string.IsNullOrEmpty(asset.name))
                     continue;
-                Match m = VersionedFile.Match(asset.name);
+                var m = VersionedFile.Match(asset.name);
                 if (!m.Success)
                     continue;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using TurnBasedStrategyFramework.Unity.Cells;
-using TurnBasedStrategyFramework.Unity.Components;
 using TurnBasedStrategyFramework.Common.Utilities;
 using TurnBasedStrategyFramework.Common.Cells;
 using TurnBasedStrategyFramework.Unity;

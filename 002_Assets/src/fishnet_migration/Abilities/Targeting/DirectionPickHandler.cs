@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using TacticsGame.Animation;
+using TacticsGame.Abilities.Shapes;
 using TacticsGame.Grid;
 using TacticsGame.Network;
 using TacticsGame.Units.Data;

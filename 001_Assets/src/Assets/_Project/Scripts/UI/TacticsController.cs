@@ -1947,7 +1947,7 @@ namespace TacticsGame.UI
 
 			if (IsLocalPlayerTurn() && !IsLocalAutoBattleEnabled())
 			{
-				TacticsAudio.Instance?.PlaySound(SoundEffectType.YourTurn, 1f);
+				TacticsAudio.Instance?.PlaySound(SoundEffectType.TurnStart, 1f);
 				DeselectUnit();
 
 				// Select first unit with actions after a short delay so server updates commit
@@ -2001,7 +2001,7 @@ namespace TacticsGame.UI
 				case CombatState.Ended:
 					// Don't switch panels here - combat end panel handled by OnCombatEnded
 					break;
-				case CombatState.Waiting:
+				case CombatState.WaitingForPlayers:
 					ShowWaitingPanel();
 					break;
 			}
@@ -2218,7 +2218,7 @@ namespace TacticsGame.UI
 
 			// Action Point cost (movement abilities = 0 AP, skip it)
 			var statParts = new System.Collections.Generic.List<string>();
-			if (data.abilityType != TacticsGame.Units.Data.AbilityType.Movement)
+			if (data.abilityType != TacticsGame.Units.Data.AbilityType.Move)
 			{
 				statParts.Add($"AP: {data.actionPointCost:0.#}");
 			}
@@ -2249,7 +2249,7 @@ namespace TacticsGame.UI
 					{
 						stats.Append($"{effect.damageMultiplier:0.#}x damage ({effect.damageType})");
 					}
-					else if (effect.effectType == TacticsGame.Abilities.Effects.AbilityEffectType.Healing)
+					else if (effect.effectType == TacticsGame.Abilities.Effects.AbilityEffectType.Heal)
 					{
 						if (effect.healAmount > 0)
 							stats.Append($"Heal {effect.healAmount:0.#}");
@@ -2272,7 +2272,7 @@ namespace TacticsGame.UI
 			}
 
 			// Shape/AoE info
-			if (data.shapeData != null && data.shapeData.shape != TacticsGame.Abilities.Shapes.AbilityShapeType.SingleCell)
+			if (data.shapeData != null && data.shapeData.shape != TacticsGame.Abilities.Shapes.AbilityShapeType.Single)
 			{
 				stats.Append($"\nArea: {data.shapeData.shape}");
 				if (data.shapeData.radius > 1)
@@ -2425,7 +2425,7 @@ namespace TacticsGame.UI
 				if (_gridContext == null) return;
 				var pathfinder = new PathfindingService(_gridContext);
 				threatCells = pathfinder.GetReachableCells(
-					unit.CurrentCell, unit.MaxMovementPoints, unit, includeEnemyCells: false);
+					unit.CurrentCell, unit.MaxMovementPoints, unit);
 			}
 
 			if (threatCells == null || threatCells.Count == 0)
@@ -2463,7 +2463,7 @@ namespace TacticsGame.UI
 				? result.IsVictoryFor(localPlayer.PlayerNumber)
 				: result.WinnerPlayerNumber > 0;
 
-			TacticsAudio.Instance?.PlaySound(isVictory ? SoundEffectType.VictoryFanfare : SoundEffectType.DefeatTone, 1f);
+			TacticsAudio.Instance?.PlaySound(isVictory ? SoundEffectType.Victory : SoundEffectType.Defeat, 1f);
 
 			// Result label
 			if (_resultLabel != null)

@@ -8,7 +8,6 @@ using TacticsGame.Abilities;
 using TacticsGame.Combat;
 using TacticsGame.Network;
 using TacticsGame.Grid;
-using TacticsGame.Grid.Blocking;
 
 namespace TacticsGame.Abilities
 {

@@ -107,7 +107,7 @@ namespace TacticsGame.Abilities
             {
                 _escapeAdjacentCells = new HashSet<ICell>();
                 _cellsInMovementRange = NetworkUnit.MovementPoints > 0f 
-                    ? NetworkUnit.Pathfinding.GetReachableCells(NetworkUnit.CurrentCell, NetworkUnit.MovementPoints, NetworkUnit, excludeCurrent: false)
+                    ? NetworkUnit.Pathfinding.GetReachableCells(NetworkUnit.CurrentCell, NetworkUnit.MovementPoints, NetworkUnit)
                     : new HashSet<ICell>();
 
                 // Compute the cells where a fresh move would be ZoC'd right now — same rule

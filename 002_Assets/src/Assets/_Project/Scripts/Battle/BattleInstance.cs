@@ -586,7 +586,7 @@ namespace TacticsGame.Battle
         [Server]
         public void StartDeployment()
         {
-            if (_state != BattleState.Waiting)
+            if (_state != BattleState.WaitingForPlayers)
             {
                 Debug.LogWarning($"[BattleInstance] Cannot start deployment - wrong state: {_state}");
                 return;
@@ -603,7 +603,7 @@ namespace TacticsGame.Battle
         [Server]
         public void StartWithSurvivors()
         {
-            if (_state != BattleState.Waiting)
+            if (_state != BattleState.WaitingForPlayers)
             {
                 Debug.LogWarning($"[BattleInstance] Cannot start with survivors - wrong state: {_state}");
                 return;

@@ -79,7 +79,7 @@ namespace TacticsGame.Abilities
             HashSet<ICell> reachableCells = null;
             if (NetworkUnit.MovementPoints > 0)
             {
-                reachableCells = NetworkUnit.Pathfinding.GetReachableCells(currentCell, NetworkUnit.MovementPoints, NetworkUnit, includeOccupiedCells: false);
+                reachableCells = NetworkUnit.Pathfinding.GetReachableCells(currentCell, NetworkUnit.MovementPoints, NetworkUnit);
             }
 
             var unitLookup = NetworkUnit.GridContext?.UnitLookup;
@@ -596,11 +596,11 @@ namespace TacticsGame.Abilities
                     // Restore idle animation immediately — this sets flipX based on
                     // isFacingLeft, so the defender's sprite does not stay in the
                     // flipped hit state.
-                    defenderAnimator?.SetState(UnitAnimationState.Idle, force: true);
+                    defenderAnimator?.SetState(UnitAnimationState.Idle);
                 }
 
                 // Attacker always returns to idle after attacking
-                attackerAnimator?.SetState(UnitAnimationState.Idle, force: true);
+                attackerAnimator?.SetState(UnitAnimationState.Idle);
             }
             catch (MissingReferenceException) { }
             catch (NullReferenceException) { }

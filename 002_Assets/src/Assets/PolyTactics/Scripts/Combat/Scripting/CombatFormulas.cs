@@ -2,7 +2,6 @@ using UnityEngine;
 using TacticsGame.Network;
 using TacticsGame.Abilities.Data;
 using TacticsGame.Abilities.Effects;
-using TacticsGame.Combat.Scripting;
 
 namespace TacticsGame.Combat
 {

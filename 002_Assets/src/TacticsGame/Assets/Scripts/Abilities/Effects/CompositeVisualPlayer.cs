@@ -24,7 +24,7 @@ namespace TacticsGame.Abilities.Effects
 
             // Start caster animation immediately
             if (anchorWorldPos.HasValue) casterAnimator?.FaceTowards(anchorWorldPos.Value);
-            casterAnimator?.SetState(attackAnim, looping: false);
+            casterAnimator?.SetState(attackAnim, loop: false);
 
             // Tell FSM HalfMove is done
             if (anchorWorldPos.HasValue && caster.Unit != null)
@@ -61,7 +61,7 @@ namespace TacticsGame.Abilities.Effects
                     case EffectResultType.Damage:
                         targetAnimator?.FaceTowards(caster.WorldPosition);
                         casterAnimator?.FaceTowards(targetPos);
-                        targetAnimator?.SetState(UnitAnimationState.Hit, looping: false);
+                        targetAnimator?.SetState(UnitAnimationState.Hit, loop: false);
                         TacticsAudio.Instance?.PlaySound(SoundEffectType.AttackHit);
                         DamagePopup.Spawn(targetPos, result.Value, popupType);
                         CombatLog.Instance?.LogAttack(caster.gameObject.name, target.gameObject.name, result.Value, false);
@@ -74,7 +74,7 @@ namespace TacticsGame.Abilities.Effects
                         {
                             await Awaitable.WaitForSecondsAsync(0.2f);
                         }
-                        targetAnimator?.SetState(UnitAnimationState.Idle, looping: true);
+                        targetAnimator?.SetState(UnitAnimationState.Idle, loop: true);
                         break;
 
                     case EffectResultType.Heal:
@@ -85,7 +85,7 @@ namespace TacticsGame.Abilities.Effects
                     case EffectResultType.Death:
                         targetAnimator?.FaceTowards(caster.WorldPosition);
                         casterAnimator?.FaceTowards(targetPos);
-                        targetAnimator?.SetState(UnitAnimationState.Hit, looping: false);
+                        targetAnimator?.SetState(UnitAnimationState.Hit, loop: false);
                         TacticsAudio.Instance?.PlaySound(SoundEffectType.AttackHit);
                         DamagePopup.Spawn(targetPos, result.Value, popupType);
                         CombatLog.Instance?.LogAttack(caster.gameObject.name, target.gameObject.name, result.Value, true);

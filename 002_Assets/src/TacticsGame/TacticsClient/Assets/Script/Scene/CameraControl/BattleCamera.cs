@@ -349,7 +349,7 @@ namespace TacticsGame.CameraControl
             {
                 Vector3 zoneSum = Vector3.zero;
                 int zoneCount = 0;
-                IReadOnlyList<Vector2Int> spawn =
+                IEnumerable<Vector2Int> spawn =
                     zones.GetSpawnZonePositionsForPlayer(playerNumber);
                 foreach (Vector2Int pos in spawn)
                 {

@@ -1,0 +1,48 @@
+using System;
+
+namespace TacticsGame.Battle
+{
+    /// <summary>
+    /// Stable server-side account identity: the <c>players.player_id</c> of the
+    /// account (e.g. <c>"p_&lt;32 hex&gt;"</c>). Carried in
+    /// <c>NetworkConnectionToClient.authenticationData</c> and used as the key of
+    /// every per-player map on the server. Compared by value; <c>default</c> is
+    /// <see cref="None"/>.
+    /// </summary>
+    [Serializable]
+    public readonly struct PlayerId : IEquatable<PlayerId>
+    {
+        /// <summary>The absent identity (no value); <see cref="IsValid"/> is false.</summary>
+        public static readonly PlayerId None = default;
+
+        /// <summary>The account id as stored in the database; null for <see cref="None"/>.</summary>
+        public string Value { get; }
+
+        /// <summary>True when this identity names an account (non-empty value).</summary>
+        public bool IsValid => !string.IsNullOrEmpty(Value);
+
+        /// <summary>Wraps the account id read from the <c>players</c> table.</summary>
+        public PlayerId(string value)
+        {
+            Value = value;
+        }
+
+        /// <summary>Ordinal equality of the two ids; two invalid ids are equal.</summary>
+        public bool Equals(PlayerId other)
+        {
+            if (!IsValid) return !other.IsValid;
+            return string.Equals(Value, other.Value, StringComparison.Ordinal);
+        }
+
+        public override bool Equals(object obj) => obj is PlayerId other && Equals(other);
+
+        public override int GetHashCode() => IsValid ? StringComparer.Ordinal.GetHashCode(Value) : 0;
+
+        public static bool operator ==(PlayerId a, PlayerId b) => a.Equals(b);
+
+        public static bool operator !=(PlayerId a, PlayerId b) => !a.Equals(b);
+
+        /// <summary>The id itself (empty for <see cref="None"/>), as the logs print it.</summary>
+        public override string ToString() => Value ?? string.Empty;
+    }
+}
