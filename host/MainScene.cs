@@ -24,12 +24,16 @@ namespace TacticsHost
         /// <summary>Builds the scene's objects. Each is wired while inactive, then activated, as a loaded scene is.</summary>
         public static void Build(string sceneName)
         {
-            var network = Inactive("NetworkManager");
-            var manager = network.AddComponent<NetworkManager>();
-            manager.authenticator = network.AddComponent<TacticsAuthenticator>();
-            network.AddComponent<TacticsMatchInterestManagement>();
-            manager.playerPrefab = Prefabs.Player;
-            network.SetActive(true);
+            // The NetworkManager keeps itself across scene loads (DontDestroyOnLoad), as Mirror's does.
+            if (NetworkManager.singleton == null)
+            {
+                var network = Inactive("NetworkManager");
+                var manager = network.AddComponent<NetworkManager>();
+                manager.authenticator = network.AddComponent<TacticsAuthenticator>();
+                network.AddComponent<TacticsMatchInterestManagement>();
+                manager.playerPrefab = Prefabs.Player;
+                network.SetActive(true);
+            }
 
             var services = Inactive("Services");
             services.AddComponent<RosterService>();

@@ -70,6 +70,7 @@ namespace UnityEngine.StandIn
                         Say($"wait: '{rest}' is not a number of seconds");
                     break;
                 case "screen":
+                    Output.WriteLine($"=== screen at {Time.time:0.0}s ===");
                     Output.Write(RenderScreen());
                     Output.Flush();
                     break;

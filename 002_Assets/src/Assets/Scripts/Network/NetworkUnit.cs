@@ -589,11 +589,14 @@ namespace TacticsGame.Network
                     cell.IsTaken = false;
             }
 
+            // Battle first: GameState may end the combat here, and the battle's unit list
+            // must then hold survivors only.
             if (_battle != null)
             {
-                if (_battle.GameState != null)
-                    _battle.GameState.UnregisterUnit(this);
+                var gameState = _battle.GameState;
                 _battle.UnregisterUnit(this);
+                if (gameState != null)
+                    gameState.UnregisterUnit(this);
             }
         }
 
