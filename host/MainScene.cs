@@ -54,7 +54,7 @@ namespace TacticsHost
             var main = Document(ui, "Main.uxml");
             ui.AddComponent<TacticsController>();
             ui.AddComponent<LobbyController>().Set("_uiDocument", main);
-            ui.AddComponent<RosterManagementController>().Set("_uiDocument", main);
+            ui.GetComponent<RosterManagementController>().Set("_uiDocument", main); // added by LobbyController's [RequireComponent]
             ui.AddComponent<DeploymentController>().Set("_uiDocument", main);
             ui.SetActive(true);
 

@@ -76,6 +76,7 @@ namespace TacticsHost
             go.AddComponent<NetworkTilemapUnit>();
             go.AddComponent<UnitHealthBar>();
             var renderer = visual.AddComponent<SpriteRenderer>();
+            renderer.sprite = Resources.Load<Sprite>("Units/unit");
             visual.AddComponent<UnitAnimator>().Set("_spriteRenderer", renderer);
             var label = badge.AddComponent<TextMeshPro>();
             badge.AddComponent<UnitPowerBadge>().Set("_label", label);

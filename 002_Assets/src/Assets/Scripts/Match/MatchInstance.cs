@@ -77,8 +77,8 @@ namespace TacticsGame.Match
     }
 
     /// <summary>True if match can accept new players.</summary>
-    public bool IsJoinable => _state == MatchState.WaitingForPlayers && _players.Count < _maxPlayers ||
-                              _state == MatchState.InBattle && _players.Count < _maxPlayers &&
+    public bool IsJoinable => _state == MatchState.WaitingForPlayers && _playerCount < _maxPlayers ||
+                              _state == MatchState.InBattle && _playerCount < _maxPlayers &&
                               CurrentBattle != null && CurrentBattle.State == BattleState.Deployment;
 
     /// <summary>Current active player count (SyncVar for client access).</summary>

@@ -648,10 +648,10 @@ namespace TacticsGame.Network
         /// <summary>Spendable essence gained by levels earned in this battle.</summary>
         public int SpendableEssenceEarnedThisBattle => _spendableEssenceEarnedThisBattle;
 
-        /// <summary>Experience needed to advance from <paramref name="level"/> to the next level.</summary>
+        /// <summary>Experience needed to advance from <paramref name="level"/> to the next level (0 at the level cap).</summary>
         public static int ExperienceToNextLevel(int level)
         {
-            return 50 * Mathf.Max(1, level);
+            return level >= UnitPower.LevelCap ? 0 : 50 * Mathf.Max(1, level);
         }
 
         /// <summary>
@@ -662,7 +662,7 @@ namespace TacticsGame.Network
         [Server]
         public void ServerGrantExperience(int xp)
         {
-            if (xp <= 0) return;
+            if (xp <= 0 || _level >= UnitPower.LevelCap) return;
             _currentXP += xp;
             while (_level < UnitPower.LevelCap && _currentXP >= ExperienceToNextLevel(_level))
             {
@@ -672,6 +672,8 @@ namespace TacticsGame.Network
                 _spendableEssenceEarnedThisBattle += UnitPower.SpendableEssencePerLevel;
                 _powerScore += UnitPower.EssencePerLevel;
             }
+            if (_level >= UnitPower.LevelCap)
+                _currentXP = 0;
         }
 
         /// <summary>

@@ -324,15 +324,15 @@ namespace TacticsGame.Roster
         }
 
         /// <summary>The player's gold balance.</summary>
-        public Task<int> GetGoldAsync(PlayerId playerId)
+        public async Task<int> GetGoldAsync(PlayerId playerId)
         {
-            return _identityRepository.GetGoldAsync(playerId);
+            return await _identityRepository.GetGoldAsync(playerId);
         }
 
         /// <summary>The roll the player has not recruited from yet, or null.</summary>
-        public Task<StoredRecruitRoll> GetOutstandingRollAsync(PlayerId playerId)
+        public async Task<StoredRecruitRoll> GetOutstandingRollAsync(PlayerId playerId)
         {
-            return _recruitRollRepository.GetRollAsync(playerId);
+            return await _recruitRollRepository.GetRollAsync(playerId);
         }
 
         /// <summary>True when the unit with <paramref name="guid"/> is in the player's roster.</summary>

@@ -60,6 +60,8 @@ namespace TacticsGame.UI
 			}
 
 			BindUI();
+			TacticsAuthenticator.LoginRejected -= OnLoginRejected;
+			TacticsAuthenticator.LoginRejected += OnLoginRejected;
 			UpdateVisibility();
 		}
 
@@ -71,6 +73,7 @@ namespace TacticsGame.UI
 			}
 			NetworkClient.OnConnectedEvent -= OnClientConnected;
 			NetworkClient.OnDisconnectedEvent -= OnClientDisconnected;
+			TacticsAuthenticator.LoginRejected -= OnLoginRejected;
 			if (s_instance == this)
 			{
 				s_instance = null;
@@ -105,8 +108,8 @@ namespace TacticsGame.UI
 		}
 
 		/// <summary>
-		/// Saves the username and starts the client. A username the server would
-		/// refuse is reported on the screen and not sent.
+		/// Saves the username and starts the client. The server checks the username;
+		/// a refused login is reported on the screen with its code.
 		/// </summary>
 		public void Connect()
 		{
@@ -120,7 +123,7 @@ namespace TacticsGame.UI
 			{
 				username = saved;
 			}
-			if (string.IsNullOrEmpty(username) || !TacticsAuthenticator.UsernameRegex.IsMatch(username))
+			if (string.IsNullOrEmpty(username))
 			{
 				SetStatus("Enter a username: 1-32 letters, digits, '_' or '-'.");
 				return;
@@ -213,6 +216,12 @@ namespace TacticsGame.UI
 			Debug.LogWarning($"[TacticsNetworkHUD] {message}");
 			ConnectionFailed?.Invoke(message);
 			UpdateVisibility();
+		}
+
+		private void OnLoginRejected(byte code, string message)
+		{
+			_wasConnected = false;
+			SetStatus($"Login refused: {message} (code {code}).");
 		}
 
 		private void SetStatus(string text)

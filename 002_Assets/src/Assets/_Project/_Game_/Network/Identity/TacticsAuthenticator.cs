@@ -46,6 +46,9 @@ namespace TacticsGame.Network.Identity
         public const byte CODE_ROSTER_CORRUPT      = 2;
         public const byte CODE_KICKED_BY_NEW_LOGIN = 3;
 
+        /// <summary>Client: the server refused the login (code, message), just before the client disconnects.</summary>
+        public static event Action<byte, string> LoginRejected;
+
         // Same shape as SqlitePlayerIdentityRepository.UsernameRegex; the
         // authenticator does its own pre-check before hitting disk so a
         // flagrantly malformed payload is dropped without a Dapper round
@@ -94,7 +97,7 @@ namespace TacticsGame.Network.Identity
             {
                 Debug.LogWarning($"[TacticsAuthenticator] connId={conn.connectionId} rejected: invalid username '{SanitizeForLog(msg.username)}'");
                 Send(conn, CODE_INVALID_USERNAME, "INVALID_USERNAME");
-                ServerReject(conn);
+                StartCoroutine(RejectAfterFrame(conn));
                 return;
             }
 
@@ -114,7 +117,7 @@ namespace TacticsGame.Network.Identity
                 Debug.LogError("[TacticsAuthenticator] RosterService.Instance is null; cannot authenticate");
                 await HopToMainThread();
                 Send(conn, CODE_ROSTER_CORRUPT, "ROSTER_CORRUPT");
-                ServerReject(conn);
+                StartCoroutine(RejectAfterFrame(conn));
                 return;
             }
 
@@ -124,7 +127,7 @@ namespace TacticsGame.Network.Identity
                 Debug.LogError("[TacticsAuthenticator] IdentityRepository is null; cannot authenticate");
                 await HopToMainThread();
                 Send(conn, CODE_ROSTER_CORRUPT, "ROSTER_CORRUPT");
-                ServerReject(conn);
+                StartCoroutine(RejectAfterFrame(conn));
                 return;
             }
 
@@ -139,7 +142,7 @@ namespace TacticsGame.Network.Identity
                 Debug.LogException(e);
                 await HopToMainThread();
                 Send(conn, CODE_INVALID_USERNAME, "INVALID_USERNAME");
-                ServerReject(conn);
+                StartCoroutine(RejectAfterFrame(conn));
                 return;
             }
 
@@ -181,7 +184,7 @@ namespace TacticsGame.Network.Identity
                 await HopToMainThread();
                 _activeSessions.TryRelease(playerId, conn);
                 Send(conn, CODE_ROSTER_CORRUPT, "ROSTER_CORRUPT");
-                ServerReject(conn);
+                StartCoroutine(RejectAfterFrame(conn));
                 return;
             }
             catch (Exception e)
@@ -190,7 +193,7 @@ namespace TacticsGame.Network.Identity
                 await HopToMainThread();
                 _activeSessions.TryRelease(playerId, conn);
                 Send(conn, CODE_ROSTER_CORRUPT, "ROSTER_CORRUPT");
-                ServerReject(conn);
+                StartCoroutine(RejectAfterFrame(conn));
                 return;
             }
 
@@ -209,6 +212,16 @@ namespace TacticsGame.Network.Identity
             Send(conn, CODE_OK, "OK");
             ServerAccept(conn);
             Debug.Log($"[TacticsAuthenticator] connId={conn.connectionId} authenticated as {playerId} ('{username}')");
+        }
+
+        /// <summary>
+        /// Rejects one frame after the response was sent: a message still unsent
+        /// when its connection closes is lost, and the client is meant to get the code.
+        /// </summary>
+        private System.Collections.IEnumerator RejectAfterFrame(NetworkConnectionToClient conn)
+        {
+            yield return null;
+            ServerReject(conn);
         }
 
         private Task HopToMainThread()
@@ -290,6 +303,7 @@ namespace TacticsGame.Network.Identity
                 return;
             }
             Debug.LogError($"[TacticsAuthenticator] login rejected: code={msg.code} message='{msg.message}'");
+            LoginRejected?.Invoke(msg.code, msg.message);
             ClientReject();
         }
     }
