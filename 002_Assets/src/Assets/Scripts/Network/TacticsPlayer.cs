@@ -138,6 +138,10 @@ namespace TacticsGame.Network
         /// <summary>Gets the local player.</summary>
         public static TacticsPlayer? LocalPlayer { get; private set; }
 
+        /// <summary>The last deployment roster received (client), for a DeploymentController that binds after it arrived.</summary>
+        public List<RosterUnitInfo>? LastRoster { get; private set; }
+        public bool LastAllowRecruits { get; private set; } = true;
+
         #endregion
 
         #region Events
@@ -245,6 +249,8 @@ namespace TacticsGame.Network
         private void TargetReceiveRoster(NetworkConnectionToClient target, RosterUnitInfo[] roster, bool allowRecruits)
         {
             Debug.Log($"[TacticsPlayer] Received roster with {roster.Length} veterans, allowRecruits={allowRecruits}");
+            LastRoster = new List<RosterUnitInfo>(roster);
+            LastAllowRecruits = allowRecruits;
             RosterReceived?.Invoke(new List<RosterUnitInfo>(roster), allowRecruits);
         }
 

@@ -113,12 +113,10 @@ namespace TacticsGame.Deployment.UI
 
 
 
-            BindGameEvents();
-
-
-            if (_gridContext != null)
+            // OnBattleBound has bound everything already when StartListening resolved the battle at once.
+            if (_gridContext == null)
             {
-                _gridContext.GridReady += OnGridReady;
+                BindGameEvents();
             }
 
             BindCellEvents();
@@ -350,6 +348,12 @@ namespace TacticsGame.Deployment.UI
             if (TacticsPlayer.LocalPlayer != null)
             {
                 OnLocalPlayerReady(TacticsPlayer.LocalPlayer);
+            }
+
+            // The roster may have arrived before this binding.
+            if (TacticsPlayer.LocalPlayer?.LastRoster != null)
+            {
+                OnRosterReceived(new List<RosterUnitInfo>(TacticsPlayer.LocalPlayer.LastRoster), TacticsPlayer.LocalPlayer.LastAllowRecruits);
             }
         }
 

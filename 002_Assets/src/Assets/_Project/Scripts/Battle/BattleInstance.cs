@@ -423,6 +423,12 @@ namespace TacticsGame.Battle
             tacticsPlayer.ServerSetBattleNetId(netId);
             tacticsPlayer.ServerSetGameState(_gameState);
             tacticsPlayer.ServerSetDeploymentManager(_deploymentManager);
+            // A new battle starts unready (the flag of the previous map would refuse every deploy).
+            tacticsPlayer.ServerResetReadyState();
+
+            // A player wired in after deployment began missed SendRosterToPlayers.
+            if (_state == BattleState.Deployment && RosterService.Instance != null)
+                SendRosterToOnePlayerAsync(RosterService.Instance, GetPlayerId(playerNumber), tacticsPlayer, _mapConfig?.allowRecruits ?? true).Forget("BattleInstance.WireTacticsPlayer");
         }
 
         [Server]

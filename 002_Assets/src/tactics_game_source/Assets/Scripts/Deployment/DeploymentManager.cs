@@ -426,6 +426,7 @@ namespace TacticsGame.Deployment
             }
 
             _gameState.UnregisterUnit(existingUnit);
+            Battle?.UnregisterUnit(existingUnit);
             NetworkServer.Destroy(existingUnit.gameObject);
 
             var networkUnit = SpawnFromPersistent(owner, playerNumber, cellCoords, unitData, persistentUnit);
@@ -514,6 +515,7 @@ namespace TacticsGame.Deployment
             }
 
             _gameState.UnregisterUnit(unit);
+            Battle?.UnregisterUnit(unit);
 
             var cellManager = CellManager;
             if (cellManager != null)
@@ -584,6 +586,7 @@ namespace TacticsGame.Deployment
             }
 
             _gameState.UnregisterUnit(existingUnit);
+            Battle?.UnregisterUnit(existingUnit);
             NetworkServer.Destroy(existingUnit.gameObject);
 
             // === Phase 2: Spawn new unit ===

@@ -170,7 +170,7 @@ namespace TacticsGame.Network.Identity
                 if (lobby != null) lobby.OnPlayerDisconnected(playerId, prior);
 
                 Send(prior, CODE_KICKED_BY_NEW_LOGIN, "KICKED_BY_NEW_LOGIN");
-                try { prior.Disconnect(); } catch (Exception) { /* already closed */ }
+                StartCoroutine(RejectAfterFrame(prior));
             }
 
             // Step 3: ensure the persistent roster exists.
