@@ -254,6 +254,7 @@ namespace TacticsGame.AI
             if (refUnit == null) return default;
 
             var ctx = AIUtilityScorer.BuildContext(refUnit, _unitLookup);
+            ctx.Allies.Add(refUnit); // BuildContext leaves out the unit it is built for
             return ChokeAnalyzer.Analyze(ctx, pos =>
             {
                 ICell cell = refUnit.CellManager.GetCellAt(new Vector2IntImpl(pos.x, pos.y));
@@ -655,7 +656,7 @@ namespace TacticsGame.AI
                 bestRetreatCell.Value.Position.x, bestRetreatCell.Value.Position.y));
             if (retreatCell == null) yield break;
 
-            unit.Pathfinding?.InvalidateCache();
+            unit.Pathfinding.CachePaths(unit.CurrentCell, false, unit);
             var path = unit.Pathfinding.FindPath(retreatCell);
             if (path == null || !path.Any()) yield break;
 

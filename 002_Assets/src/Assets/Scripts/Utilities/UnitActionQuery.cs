@@ -70,6 +70,7 @@ namespace TacticsGame.Utilities
 
                 if (inZoC && unit.MovementPoints >= maxMp)
                 {
+                    unit.Pathfinding.CachePaths(currentCell, false, unit); // FindPath reads this cache
                     reachableCells = new HashSet<ICell>();
                     foreach (var n in currentCell.GetNeighbours(unit.CellManager))
                     {

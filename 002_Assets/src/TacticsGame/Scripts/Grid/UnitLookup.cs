@@ -62,7 +62,7 @@ namespace TacticsGame.Grid
         {
             foreach (NetworkUnit u in _units)
             {
-                if (u == null) { continue; }
+                if (u == null || u.IsPendingDeath) { continue; }
                 if (u.CellPosition == position) { return true; }
             }
             return false;

@@ -2342,7 +2342,7 @@ namespace TacticsGame.UI
 					_selectedUnit, unit, TacticsGame.Abilities.Effects.DamageType.Physical);
 				float avg = TacticsGame.Combat.CombatFormulas.CalculateDamageExpected(
 					_selectedUnit, unit, TacticsGame.Abilities.Effects.DamageType.Physical);
-				float targetDodge = (float)unit.Dex / (float)(unit.Dex + 40) * 100f;
+				float targetDodge = unit.EffectiveDex / (unit.EffectiveDex + TacticsGame.Combat.CombatFormulas.DodgeK) * 100f;
 				_hoverDamageLabel.text =
 					$"Est. Damage: {Mathf.RoundToInt(dmgMin)}–{Mathf.RoundToInt(dmgMax)}  (avg {Mathf.RoundToInt(avg)})\n" +
 					$"Crit 12%  •  Miss 1%  •  Target dodge {Mathf.RoundToInt(targetDodge)}%";
@@ -2538,6 +2538,10 @@ namespace TacticsGame.UI
 			var xpLabel = new Label($"+{unitResult.XPEarned} XP");
 			xpLabel.AddToClassList("reward-xp");
 			row.Add(xpLabel);
+
+			var killsLabel = new Label($"{unitResult.Kills} kills");
+			killsLabel.AddToClassList("reward-xp");
+			row.Add(killsLabel);
 
 			if (unitResult.LeveledUp)
 			{

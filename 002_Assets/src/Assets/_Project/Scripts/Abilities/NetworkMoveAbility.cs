@@ -82,7 +82,7 @@ namespace TacticsGame.Abilities
             // movement points (no mid-turn disengage). The exits are the non-occupied
             // neighbours it could afford to enter.
             bool inZoc = MoveCommand.IsCellInZoC(NetworkUnit.CurrentCell, NetworkUnit, unitLookup, battleCellManager);
-            _isEscapeAction = inZoc && NetworkUnit.MovementPoints >= NetworkUnit.MaxMovementPoints;
+            _isEscapeAction = inZoc && NetworkUnit.MovementPoints >= NetworkUnit.EffectiveMaxMovementPointsThisTurn;
             
             if (_isEscapeAction)
             {
@@ -91,7 +91,7 @@ namespace TacticsGame.Abilities
                 {
                     Vector2Int coord = new Vector2Int(neighbour.GridCoordinates.x, neighbour.GridCoordinates.y);
                     if (unitLookup.IsCellOccupiedByLivingUnit(coord)) continue;
-                    if (neighbour.MovementCost > NetworkUnit.MaxMovementPoints) continue;
+                    if (neighbour.MovementCost > NetworkUnit.EffectiveMaxMovementPointsThisTurn) continue;
                     _escapeAdjacentCells.Add(neighbour);
                 }
                 _cellsInMovementRange = _escapeAdjacentCells;
