@@ -52,7 +52,7 @@ namespace TacticsHost
 
             var ui = Inactive("UI");
             var main = Document(ui, "Main.uxml");
-            ui.AddComponent<TacticsController>();
+            ui.AddComponent<TacticsController>().Set("_damagePopupPrefab", Prefabs.DamagePopup);
             ui.AddComponent<LobbyController>().Set("_uiDocument", main);
             ui.GetComponent<RosterManagementController>().Set("_uiDocument", main); // added by LobbyController's [RequireComponent]
             ui.AddComponent<DeploymentController>().Set("_uiDocument", main);

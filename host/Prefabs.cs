@@ -30,6 +30,7 @@ namespace TacticsHost
         public static GameObject Match { get; private set; }
         public static GameObject Unit { get; private set; }
         public static GameObject BattleLayout { get; private set; }
+        public static DamagePopup DamagePopup { get; private set; }
 
         /// <summary>Builds and registers every prefab once per process.</summary>
         public static void RegisterAll()
@@ -39,6 +40,9 @@ namespace TacticsHost
             Match = Register(BuildMatch());
             Unit = Register(BuildUnit());
             BattleLayout = Register(BuildBattleLayout(Unit));
+            var popup = Engine.CreatePrefab("DamagePopup");
+            popup.AddComponent<TextMeshPro>();
+            DamagePopup = Register(popup).AddComponent<DamagePopup>();
         }
 
         static GameObject Register(GameObject prefab)

@@ -3,7 +3,7 @@
 // (type, #name or .classes, shown text, field values, progress values, dropdown choices; an element hidden by
 // display:none, by opacity 0 or by visibility:hidden is left out, display:none and opacity 0 with its subtree),
 // then the text OnGUI drew this frame (GUI.FrameText), then, while a battle map is shown (active tilemaps with
-// tiles), a character grid of its cells with each visible sprite at its cell and a legend of the sprites' objects.
+// tiles), a character grid of its cells with each visible sprite and world-space text at its cell and a legend of their objects.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -183,23 +183,31 @@ namespace UnityEngine.StandIn
 
             // Sprites on the map, by cell.
             var byCell = new SortedDictionary<(int negY, int x), List<string>>();
-            foreach (var sr in Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None))
+            void Place(Transform t, string text)
             {
-                if (sr == null || !sr.enabled || !sr.gameObject.activeInHierarchy || sr.sprite == null || sr.color.a <= 0f) continue;
-                var c = baseLayer.WorldToCell(sr.transform.position);
-                if (c.x < _xMin || c.x > _xMax || c.y < _yMin || c.y > _yMax) continue;
-                string name = ObjectName(sr.transform);
+                // An object is drawn at the cell of the object the legend names (a health bar above a unit is the unit's).
+                var named = Named(t);
+                var c = baseLayer.WorldToCell(named.position);
+                if (c.x < _xMin || c.x > _xMax || c.y < _yMin || c.y > _yMax) return;
+                string name = text == null ? named.gameObject.name : $"{named.gameObject.name} \"{text}\"";
                 var key = (-c.y, c.x);
                 if (!byCell.TryGetValue(key, out var names)) byCell[key] = names = new List<string>();
                 if (!names.Contains(name)) names.Add(name);
             }
+            foreach (var sr in Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None))
+                if (sr != null && sr.enabled && sr.gameObject.activeInHierarchy && sr.sprite != null && sr.color.a > 0f) Place(sr.transform, null);
+            // World-space text (damage popups, power badges).
+            foreach (var tmp in Object.FindObjectsByType<TMPro.TextMeshPro>(FindObjectsSortMode.None))
+                if (tmp != null && tmp.enabled && tmp.gameObject.activeInHierarchy && tmp.GetParsedText().Length > 0) Place(tmp.transform, tmp.GetParsedText());
             var marks = new Dictionary<(int, int), char>();
             int n = 0;
             foreach (var key in byCell.Keys) marks[key] = SpriteMark(n++);
 
+            // The base layer's most common tile is ground ('.'); any other tile there (a wall, water) is '#'.
+            var ground = Cells(baseLayer).GroupBy(baseLayer.GetTile).OrderByDescending(g => g.Count()).First().Key;
             sb.Append("[map ").Append(_grid.name).Append("] cells x ").Append(_xMin).Append("..").Append(_xMax)
               .Append(", y ").Append(_yMin).Append("..").Append(_yMax).Append("; layers: ")
-              .Append(string.Join(", ", layerMarks.Select(l => $"{l.layer.name} '{l.mark}'"))).AppendLine();
+              .Append(string.Join(", ", layerMarks.Select(l => $"{l.layer.name} '{l.mark}'"))).Append($", other {baseLayer.name} tiles '#'").AppendLine();
 
             sb.Append("     ");
             for (int x = _xMin; x <= _xMax; x++) sb.Append(x.ToString(CultureInfo.InvariantCulture).PadLeft(3));
@@ -217,6 +225,7 @@ namespace UnityEngine.StandIn
                         // The top-most overlay layer with a tile here, else the base layer.
                         for (int i = layerMarks.Count - 1; i >= 0; i--)
                             if (layerMarks[i].layer.HasTile(cell)) { ch = layerMarks[i].mark; break; }
+                        if (ch == '.' && baseLayer.GetTile(cell) != ground) ch = '#';
                     }
                     sb.Append("  ").Append(ch);
                 }
@@ -231,11 +240,11 @@ namespace UnityEngine.StandIn
             i < 9 ? (char)('1' + i) : i < 9 + 26 ? (char)('A' + i - 9) : '#';
 
         /// <summary>The sprite's object as the legend names it: the top-most ancestor that does not hold the map too.</summary>
-        private string ObjectName(Transform t)
+        private Transform Named(Transform t)
         {
             var named = t;
             while (named.parent != null && !IsUnder(_grid, named.parent)) named = named.parent;
-            return named.gameObject.name;
+            return named;
         }
 
         private static bool IsUnder(Transform t, Transform ancestor)

@@ -1,0 +1,58 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace Tactics.Tests;
+
+/// <summary>Jobs 7–8 from the start: a battle on the placeholder map (walls (5,3), (5,4), (6,6); PvE Vanguard (8,3), Ranger (8,5)).</summary>
+public class BattleTests
+{
+    /// <summary>Enters a match, clears the auto-deployed zone, deploys a Vanguard at (1,3) and a Ranger at (1,4), then readies.</summary>
+    static string[] ToCombat(string user, params string[] then) => GameRun.LogIn(user)
+        .Concat(new[] { "click create-battle-btn", "click start-battle-btn", "wait 2" })
+        .Concat(from x in new[] { 0, 1 } from y in new[] { 2, 3, 4, 5 } select $"cell {x} {y}")
+        .Concat(new[] { "click Vanguard", "cell 1 3", "click Ranger", "cell 1 4", "click ready-button", "wait 1" })
+        .Concat(then).ToArray();
+
+    static string At(string screen, int x, int y) =>
+        screen.Split('\n').FirstOrDefault(l => l.StartsWith("  ") && l.Contains($" ({x},{y}) "))?.Split(") ")[1].Trim();
+
+    [Fact]
+    public void The_player_moves_within_points_uses_a_volley_is_refused_out_of_range_and_ends_the_turn()
+    {
+        var run = GameRun.Play(ToCombat("bart",
+            "cell 1 4", "cell 6 4", "screen",                        // Ranger: (6,4) is past a wall and its 4 points
+            "cell 4 5", "key 4", "hover 8 5", "screen",               // moved; Volley aimed at the enemy Ranger
+            "cell 8 5", "wait 2", "cell 1 3", "cell 8 3",             // volley; the Vanguard's strike is out of range
+            "hold alt", "hover 8 4", "hover 8 3", "screen", "release alt",
+            "key Enter", "wait 10", "screen"));
+        var s = run.Screens;
+        string ranger = At(s[0], 1, 4);
+
+        Assert.NotNull(ranger);
+        Assert.Null(At(s[0], 6, 4));
+        Assert.Equal(ranger, At(s[1], 4, 5));
+        Assert.Matches(@"Est\. Damage: \d+–\d+ .*Target dodge \d+%", s[1]);
+        Assert.Contains("ArrowLayer", s[1]);                                   // the volley's area
+        Assert.Matches($"\"{ranger} hits Ranger for \\d+ damage", s[2]);
+        Assert.DoesNotContain("hits Vanguard", s[2]);
+        Assert.Contains("#hover-unit-name \"Vanguard\"", s[2]);
+        Assert.Contains("ArrowLayer", s[2]);                                   // Alt: the Vanguard's threat area
+        Assert.Contains("\"Turn 1: PvE\"", s[3]);
+        Assert.Contains("\"Turn 2: Player 1\"", s[3]);
+        Assert.Contains("#player-label \"Your Turn\"", s[3]);
+    }
+
+    [Fact]
+    public void Auto_battle_plays_the_players_turns_until_it_is_turned_off()
+    {
+        var run = GameRun.Play(ToCombat("cleo", "click auto-battle-button", "wait 25", "screen",
+            "click auto-battle-button", "wait 1", "screen"));
+        var s = run.Screens;
+
+        Assert.Contains("#auto-battle-button \"Auto: ON\"", s[0]);
+        Assert.Contains("\"Turn 2: PvE\"", s[0]);                              // nobody pressed End Turn
+        Assert.Matches("\\[PvEAI\\] #\\d+ (attacked|move\\+attacked|follow-up attacked|used)", run.Log);
+        Assert.Contains("Starting AI turn for player 1", run.Log);
+        Assert.Contains("#auto-battle-button \"Auto: Off\"", s[1]);
+    }
+}
