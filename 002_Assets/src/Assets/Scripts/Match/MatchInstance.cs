@@ -444,11 +444,22 @@ namespace TacticsGame.Match
 
       if (result.IsVictory && HasNextMap)
       {
+        // Determine auto-deploy for the next map before notifying clients.
+        int nextMapIndex = _campaign.GetNextMapIndex(_currentBattleIndex);
+        bool autoDeploy = _campaign.ShouldAutoDeployAt(nextMapIndex);
         RpcOnBattleEnded(result.WinnerPlayerNumber, result.IsVictory, true);
 
-        // Wait for every player's Continue on the end panel (its rewards would vanish with an
-        // auto-advance); a next map that auto-deploys then places the survivors itself.
-        _state = MatchState.BetweenBattles;
+        if (autoDeploy)
+        {
+          // Auto-advance after a delay - no player action needed
+          _state = MatchState.BetweenBattles;
+          _autoAdvanceCoroutine = StartCoroutine(AutoAdvanceAfterDelay(0.6f));
+        }
+        else
+        {
+          // Player-controlled: wait for ready from players
+          _state = MatchState.BetweenBattles;
+        }
       }
       else if (result.IsVictory)
       {
