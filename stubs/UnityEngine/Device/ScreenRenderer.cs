@@ -185,9 +185,10 @@ namespace UnityEngine.StandIn
             var byCell = new SortedDictionary<(int negY, int x), List<string>>();
             void Place(Transform t, string text)
             {
-                // An object is drawn at the cell of the object the legend names (a health bar above a unit is the unit's).
+                // A sprite is drawn at the cell of the object the legend names (a health bar above a unit is the unit's);
+                // a text where it floats (a damage popup is pooled far from its cell).
                 var named = Named(t);
-                var c = baseLayer.WorldToCell(named.position);
+                var c = baseLayer.WorldToCell(text == null ? named.position : t.position);
                 if (c.x < _xMin || c.x > _xMax || c.y < _yMin || c.y > _yMax) return;
                 string name = text == null ? named.gameObject.name : $"{named.gameObject.name} \"{text}\"";
                 var key = (-c.y, c.x);
