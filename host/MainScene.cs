@@ -28,7 +28,7 @@ namespace TacticsHost
             if (NetworkManager.singleton == null)
             {
                 var network = Inactive("NetworkManager");
-                var manager = network.AddComponent<NetworkManager>();
+                var manager = network.AddComponent<TacticsNetworkManager>();
                 manager.authenticator = network.AddComponent<TacticsAuthenticator>();
                 network.AddComponent<TacticsMatchInterestManagement>();
                 manager.playerPrefab = Prefabs.Player;

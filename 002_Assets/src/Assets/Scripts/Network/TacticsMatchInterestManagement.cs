@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Mirror;
+using TacticsGame.Battle;
 using UnityEngine;
 
 namespace TacticsGame.Network
@@ -8,7 +9,8 @@ namespace TacticsGame.Network
     /// Match-scoped interest management (on the NetworkManager object): an object
     /// that belongs to a match is seen only by the connections in that match; an
     /// object of no match (match id 0: the match objects themselves, players in the
-    /// lobby) is seen by everyone; a connection always sees what it owns.
+    /// lobby) is seen by everyone; a connection always sees what it owns. The
+    /// lobby also sees the battles, whose state tells whether a match is joinable.
     ///
     /// Set an identity's match before <c>NetworkServer.Spawn</c>, since the spawn
     /// asks this class for the first observers. Changing a match afterwards
@@ -101,7 +103,9 @@ namespace TacticsGame.Network
 
             uint objectMatch = GetIdentityMatch(identity);
             if (objectMatch == 0) return true;
-            return GetConnectionMatch(conn) == objectMatch;
+            uint connMatch = GetConnectionMatch(conn);
+            // The lobby sees the battles too: a match is joinable while its battle deploys.
+            return connMatch == objectMatch || connMatch == 0 && identity.GetComponent<BattleInstance>() != null;
         }
 
         // Destroyed objects and closed connections leave the maps.
