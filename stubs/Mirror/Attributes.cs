@@ -16,7 +16,6 @@ namespace Mirror
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class CommandAttribute : Attribute
     {
-        public int channel = Channels.Reliable;
         public bool requiresAuthority = true;
     }
 
@@ -24,37 +23,21 @@ namespace Mirror
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class ClientRpcAttribute : Attribute
     {
-        public int channel = Channels.Reliable;
-        public bool includeOwner = true;
     }
 
     /// <summary>Server → one client call. Here the call runs the method directly.</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class TargetRpcAttribute : Attribute
     {
-        public int channel = Channels.Reliable;
     }
 
     /// <summary>Server-only method (the project's code carries its own NetworkServer.active guard).</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class ServerAttribute : Attribute { }
 
-    /// <summary>Client-only method.</summary>
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class ClientAttribute : Attribute { }
-
-    /// <summary>Server-only callback (no warning when called elsewhere).</summary>
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class ServerCallbackAttribute : Attribute { }
-
-    /// <summary>Client-only callback (no warning when called elsewhere).</summary>
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class ClientCallbackAttribute : Attribute { }
-
     /// <summary>Channel ids accepted by the send calls; this in-process transport is always reliable and ordered.</summary>
     public static class Channels
     {
         public const int Reliable = 0;
-        public const int Unreliable = 1;
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for Mirror's interest management base classes (InterestManagementBase, InterestManagement; Mirror
 // networking), written for this project's callers: the base of TacticsMatchInterestManagement, which decides which
 // connections observe which spawned objects. Put the component on the NetworkManager's GameObject (or anywhere in the
-// scene); the server uses it from StartServer/StartHost on.
+// scene); the server uses it from StartHost on.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -28,12 +28,6 @@ namespace Mirror
 
         /// <summary>The server unspawned or destroyed an object.</summary>
         public virtual void OnDestroyed(NetworkIdentity identity) { }
-
-        /// <summary>Rebuilds the observers of one object (call after the facts OnRebuildObservers reads have changed).</summary>
-        public void Rebuild(NetworkIdentity identity, bool initialize) => NetworkServer.RebuildObservers(identity, initialize);
-
-        /// <summary>Rebuilds the observers of every spawned object.</summary>
-        protected void RebuildAll() => NetworkServer.RebuildObserversForAll();
     }
 
     /// <summary>Interest management rebuilt on demand (no periodic rebuild): derive and implement the two checks.</summary>

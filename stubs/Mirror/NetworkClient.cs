@@ -27,9 +27,6 @@ namespace Mirror
         /// <summary>True while connected to a server.</summary>
         public static bool isConnected { get; private set; }
 
-        /// <summary>True while trying to connect.</summary>
-        public static bool isConnecting => active && !isConnected;
-
         /// <summary>True for the host's own client.</summary>
         public static bool activeHost { get; private set; }
 

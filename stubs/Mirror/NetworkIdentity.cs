@@ -23,14 +23,8 @@ namespace Mirror
         /// <summary>True for the local client's player object.</summary>
         public bool isLocalPlayer => NetworkClient.localPlayer is NetworkIdentity p && ReferenceEquals(p, this);
 
-        public bool isServerOnly => isServer && !isClient;
-        public bool isClientOnly => isClient && !isServer;
-
         /// <summary>Server side: the connection of the client that owns the object (null for server-owned objects).</summary>
         public NetworkConnectionToClient connectionToClient { get; internal set; }
-
-        /// <summary>Client side: the connection to the server, on objects this client owns.</summary>
-        public NetworkConnection connectionToServer => isOwned ? NetworkClient.connection : null;
 
         /// <summary>Connections (by connectionId) that currently see this object.</summary>
         public readonly Dictionary<int, NetworkConnectionToClient> observers = new Dictionary<int, NetworkConnectionToClient>();

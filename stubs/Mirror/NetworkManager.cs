@@ -34,19 +34,6 @@ namespace Mirror
 
         public NetworkManagerMode mode { get; private set; } = NetworkManagerMode.Offline;
 
-        public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
-
-        /// <summary>Connections that have a player object.</summary>
-        public int numPlayers
-        {
-            get
-            {
-                int n = 0;
-                foreach (var conn in NetworkServer.connections.Values) if (conn.identity != null) n++;
-                return n;
-            }
-        }
-
         private bool _serverRunning;
         private bool _clientRunning;
         private bool _stoppingClient;
@@ -109,21 +96,6 @@ namespace Mirror
             OnStartClient();
             OnStartHost();
             NetworkClient.FinishConnectHost();
-        }
-
-        /// <summary>Runs the server alone.</summary>
-        public void StartServer()
-        {
-            if (NetworkServer.active)
-            {
-                Debug.LogWarning("[Mirror] StartServer: the server is already running.");
-                return;
-            }
-            mode = NetworkManagerMode.ServerOnly;
-            SetupServer();
-            if (!NetworkServer.active) return;
-            OnStartServer();
-            NetworkServer.SpawnObjects();
         }
 
         /// <summary>Connects to <see cref="networkAddress"/>. No server is reachable from this process: at the next frame the

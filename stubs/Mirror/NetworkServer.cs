@@ -17,16 +17,12 @@ namespace Mirror
 
         private static readonly Dictionary<Type, Handler> Handlers = new Dictionary<Type, Handler>();
         private static uint _nextNetId = 1;
-        private static int _nextConnectionId = 1;
 
-        /// <summary>True while the server runs (StartServer / StartHost).</summary>
+        /// <summary>True while the server runs (StartHost).</summary>
         public static bool active { get; private set; }
 
         /// <summary>The host's own client connection (connectionId 0) while it is connected; null otherwise.</summary>
         public static NetworkConnectionToClient localConnection { get; private set; }
-
-        /// <summary>True while the server runs with the host's own client connected.</summary>
-        public static bool activeHost => active && localConnection != null;
 
         /// <summary>Connected clients by connectionId.</summary>
         public static readonly Dictionary<int, NetworkConnectionToClient> connections = new Dictionary<int, NetworkConnectionToClient>();
@@ -99,9 +95,6 @@ namespace Mirror
             else conn.isAuthenticated = true;
             return true;
         }
-
-        /// <summary>A fresh connection id for a remote-client connection.</summary>
-        public static int NextConnectionId() => _nextConnectionId++;
 
         internal static NetworkConnectionToClient ConnectLocalClient()
         {
@@ -178,13 +171,6 @@ namespace Mirror
                 Debug.LogError($"[Mirror] server: exception handling {type.Name} from {conn}");
                 Debug.LogException(e);
             }
-        }
-
-        /// <summary>Sends a message to every ready connection.</summary>
-        public static void SendToReady<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
-        {
-            foreach (var conn in connections.Values.ToArray())
-                if (conn.isReady) conn.Send(message, channelId);
         }
 
         private static void OnReadyMessage(NetworkConnectionToClient conn, ReadyMessage _)
@@ -386,13 +372,6 @@ namespace Mirror
             }
         }
 
-        /// <summary>Takes the object off the network without destroying it (host client first, then the server).</summary>
-        public static void UnSpawn(GameObject obj)
-        {
-            var identity = obj != null ? obj.GetComponent<NetworkIdentity>() : null;
-            if (identity != null && identity.netId != 0) Unspawn(identity);
-        }
-
         private static void Unspawn(NetworkIdentity identity)
         {
             uint netId = identity.netId;
@@ -421,7 +400,7 @@ namespace Mirror
             identity.netId = 0;
         }
 
-        /// <summary>Unspawns the object (callbacks as in <see cref="UnSpawn"/>) and destroys it at the end of the frame.</summary>
+        /// <summary>Unspawns the object (callbacks as in <see cref="Unspawn"/>) and destroys it at the end of the frame.</summary>
         public static void Destroy(GameObject obj)
         {
             if (obj == null) return;

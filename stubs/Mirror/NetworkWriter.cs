@@ -13,11 +13,6 @@ namespace Mirror
         private byte[] _buffer = new byte[64];
         private int _position;
 
-        /// <summary>Number of bytes written so far.</summary>
-        public int Position { get => _position; set => _position = value; }
-
-        public void Reset() => _position = 0;
-
         /// <summary>A copy of the bytes written so far.</summary>
         public byte[] ToArray()
         {
@@ -25,8 +20,6 @@ namespace Mirror
             Buffer.BlockCopy(_buffer, 0, result, 0, _position);
             return result;
         }
-
-        public ArraySegment<byte> ToArraySegment() => new ArraySegment<byte>(_buffer, 0, _position);
 
         private Span<byte> Grow(int count)
         {

@@ -26,9 +26,6 @@ namespace Mirror
         private static readonly ConcurrentDictionary<Type, Action<NetworkWriter, object>> Writers = new();
         private static readonly ConcurrentDictionary<Type, Func<NetworkReader, object>> Readers = new();
 
-        internal static void WriteObject(NetworkWriter writer, Type type, object value) => WriterFor(type)(writer, value);
-        internal static object ReadObject(NetworkReader reader, Type type) => ReaderFor(type)(reader);
-
         internal static Action<NetworkWriter, object> WriterFor(Type type)
         {
             if (Writers.TryGetValue(type, out var w)) return w;

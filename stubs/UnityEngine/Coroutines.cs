@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Coroutine, YieldInstruction, WaitForSeconds, WaitUntil, WaitWhile, CustomYieldInstruction and Awaitable (Unity engine), written for this project's callers.
+// Stand-in for UnityEngine.Coroutine, YieldInstruction, WaitForSeconds and Awaitable (Unity engine), written for this project's callers.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,29 +14,6 @@ namespace UnityEngine
     {
         internal readonly float _seconds;
         public WaitForSeconds(float seconds) { _seconds = seconds; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    /// <summary>A yield instruction that is waited on as long as keepWaiting is true (checked once a frame).</summary>
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
     }
 
     /// <summary>A running coroutine: a stack of enumerators (nested IEnumerators run inline) and what it waits for.</summary>

@@ -132,7 +132,6 @@ namespace UnityEngine.StandIn
         static long s_seq;
 
         internal static void Register(GameObject go) => s_gameObjects.Add(go);
-        internal static IEnumerable<GameObject> AllLiveObjects() => s_gameObjects.Where(g => g.IsLive).ToArray();
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
         {
             foreach (var go in s_gameObjects.ToArray())
@@ -369,11 +368,6 @@ namespace UnityEngine.StandIn
             return co;
         }
         internal static void StopCoroutine(Coroutine co) { co._done = true; co._stack.Clear(); s_coroutines.Remove(co); }
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in s_coroutines.ToArray())
-                if (co._owner == owner && co._root == routine) StopCoroutine(co);
-        }
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             foreach (var co in s_coroutines.ToArray())
@@ -406,8 +400,6 @@ namespace UnityEngine.StandIn
         }
         internal static void CancelInvoke(MonoBehaviour owner, string method) =>
             s_invokes.RemoveAll(p => ReferenceEquals(p.Owner, owner) && (method == null || p.Method == method));
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            s_invokes.Any(p => ReferenceEquals(p.Owner, owner) && (method == null || p.Method == method));
         static void RunInvokes()
         {
             foreach (var p in s_invokes.ToArray())

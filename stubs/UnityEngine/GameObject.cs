@@ -16,7 +16,6 @@ namespace UnityEngine
         internal bool _dontDestroyOnLoad;    // meaningful on roots
         internal bool _pendingDestroy;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -31,11 +30,8 @@ namespace UnityEngine
         }
 
         public Transform transform { get { ThrowIfDestroyed(); return _transform; } }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
-        public bool activeSelf => _activeSelf;
         /// <summary>Active itself and every parent active (prefab assets count their own flags only).</summary>
         public bool activeInHierarchy
         {
@@ -46,7 +42,6 @@ namespace UnityEngine
                 return !_destroyed;
             }
         }
-        public Scene scene => new Scene(_transform.root.gameObject._dontDestroyOnLoad ? "DontDestroyOnLoad" : SceneManager.GetActiveScene().name, _transform.root.gameObject._dontDestroyOnLoad ? -1 : SceneManager.GetActiveScene().buildIndex);
 
         /// <summary>True when this object is in the scene (not part of a prefab asset) and not destroyed.</summary>
         internal bool IsLive => !_destroyed && !_transform.root.gameObject._isAsset;
@@ -96,17 +91,12 @@ namespace UnityEngine
             foreach (var c in _components) if (!c._destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); CollectOwn(typeof(T), l); return l.ToArray(); }
         public Component[] GetComponents(Type type) { var l = new List<Component>(); CollectOwn(type, l); return l.ToArray(); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); CollectOwn(typeof(T), results); }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)FindInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => FindInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); CollectChildren(typeof(T), includeInactive, l); return l.ToArray(); }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             ThrowIfDestroyed();
@@ -116,13 +106,6 @@ namespace UnityEngine
                 foreach (var c in t._gameObject._components) if (!c._destroyed && c is T r) return r;
             }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var l = new List<T>();
-            for (var t = _transform; t != null; t = t._parent)
-                if (includeInactive || t._gameObject.activeInHierarchy) t._gameObject.CollectOwn(typeof(T), l);
-            return l.ToArray();
         }
 
         void CollectOwn<T>(Type type, List<T> into)
@@ -147,12 +130,6 @@ namespace UnityEngine
             if (_destroyed || (!includeInactive && !activeInHierarchy)) return;
             CollectOwn(type, into);
             foreach (var child in _transform._children) child._gameObject.CollectChildren(type, includeInactive, into);
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var go in Engine.AllLiveObjects()) if (go.activeInHierarchy && go._name == name) return go;
-            return null;
         }
     }
 }

@@ -31,8 +31,6 @@ namespace UnityEngine
     public class GUISkin
     {
         public GUIStyle box = new GUIStyle { alignment = TextAnchor.UpperCenter, normal = { textColor = Color.white } };
-        public GUIStyle label = new GUIStyle { normal = { textColor = Color.white } };
-        public GUIStyle button = new GUIStyle { alignment = TextAnchor.MiddleCenter, normal = { textColor = Color.white } };
     }
 
     /// <summary>IMGUI: each GUI.Box/GUI.Label call of the frame's OnGUI pass adds its text to FrameText.</summary>
@@ -41,12 +39,8 @@ namespace UnityEngine
         /// <summary>What GUI.Box/GUI.Label drew in the last OnGUI pass (cleared at the start of each pass).</summary>
         public static List<string> FrameText { get; } = new List<string>();
         public static GUISkin skin { get; set; } = new GUISkin();
-        public static Color color { get; set; } = Color.white;
 
-        public static void Box(Rect position, string text) => Draw(text);
         public static void Box(Rect position, string text, GUIStyle style) => Draw(text);
-        public static void Label(Rect position, string text) => Draw(text);
-        public static void Label(Rect position, string text, GUIStyle style) => Draw(text);
         static void Draw(string text) { if (!string.IsNullOrEmpty(text)) FrameText.Add(text); }
     }
 }

@@ -25,20 +25,19 @@ namespace UnityEngine.InputSystem
         public override float ReadValue() => _value;
     }
 
-    /// <summary>A button; a change made between frames shows as wasPressed/wasReleasedThisFrame during the next frame only.</summary>
+    /// <summary>A button; a press made between frames shows as wasPressedThisFrame during the next frame only.</summary>
     public class ButtonControl : AxisControl
     {
         bool _down;
-        int _pressFrame = -1, _releaseFrame = -1;
+        int _pressFrame = -1;
         public bool isPressed => _down;
         public bool wasPressedThisFrame => _pressFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => _releaseFrame == Time.frameCount;
         public override float ReadValue() => _down ? 1f : 0f;
         internal void Set(bool down)
         {
             if (_down == down) return;
             _down = down;
-            if (down) _pressFrame = Time.frameCount + 1; else _releaseFrame = Time.frameCount + 1;
+            if (down) _pressFrame = Time.frameCount + 1;
         }
     }
 
@@ -58,7 +57,6 @@ namespace UnityEngine.InputSystem
 
     public abstract class InputDevice
     {
-        public bool added => true;
     }
 
     public sealed class Keyboard : InputDevice

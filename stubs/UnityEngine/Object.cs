@@ -25,7 +25,6 @@ namespace UnityEngine
         internal virtual string GetName() => _name;
         internal virtual void SetName(string value) => _name = value ?? "";
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _instanceId;
 
         internal void ThrowIfDestroyed()
         {
@@ -55,11 +54,6 @@ namespace UnityEngine
             if (IsNullish(obj)) return;
             Engine.ScheduleDestroy(obj, t);
         }
-        public static void DestroyImmediate(Object obj)
-        {
-            if (IsNullish(obj)) return;
-            Engine.DestroyNow(obj);
-        }
         /// <summary>Keeps the root of the object's hierarchy alive across scene loads.</summary>
         public static void DontDestroyOnLoad(Object target)
         {
@@ -71,10 +65,7 @@ namespace UnityEngine
         // ---- instantiation ----
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, position, rotation);
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
 
         // ---- finding ----
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
@@ -85,12 +76,6 @@ namespace UnityEngine
             return found.ToArray();
         }
         public static T FindFirstObjectByType<T>() where T : Object => (T)Engine.FindAll(typeof(T), false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => (T)Engine.FindAll(typeof(T), inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindFirstObjectByType<T>(inactive);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Engine.FindAll(typeof(T), includeInactive).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => Engine.FindAll(typeof(T), false).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Engine.FindAll(typeof(T), includeInactive).Cast<T>().ToArray();
     }
 }

@@ -22,7 +22,6 @@ namespace UnityEngine
             _pixels = new Color[Math.Max(0, width * height)];
         }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? _pixels[y * width + x] : default;
         public void Apply() { }
     }
 
@@ -48,22 +47,18 @@ namespace UnityEngine
     {
         [SerializeField] bool m_Enabled = true;
         [SerializeField] int m_SortingOrder;
-        [SerializeField] string m_SortingLayerName = "Default";
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
-        public string sortingLayerName { get => m_SortingLayerName; set => m_SortingLayerName = value; }
-        public bool isVisible => m_Enabled && _gameObject != null && _gameObject.activeInHierarchy;
     }
 
     public sealed class SpriteRenderer : Renderer
     {
         [SerializeField] Sprite m_Sprite;
         [SerializeField] Color m_Color = Color.white;
-        [SerializeField] bool m_FlipX, m_FlipY;
+        [SerializeField] bool m_FlipX;
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Color color { get => m_Color; set => m_Color = value; }
         public bool flipX { get => m_FlipX; set => m_FlipX = value; }
-        public bool flipY { get => m_FlipY; set => m_FlipY = value; }
     }
 
     public sealed class CanvasRenderer : Component { }
@@ -73,12 +68,8 @@ namespace UnityEngine
     {
         [SerializeField] bool m_Orthographic = true;
         [SerializeField] float m_OrthographicSize = 5f;
-        [SerializeField] Color m_BackgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
         public bool orthographic { get => m_Orthographic; set => m_Orthographic = value; }
         public float orthographicSize { get => m_OrthographicSize; set => m_OrthographicSize = value; }
-        public Color backgroundColor { get => m_BackgroundColor; set => m_BackgroundColor = value; }
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         public float aspect => (float)Screen.width / Screen.height;
 
         /// <summary>The first enabled, active camera tagged "MainCamera", else any enabled active camera.</summary>
@@ -116,32 +107,21 @@ namespace UnityEngine
             var s = WorldToScreenPoint(world);
             return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
         }
-        public Vector3 ViewportToWorldPoint(Vector3 v) => ScreenToWorldPoint(new Vector3(v.x * Screen.width, v.y * Screen.height, v.z));
-        public Vector3 ScreenToViewportPoint(Vector3 s) => new Vector3(s.x / Screen.width, s.y / Screen.height, s.z);
     }
 
     /// <summary>A named sound (this engine holds no audio data).</summary>
     public sealed class AudioClip : Object
     {
-        public float length => 0f;
     }
 
     /// <summary>Plays nothing; keeps what was asked so callers and logs can see it.</summary>
     public sealed class AudioSource : Behaviour
     {
-        [SerializeField] AudioClip m_Clip;
-        [SerializeField] float m_Volume = 1f, m_Pitch = 1f;
-        [SerializeField] bool m_Loop, m_PlayOnAwake = true;
-        public AudioClip clip { get => m_Clip; set => m_Clip = value; }
-        public float volume { get => m_Volume; set => m_Volume = Mathf.Clamp01(value); }
+        [SerializeField] float m_Pitch = 1f;
+        [SerializeField] bool m_PlayOnAwake = true;
         public float pitch { get => m_Pitch; set => m_Pitch = value; }
-        public bool loop { get => m_Loop; set => m_Loop = value; }
         public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
-        public bool isPlaying { get; private set; }
         public AudioClip lastPlayed { get; private set; }
-        public void Play() { lastPlayed = m_Clip; isPlaying = m_Clip != null && m_Loop; }
-        public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip) => lastPlayed = clip;
         public void PlayOneShot(AudioClip clip, float volumeScale) => lastPlayed = clip;
     }
 }

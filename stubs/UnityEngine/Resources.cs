@@ -12,10 +12,8 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly string _text;
-        public TextAsset() : this("") { }
         public TextAsset(string text) { _text = text ?? ""; }
         public string text => _text;
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(_text);
         public override string ToString() => _text;
     }
 
@@ -31,7 +29,6 @@ namespace UnityEngine
         static Type Kind(Type t) => typeof(ScriptableObject).IsAssignableFrom(t) ? typeof(ScriptableObject) : t;
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
             if (string.IsNullOrEmpty(path)) return null;
@@ -128,7 +125,5 @@ namespace UnityEngine
             s_cache[key] = ta;
             return ta;
         }
-
-        public static void UnloadAsset(Object asset) { }
     }
 }

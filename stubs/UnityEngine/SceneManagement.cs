@@ -9,7 +9,6 @@ namespace UnityEngine.SceneManagement
         public string name { get; }
         public int buildIndex { get; }
         internal Scene(string name, int buildIndex) { this.name = name; this.buildIndex = buildIndex; }
-        public bool IsValid() => name != null;
     }
 
     /// <summary>Scenes are built by the host's Engine.SceneBuilder; build indexes are given in the order scenes are first loaded.</summary>
@@ -19,10 +18,8 @@ namespace UnityEngine.SceneManagement
         static string s_active;
 
         public static Scene GetActiveScene() => new Scene(s_active ?? "", s_active == null ? -1 : s_buildScenes.IndexOf(s_active));
-        public static int sceneCountInBuildSettings => s_buildScenes.Count;
 
         /// <summary>Loads at the end of the current frame: every scene object not kept by DontDestroyOnLoad is destroyed, then the scene is built.</summary>
-        public static void LoadScene(string sceneName) => Engine.RequestSceneLoad(sceneName);
         public static void LoadScene(int sceneBuildIndex)
         {
             if (sceneBuildIndex < 0 || sceneBuildIndex >= s_buildScenes.Count)

@@ -11,8 +11,6 @@ namespace UnityEngine
     {
         [SerializeField] Vector3 m_CellSize = new Vector3(1, 1, 0);
         [SerializeField] Vector3 m_CellGap;
-        public Vector3 cellSize { get => m_CellSize; set => m_CellSize = value; }
-        public Vector3 cellGap { get => m_CellGap; set => m_CellGap = value; }
 
         /// <summary>The grid whose cell size applies: a Grid in the parents, else this layout.</summary>
         internal GridLayout Layout => this is Grid ? this : GetComponentInParent<Grid>(true) ?? (GridLayout)this;
@@ -35,7 +33,6 @@ namespace UnityEngine
             var c = Layout.m_CellSize;
             return transform.TransformPoint(transform.InverseTransformPoint(CellToWorld(cell)) + new Vector3(c.x / 2f, c.y / 2f, 0));
         }
-        public Vector3 GetCellCenterLocal(Vector3Int cell) => transform.InverseTransformPoint(GetCellCenterWorld(cell));
     }
 
     public sealed class Grid : GridLayout { }
@@ -57,23 +54,12 @@ namespace UnityEngine.Tilemaps
     /// <summary>The tilemap as a tile sees it in GetTileData.</summary>
     public class ITilemap
     {
-        readonly Tilemap _map;
-        internal ITilemap(Tilemap map) { _map = map; }
-        public Vector3Int origin => _map.origin;
-        public Vector3Int size => _map.size;
-        public BoundsInt cellBounds => _map.cellBounds;
-        public TileBase GetTile(Vector3Int position) => _map.GetTile(position);
-        public T GetTile<T>(Vector3Int position) where T : TileBase => _map.GetTile<T>(position);
-        public Sprite GetSprite(Vector3Int position) => _map.GetSprite(position);
-        public Color GetColor(Vector3Int position) => _map.GetColor(position);
-        public void RefreshTile(Vector3Int position) { }
-        public T GetComponent<T>() => _map.GetComponent<T>();
+        internal ITilemap(Tilemap map) { }
     }
 
     public abstract class TileBase : ScriptableObject
     {
         public virtual void GetTileData(Vector3Int position, ITilemap tilemap, ref TileData tileData) { }
-        public virtual void RefreshTile(Vector3Int position, ITilemap tilemap) { }
     }
 
     /// <summary>A tile with a sprite and a colour; flags default to LockColor as in Unity.</summary>
@@ -100,15 +86,9 @@ namespace UnityEngine.Tilemaps
         Dictionary<Vector3Int, Cell> _cells = new Dictionary<Vector3Int, Cell>();
         BoundsInt _bounds;
         [SerializeField] Color m_Color = Color.white;
-        [SerializeField] Vector3 m_TileAnchor = new Vector3(0.5f, 0.5f, 0);
 
         public Color color { get => m_Color; set => m_Color = value; }
-        public Vector3 tileAnchor { get => m_TileAnchor; set => m_TileAnchor = value; }
         public BoundsInt cellBounds => _bounds;
-        public Vector3Int origin => _bounds.position;
-        public Vector3Int size => _bounds.size;
-        public Grid layoutGrid => GetComponentInParent<Grid>(true);
-        public int GetUsedTilesCount() => _cells.Values.Select(c => c.Tile).Distinct().Count();
 
         internal override void CopyEngineState(Component source, Func<Object, Object> map)
         {
@@ -129,7 +109,6 @@ namespace UnityEngine.Tilemaps
             _cells[position] = new Cell { Tile = tile, Flags = data.flags, Color = data.color };
             Grow(position);
         }
-        public void SetTiles(Vector3Int[] positions, TileBase[] tiles) { for (int i = 0; i < positions.Length; i++) SetTile(positions[i], tiles[i]); }
         public void ClearAllTiles() { _cells.Clear(); _bounds = default; }
 
         void Grow(Vector3Int p)
@@ -150,24 +129,11 @@ namespace UnityEngine.Tilemaps
             foreach (var p in _cells.Keys) Grow(p);
         }
 
-        public TileFlags GetTileFlags(Vector3Int position) => _cells.TryGetValue(position, out var c) ? c.Flags : TileFlags.None;
         public void SetTileFlags(Vector3Int position, TileFlags flags) { if (_cells.TryGetValue(position, out var c)) c.Flags = flags; }
-        public void AddTileFlags(Vector3Int position, TileFlags flags) { if (_cells.TryGetValue(position, out var c)) c.Flags |= flags; }
-        public void RemoveTileFlags(Vector3Int position, TileFlags flags) { if (_cells.TryGetValue(position, out var c)) c.Flags &= ~flags; }
         public Color GetColor(Vector3Int position) => _cells.TryGetValue(position, out var c) ? c.Color : Color.white;
         public void SetColor(Vector3Int position, Color color)
         {
             if (_cells.TryGetValue(position, out var c) && (c.Flags & TileFlags.LockColor) == 0) c.Color = color;
         }
-        /// <summary>The sprite the tile shows at the cell (its GetTileData).</summary>
-        public Sprite GetSprite(Vector3Int position)
-        {
-            if (!_cells.TryGetValue(position, out var c)) return null;
-            var data = new TileData { color = Color.white };
-            c.Tile.GetTileData(position, new ITilemap(this), ref data);
-            return data.sprite;
-        }
-        public void RefreshTile(Vector3Int position) { }
-        public void RefreshAllTiles() { }
     }
 }

@@ -15,13 +15,9 @@ namespace UnityEngine
         static double s_time;
         public static int frameCount { get; private set; }
         public static float time => (float)s_time;
-        public static float unscaledTime => (float)s_time;
         public static float realtimeSinceStartup => (float)s_time;
-        public static double timeAsDouble => s_time;
         public static float deltaTime => 1f / Engine.FrameRate;
         public static float unscaledDeltaTime => 1f / Engine.FrameRate;
-        public static float fixedDeltaTime => 1f / 50f;
-        public static float timeScale { get; set; } = 1f;
         internal static void BeginFrame() { frameCount++; s_time = frameCount / (double)Engine.FrameRate; }
     }
 
@@ -32,24 +28,15 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static float dpi => 96f;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
     }
-
-    public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, OSXPlayer = 1 }
 
     public static class Application
     {
         public static string companyName => "DefaultCompany";
         public static string productName => "Tactics";
-        public static string version => "1.0";
         public static bool isPlaying => true;
         public static bool isFocused => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => false;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static int targetFrameRate { get; set; } = -1;
         /// <summary>~/.config/unity3d/&lt;company&gt;/&lt;product&gt; as the Linux player has it (XDG_CONFIG_HOME respected); created on first use.</summary>
         public static string persistentDataPath
         {
@@ -63,9 +50,6 @@ namespace UnityEngine
                 return p;
             }
         }
-        public static string dataPath => AppContext.BaseDirectory;
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode) { PlayerPrefs.Save(); Environment.Exit(exitCode); }
     }
 
     /// <summary>Log output goes to standard error.</summary>
@@ -78,18 +62,10 @@ namespace UnityEngine
             lock (s_lock) Console.Error.WriteLine(level == null ? $"{message}{ctx}" : $"{level}: {message}{ctx}");
         }
         public static void Log(object message) => Write(null, message, null);
-        public static void Log(object message, Object context) => Write(null, message, context);
         public static void LogWarning(object message) => Write("Warning", message, null);
-        public static void LogWarning(object message, Object context) => Write("Warning", message, context);
         public static void LogError(object message) => Write("Error", message, null);
         public static void LogError(object message, Object context) => Write("Error", message, context);
         public static void LogException(Exception exception) => Write("Exception", exception, null);
-        public static void LogException(Exception exception, Object context) => Write("Exception", exception, context);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-        public static void Assert(bool condition, object message = null) { if (!condition) Write("Assertion failed", message, null); }
-        public static bool isDebugBuild => true;
     }
 
     /// <summary>Key/value preferences kept as JSON in Application.persistentDataPath/prefs.json.</summary>
@@ -121,15 +97,8 @@ namespace UnityEngine
                 return s_data;
             }
         }
-        public static bool HasKey(string key) => Data.ContainsKey(key);
-        public static void DeleteKey(string key) { Data.Remove(key); Save(); }
-        public static void DeleteAll() { Data.Clear(); Save(); }
         public static float GetFloat(string key, float defaultValue = 0f) => Data.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static int GetInt(string key, int defaultValue = 0) => Data.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static string GetString(string key, string defaultValue = "") => Data.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         public static void SetFloat(string key, float value) { Data[key] = value; Save(); }
-        public static void SetInt(string key, int value) { Data[key] = value; Save(); }
-        public static void SetString(string key, string value) { Data[key] = value; Save(); }
         public static void Save()
         {
             if (s_data == null) return;
@@ -151,6 +120,5 @@ namespace UnityEngine
             UnitySerialization.Populate(target, Newtonsoft.Json.Linq.JObject.Parse(json), null);
             return target;
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => UnitySerialization.Populate(objectToOverwrite, Newtonsoft.Json.Linq.JObject.Parse(json), null);
     }
 }

@@ -129,13 +129,6 @@ namespace UnityEngine.UIElements
             get => _choices;
             set => _choices = value ?? new List<string>();
         }
-
-        /// <summary>The position of the value in choices, or -1.</summary>
-        public int index
-        {
-            get => _choices.IndexOf(value);
-            set => this.value = value >= 0 && value < _choices.Count ? _choices[value] : null;
-        }
     }
 
     /// <summary>A scrollable area; elements added to it go into its content container.</summary>

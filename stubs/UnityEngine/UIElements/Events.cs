@@ -65,8 +65,6 @@ namespace UnityEngine.UIElements
     /// <summary>A control holding a value of type T whose changes are announced with <see cref="ChangeEvent{T}"/>.</summary>
     public interface INotifyValueChanged<T>
     {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
     }
 
     public static class INotifyValueChangedExtensions

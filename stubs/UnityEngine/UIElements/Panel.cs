@@ -9,9 +9,6 @@ namespace UnityEngine.UIElements
 {
     public interface IPanel
     {
-        /// <summary>The panel's root element (the UIDocuments' roots are its children).</summary>
-        VisualElement visualTree { get; }
-
         /// <summary>The top-most visible, pickable element whose box holds the point (panel coordinates), or null.</summary>
         VisualElement Pick(Vector2 point);
     }
@@ -81,8 +78,6 @@ namespace UnityEngine.UIElements
 
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
     }
 
     public interface IVisualElementScheduler

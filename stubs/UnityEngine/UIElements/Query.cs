@@ -16,13 +16,8 @@ namespace UnityEngine.UIElements
             return found;
         }
 
-        public static VisualElement Q(this VisualElement e, string name = null, string className = null) => Q<VisualElement>(e, name, className);
-
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
             => new UQueryBuilder<T>(e, name, className);
-
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null)
-            => new UQueryBuilder<VisualElement>(e, name, className);
     }
 
     public struct UQueryBuilder<T> where T : VisualElement
@@ -48,13 +43,6 @@ namespace UnityEngine.UIElements
             var list = new List<T>();
             Walk(_root, _name, _className, x => { list.Add(x); return true; });
             return list;
-        }
-
-        public T First()
-        {
-            T found = null;
-            Walk(_root, _name, _className, x => { found = x; return false; });
-            return found;
         }
 
         /// <summary>Visits matching elements in tree order until visit returns false; returns false if stopped.</summary>

@@ -27,8 +27,6 @@ namespace UnityEngine.UIElements
         public Length(float value) : this(value, LengthUnit.Pixel) { }
         public Length(float value, LengthUnit unit) { this.value = value; this.unit = unit; }
 
-        public static implicit operator Length(float value) => new Length(value);
-
         public bool Equals(Length other) => value.Equals(other.value) && unit == other.unit;
         public override bool Equals(object obj) => obj is Length l && Equals(l);
         public override int GetHashCode() => HashCode.Combine(value, unit);
@@ -48,10 +46,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get => _keyword; set => _keyword = value; }
 
         public static implicit operator StyleLength(float value) => new StyleLength(value);
-        public static implicit operator StyleLength(Length value) => new StyleLength(value);
-        public static implicit operator StyleLength(StyleKeyword keyword) => new StyleLength(keyword);
-        public static bool operator ==(StyleLength a, StyleLength b) => a.Equals(b);
-        public static bool operator !=(StyleLength a, StyleLength b) => !a.Equals(b);
 
         public bool Equals(StyleLength other) => _keyword == other._keyword && _value.Equals(other._value);
         public override bool Equals(object obj) => obj is StyleLength s && Equals(s);
@@ -71,9 +65,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get => _keyword; set => _keyword = value; }
 
         public static implicit operator StyleFloat(float value) => new StyleFloat(value);
-        public static implicit operator StyleFloat(StyleKeyword keyword) => new StyleFloat(keyword);
-        public static bool operator ==(StyleFloat a, StyleFloat b) => a.Equals(b);
-        public static bool operator !=(StyleFloat a, StyleFloat b) => !a.Equals(b);
 
         public bool Equals(StyleFloat other) => _keyword == other._keyword && _value.Equals(other._value);
         public override bool Equals(object obj) => obj is StyleFloat s && Equals(s);
@@ -89,13 +80,9 @@ namespace UnityEngine.UIElements
         public StyleColor(Color value) { _value = value; _keyword = StyleKeyword.Undefined; }
         public StyleColor(StyleKeyword keyword) { _value = default; _keyword = keyword; }
 
-        public Color value { get => _value; set { _value = value; _keyword = StyleKeyword.Undefined; } }
         public StyleKeyword keyword { get => _keyword; set => _keyword = value; }
 
         public static implicit operator StyleColor(Color value) => new StyleColor(value);
-        public static implicit operator StyleColor(StyleKeyword keyword) => new StyleColor(keyword);
-        public static bool operator ==(StyleColor a, StyleColor b) => a.Equals(b);
-        public static bool operator !=(StyleColor a, StyleColor b) => !a.Equals(b);
 
         public bool Equals(StyleColor other) => _keyword == other._keyword && _value.Equals(other._value);
         public override bool Equals(object obj) => obj is StyleColor s && Equals(s);
@@ -114,7 +101,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get => _keyword; set => _keyword = value; }
 
         public static implicit operator StyleEnum<T>(T value) => new StyleEnum<T>(value);
-        public static implicit operator StyleEnum<T>(StyleKeyword keyword) => new StyleEnum<T>(keyword);
         public static bool operator ==(StyleEnum<T> a, StyleEnum<T> b) => a.Equals(b);
         public static bool operator !=(StyleEnum<T> a, StyleEnum<T> b) => !a.Equals(b);
 
@@ -142,16 +128,9 @@ namespace UnityEngine.UIElements
         private StyleKeyword _keyword;
 
         public StyleBackground(Sprite v) { _value = Background.FromSprite(v); _keyword = StyleKeyword.Undefined; }
-        public StyleBackground(Background v) { _value = v; _keyword = StyleKeyword.Undefined; }
         public StyleBackground(StyleKeyword keyword) { _value = default; _keyword = keyword; }
 
-        public Background value { get => _value; set { _value = value; _keyword = StyleKeyword.Undefined; } }
         public StyleKeyword keyword { get => _keyword; set => _keyword = value; }
-
-        public static implicit operator StyleBackground(Background v) => new StyleBackground(v);
-        public static implicit operator StyleBackground(StyleKeyword keyword) => new StyleBackground(keyword);
-        public static bool operator ==(StyleBackground a, StyleBackground b) => a.Equals(b);
-        public static bool operator !=(StyleBackground a, StyleBackground b) => !a.Equals(b);
 
         public bool Equals(StyleBackground other) => _keyword == other._keyword && _value.Equals(other._value);
         public override bool Equals(object obj) => obj is StyleBackground s && Equals(s);
@@ -162,10 +141,7 @@ namespace UnityEngine.UIElements
     public interface IStyle
     {
         StyleEnum<DisplayStyle> display { get; set; }
-        StyleEnum<Visibility> visibility { get; set; }
         StyleFloat opacity { get; set; }
-        StyleLength width { get; set; }
-        StyleLength height { get; set; }
         StyleLength left { get; set; }
         StyleLength top { get; set; }
         StyleLength marginLeft { get; set; }
@@ -192,8 +168,6 @@ namespace UnityEngine.UIElements
         float opacity { get; }
         float width { get; }
         float height { get; }
-        float left { get; }
-        float top { get; }
     }
 
     /// <summary>Inline style storage: a value per USS property name; an absent entry reads as keyword Null.</summary>
@@ -214,8 +188,6 @@ namespace UnityEngine.UIElements
         public StyleEnum<DisplayStyle> display { get => Get("display", new StyleEnum<DisplayStyle>(StyleKeyword.Null)); set => Set("display", value, value.keyword); }
         public StyleEnum<Visibility> visibility { get => Get("visibility", new StyleEnum<Visibility>(StyleKeyword.Null)); set => Set("visibility", value, value.keyword); }
         public StyleFloat opacity { get => Get("opacity", new StyleFloat(StyleKeyword.Null)); set => Set("opacity", value, value.keyword); }
-        public StyleLength width { get => Len("width"); set => Set("width", value, value.keyword); }
-        public StyleLength height { get => Len("height"); set => Set("height", value, value.keyword); }
         public StyleLength left { get => Len("left"); set => Set("left", value, value.keyword); }
         public StyleLength top { get => Len("top"); set => Set("top", value, value.keyword); }
         public StyleLength marginLeft { get => Len("margin-left"); set => Set("margin-left", value, value.keyword); }

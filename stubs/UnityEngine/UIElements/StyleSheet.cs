@@ -246,11 +246,8 @@ namespace UnityEngine.UIElements
 
         public float width => Box.width;
         public float height => Box.height;
-        public float left => Box.x - ParentBox.x;
-        public float top => Box.y - ParentBox.y;
 
         private Rect Box => _e.worldBound;
-        private Rect ParentBox => _e.parent != null ? _e.parent.worldBound : default;
     }
 
     /// <summary>

@@ -77,14 +77,6 @@ namespace UnityEngine.UIElements
         /// <summary>The children of the content container.</summary>
         public int childCount => contentContainer == this ? _children.Count : contentContainer.childCount;
 
-        public VisualElement this[int index] => contentContainer == this ? _children[index] : contentContainer[index];
-
-        public VisualElement ElementAt(int index) => this[index];
-
-        public int IndexOf(VisualElement element) => contentContainer == this ? _children.IndexOf(element) : contentContainer.IndexOf(element);
-
-        public IEnumerable<VisualElement> Children() => contentContainer == this ? _children.ToArray() : contentContainer.Children();
-
         public void Add(VisualElement child)
         {
             if (contentContainer == this) HierarchyInsert(_children.Count, child);
@@ -95,16 +87,6 @@ namespace UnityEngine.UIElements
         {
             if (contentContainer == this) HierarchyInsert(index, element);
             else contentContainer.Insert(index, element);
-        }
-
-        public void Remove(VisualElement element)
-        {
-            if (contentContainer != this) { contentContainer.Remove(element); return; }
-            if (element == null || element._parent != this)
-                throw new ArgumentException("This VisualElement is not my child");
-            _children.Remove(element);
-            element._parent = null;
-            StyleResolver.Version++;
         }
 
         public void Clear()
@@ -241,8 +223,6 @@ namespace UnityEngine.UIElements
             }
             evt.currentTarget = null;
         }
-
-        internal bool HasCallbacks(Type eventType) => _callbacks.TryGetValue(eventType, out var list) && list.Count > 0;
 
         public override string ToString()
         {

@@ -6,7 +6,5 @@ namespace TurnBasedStrategyFramework.Common.Units
     /// <summary>A unit that stands on the grid.</summary>
     public interface IUnit
     {
-        /// <summary>The cell the unit stands on, or null when it is not placed.</summary>
-        ICell CurrentCell { get; }
     }
 }

@@ -21,9 +21,6 @@ namespace TurnBasedStrategyFramework.Common.Utilities
 
         public override int GetHashCode() => HashCode.Combine(x, y);
 
-        public static bool operator ==(Vector2IntImpl a, Vector2IntImpl b) => a.Equals(b);
-        public static bool operator !=(Vector2IntImpl a, Vector2IntImpl b) => !a.Equals(b);
-
         public override string ToString() => $"({x}, {y})";
     }
 }
