@@ -39,7 +39,7 @@ namespace TacticsHost
             services.AddComponent<RosterService>();
             services.AddComponent<LobbyService>();
             services.AddComponent<MatchService>().Set("_matchPrefab", Prefabs.Match);
-            services.AddComponent<TacticsAudio>();
+            services.AddComponent<TacticsAudio>().Set("_library", Resources.Load<SoundLibrary>("Audio/SoundLibrary"));
             services.SetActive(true);
 
             var camera = Inactive("Main Camera");

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Mirror;
 using TacticsGame.Combat;
 using TacticsGame.Battle;
 using TacticsGame.Network;
@@ -29,7 +28,6 @@ public class BattleEndTests
 
         Assert.Contains("#result-label \"Defeat\"", end);
         Assert.Contains(".reward-xp \"+0 XP\"", end);
-        Assert.Contains(".reward-xp \"0 kills\"", end);
         Assert.DoesNotContain("#continue-button", end);
         Assert.Contains("Persisted roster for P1: 0 survivors, 1 dead", run.Log);
         Assert.Contains("#create-battle-btn", run.Screens[1]);
@@ -85,13 +83,12 @@ public class BattleEndTests
     [Fact]
     public async Task The_roster_keeps_a_survivors_progress_healed_and_loses_the_dead_only_under_permadeath()
     {
-        NetworkServer.Listen(1);
-        var service = Assert.IsType<RosterService>(RosterService.Instance);
+        var service = Assert.IsType<RosterService>(ServerRoster.Service());
         async Task<(PlayerId, PersistentUnit, PersistentUnit)> Battle(bool heal, bool permadeath)
         {
             var player = await service.IdentityRepository.ResolveOrCreateByUsernameAsync("e" + System.Guid.NewGuid().ToString("N")[..12]);
             var (kept, fallen) = (TempDb.Unit(), TempDb.Unit());
-            await service.RosterRepository.UpsertUnitsBatchAsync(player, new List<PersistentUnit> { kept, fallen });
+            await ServerRoster.Roster.UpsertUnitsBatchAsync(player, new List<PersistentUnit> { kept, fallen });
             var survivor = Set(Unit(1, health: 5f, kills: 2, level: 2, guid: kept.Guid),
                 ("_currentXP", 10), ("_essenceEarnedThisBattle", 6), ("_spendableEssenceEarnedThisBattle", 6));
             await service.SavePostBattleResultsAsync(player, new List<NetworkUnit> { survivor }, new List<string> { fallen.Guid }, heal, permadeath);
@@ -99,12 +96,12 @@ public class BattleEndTests
         }
 
         var (p1, kept, _) = await Battle(heal: true, permadeath: true);
-        var k = Assert.Single(await service.RosterRepository.GetRosterAsync(p1));
+        var k = Assert.Single(await ServerRoster.Roster.GetRosterAsync(p1));
         Assert.Equal((kept.Guid, 2, 10, 2, 6, 6), (k.Guid, k.Level, k.CurrentXP, k.TotalKills, k.TotalEssenceEarned, k.EssenceUnspent));
         Assert.Equal(k.Derive(UnitDataRegistry.GetUnitData("Vanguard")).MaxHealth, k.CurrentHealth);
 
         var (p2, hurt, dead) = await Battle(heal: false, permadeath: false);
         Assert.Equal((hurt.Guid, 5f), (await service.GetVeteranRosterAsync(p2)).Select(u => (u.Guid, u.CurrentHealth)).Single());
-        Assert.False((await service.RosterRepository.GetRosterAsync(p2)).Single(u => u.Guid == dead.Guid).IsAlive);
+        Assert.False((await ServerRoster.Roster.GetRosterAsync(p2)).Single(u => u.Guid == dead.Guid).IsAlive);
     }
 }

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Mirror;
 using TacticsGame.Battle;
 using TacticsGame.Roster;
 using TacticsGame.Units.Data;
@@ -35,12 +34,7 @@ public class RosterScreenTests
         Assert.Contains("#detail-prestige-btn \"Prestige (Lv 10)\" (disabled)", run.Screens[2]);
     }
 
-    /// <summary>The server's service, started as the host starts it (server active), on this run's temporary HOME.</summary>
-    private static RosterService Service()
-    {
-        NetworkServer.Listen(1);
-        return Assert.IsType<RosterService>(RosterService.Instance);
-    }
+    private static RosterService Service() => Assert.IsType<RosterService>(ServerRoster.Service());
 
     private static async Task<PlayerId> NewPlayerAsync(RosterService service) =>
         await service.IdentityRepository.ResolveOrCreateByUsernameAsync("r" + System.Guid.NewGuid().ToString("N").Substring(0, 12));
@@ -71,10 +65,11 @@ public class RosterScreenTests
         Assert.Equal(Status.InvalidToken, (await service.RecruitFromRollAsync(player, 0, "not-the-token")).Status);
         Assert.Equal(Status.BadIndex, (await service.RecruitFromRollAsync(player, 3, roll.RecruitToken)).Status);
         var ok = await service.RecruitFromRollAsync(player, 1, roll.RecruitToken);
-        Assert.Equal((Status.Ok, roll.Options[1].DisplayName, roll.Options[1].Str), (ok.Status, ok.Unit.Name, ok.Unit.Derive(UnitDataRegistry.GetUnitData(ok.Unit.UnitDataId)).Str));
+        var unit = Assert.Single(await service.BuildFullRosterForClientAsync(player));
+        Assert.Equal((Status.Ok, roll.Options[1].DisplayName, roll.Options[1].Str), (ok.Status, unit.Name, unit.Str));
         Assert.Equal(Status.NoOutstandingRoll, (await service.RecruitFromRollAsync(player, 1, roll.RecruitToken)).Status);
 
-        await service.RosterRepository.UpsertUnitsBatchAsync(player, Enumerable.Range(0, 11).Select(_ => TempDb.Unit()).ToList());
+        await ServerRoster.Roster.UpsertUnitsBatchAsync(player, Enumerable.Range(0, 11).Select(_ => TempDb.Unit()).ToList());
         roll = await service.RerollAsync(player, isHighRoll: false, optionCount: 3);
         Assert.Equal(Status.RosterFull, (await service.RecruitFromRollAsync(player, 0, roll.RecruitToken)).Status);
         Assert.Equal(12, (await service.BuildFullRosterForClientAsync(player)).Count);
@@ -89,7 +84,7 @@ public class RosterScreenTests
         var young = TempDb.Unit(level: 9, essence: cost);
         young.EssenceUnspent = cost;
         var veteran = TempDb.Unit(level: 10, essence: 54);
-        await service.RosterRepository.UpsertUnitsBatchAsync(player, new[] { young, veteran }.ToList());
+        await ServerRoster.Roster.UpsertUnitsBatchAsync(player, new[] { young, veteran }.ToList());
 
         Assert.True(await service.AllocateStatAsync(player, young.Guid, StatType.Str));
         Assert.False(await service.AllocateStatAsync(player, young.Guid, StatType.Str));
@@ -98,7 +93,7 @@ public class RosterScreenTests
 
         Assert.False(await service.TryPrestigeAsync(player, young.Guid));
         Assert.True(await service.TryPrestigeAsync(player, veteran.Guid));
-        var prestiged = await service.RosterRepository.GetUnitAsync(player, veteran.Guid);
+        var prestiged = await ServerRoster.Roster.GetUnitAsync(player, veteran.Guid);
         Assert.Equal((1, 1, UnitPower.PrestigeSeed(1)), (prestiged.Level, prestiged.PrestigeCount, prestiged.EssenceUnspent));
     }
 }

@@ -1,5 +1,8 @@
 using System;
+using Mirror;
+using TacticsGame.Persistence;
 using TacticsGame.Roster;
+using UnityEngine;
 
 namespace Tactics.Tests;
 
@@ -23,4 +26,23 @@ internal sealed partial class TempDb
         foreach (var (stat, points) in allocations) unit.EssencePointsSpent[stat] = points;
         return unit;
     }
+}
+
+/// <summary>The server's roster service as the scene holds it, started as the host starts it (server active), on this run's HOME.</summary>
+internal static class ServerRoster
+{
+    private static readonly object _gate = new object();
+
+    public static RosterService Service()
+    {
+        lock (_gate)
+        {
+            NetworkServer.Listen(1);
+            if (RosterService.Instance == null) new GameObject("Services").AddComponent<RosterService>();
+            return RosterService.Instance;
+        }
+    }
+
+    /// <summary>The roster table the service reads, through the game's own config and repository.</summary>
+    public static SqliteRosterRepository Roster => new SqliteRosterRepository(PersistenceConfig.FromCommandLine().CreateConnectionFactory());
 }

@@ -3,46 +3,42 @@ using UnityEngine.UIElements;
 
 namespace TacticsGame.UI
 {
-	/// <summary>
-	/// Applying a scale: clamp it, keep it in PlayerPrefs (<c>tactics.ui_scale</c>)
-	/// when asked, scale every UI panel, and raise <see cref="ScaleChanged"/>
-	/// when asked.
-	/// </summary>
-	public partial class UIScaleController
-	{
-		void Start()
-		{
-			// Documents built after Awake (the scene's own) get the saved scale too.
-			ApplyToPanels();
-		}
+    /// <summary>
+    /// Applying a scale: clamp it, save it when asked, scale every UI panel,
+    /// and raise <see cref="ScaleChanged"/> when asked.
+    /// </summary>
+    public partial class UIScaleController
+    {
+        void Start()
+        {
+            // Documents built after Awake (the scene's own) get the saved scale too.
+            ApplyToPanels();
+        }
 
-		private void ApplyInternal(float scale, bool save, bool notify)
-		{
-			_scale = Mathf.Clamp(scale, MinScale, MaxScale);
+        void ApplyInternal(float scale, bool save, bool notify)
+        {
+            _scale = Mathf.Clamp(scale, MinScale, MaxScale);
 
-			if (save)
-			{
-				PlayerPrefs.SetFloat(PrefKey, _scale);
-				PlayerPrefs.Save();
-			}
+            if (save)
+            {
+                PlayerPrefs.SetFloat(PrefKey, _scale);
+                PlayerPrefs.Save();
+            }
 
-			ApplyToPanels();
+            ApplyToPanels();
 
-			if (notify)
-			{
-				ScaleChanged?.Invoke(_scale);
-			}
-		}
+            if (notify)
+                ScaleChanged?.Invoke(_scale);
+        }
 
-		/// <summary>Scales every UI panel (the PanelSettings of each UIDocument) by the current scale.</summary>
-		private void ApplyToPanels()
-		{
-			foreach (var document in FindObjectsByType<UIDocument>(FindObjectsSortMode.None))
-			{
-				if (document == null || document.panelSettings == null)
-					continue;
-				document.panelSettings.scale = _scale;
-			}
-		}
-	}
+        void ApplyToPanels()
+        {
+            foreach (var document in FindObjectsByType<UIDocument>(FindObjectsSortMode.None))
+            {
+                if (document == null || document.panelSettings == null)
+                    continue;
+                document.panelSettings.scale = _scale;
+            }
+        }
+    }
 }

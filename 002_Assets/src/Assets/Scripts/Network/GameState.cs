@@ -10,11 +10,8 @@ using TacticsGame.Match;
 namespace TacticsGame.Network
 {
     /// <summary>
-    /// Per-battle combat state machine, on the battle layout next to <c>BattleInstance</c>:
-    /// phase (waiting → deployment → in progress → ended), deployment ready flags, turn order
-    /// over the battle's players and the PvE side, the turn counter, the units per player,
-    /// and the end of combat with its <see cref="CombatResult"/>. Phase, turn and ready
-    /// flags are synced; clients learn of changes through the hooks' events.
+    /// Per-battle combat state machine next to <c>BattleInstance</c>: phase, ready flags,
+    /// turn order, units per player and the end of combat with its <see cref="CombatResult"/>.
     /// </summary>
     public class GameState : NetworkBehaviour
     {
@@ -276,9 +273,8 @@ namespace TacticsGame.Network
         }
 
         /// <summary>
-        /// Decides the battle once a side has no living units: PvE maps pit all players against
-        /// the PvE side, otherwise every player is a side. Actions stop at once; the result is
-        /// announced when the dying units are gone (<see cref="TryFinishCombat"/>).
+        /// Decides the battle once a side has no living units; the result is announced
+        /// when the dying units are gone (<see cref="TryFinishCombat"/>).
         /// </summary>
         private void CheckForCombatEnd()
         {

@@ -10,24 +10,13 @@ using UnityEngine;
 namespace TacticsGame.Network
 {
     /// <summary>
-    /// The lobby: the campaign catalogue (read on clients too, to fill the
-    /// campaign dropdown), match creation for players, the way back to the lobby,
-    /// and the server's connection bookkeeping around matches:
-    /// <list type="bullet">
-    /// <item>a closed connection releases its login session
-    /// (<see cref="TacticsAuthenticator.OnConnectionClosed"/>) and keeps its match
-    /// slot for a later rebind (<see cref="OnPlayerDisconnected"/>);</item>
-    /// <item>a player whose <see cref="TacticsPlayer"/> is added while they still
-    /// hold a match slot is rebound to it (<see cref="MatchService.RebindPlayer"/>).</item>
-    /// </list>
+    /// The lobby: the campaign catalogue, match creation, the way back to the lobby, and the
+    /// server's bookkeeping of connections around matches (closed ones keep their slot for a rebind).
     /// </summary>
     public class LobbyService : MonoBehaviour
     {
         /// <summary>Resources folder holding the <see cref="CampaignData"/> assets.</summary>
         public const string CampaignsFolder = "Campaigns";
-
-        [Tooltip("Campaigns offered in the lobby; those in Resources/Campaigns are added.")]
-        [SerializeField] private List<CampaignData> _campaigns = new List<CampaignData>();
 
         private List<CampaignData> _available;
         private readonly HashSet<NetworkConnectionToClient> _knownPlayers = new HashSet<NetworkConnectionToClient>();
@@ -51,12 +40,6 @@ namespace TacticsGame.Network
 
         private void Awake()
         {
-            if (Instance != null && Instance != this)
-            {
-                Debug.LogWarning("[LobbyService] a second LobbyService was added; keeping the first");
-                Destroy(this);
-                return;
-            }
             Instance = this;
         }
 
@@ -107,20 +90,7 @@ namespace TacticsGame.Network
 
         private void LoadCampaigns()
         {
-            var byName = new Dictionary<string, CampaignData>(StringComparer.Ordinal);
-            if (_campaigns != null)
-            {
-                foreach (var c in _campaigns)
-                {
-                    if (c != null && !byName.ContainsKey(c.name)) byName[c.name] = c;
-                }
-            }
-            foreach (var c in Resources.LoadAll<CampaignData>(CampaignsFolder))
-            {
-                if (c != null && !byName.ContainsKey(c.name)) byName[c.name] = c;
-            }
-
-            var list = new List<CampaignData>(byName.Values);
+            var list = new List<CampaignData>(Resources.LoadAll<CampaignData>(CampaignsFolder));
             list.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
             _available = list;
             Debug.Log($"[LobbyService] {list.Count} campaign(s) available");
@@ -140,11 +110,7 @@ namespace TacticsGame.Network
 
         // ---- matches -------------------------------------------------
 
-        /// <summary>
-        /// Server: creates a match for <paramref name="campaign"/> through
-        /// <see cref="MatchService"/> and puts every listed player that is connected
-        /// into it. Null when the match cannot be created or nobody could join.
-        /// </summary>
+        /// <summary>Server: creates a match for <paramref name="campaign"/> with the listed players; null when nobody could join.</summary>
         public MatchInstance CreateMatchForPlayers(CampaignData campaign, List<PlayerId> players)
         {
             var matchService = MatchService.Instance;
@@ -183,10 +149,7 @@ namespace TacticsGame.Network
             return match;
         }
 
-        /// <summary>
-        /// Server: takes the player out of their match (if any) and puts their
-        /// player object back in the lobby state, visible to the lobby only.
-        /// </summary>
+        /// <summary>Server: takes the player out of their match and back to the lobby.</summary>
         public void ReturnPlayerToLobby(PlayerId playerId)
         {
             var matchService = MatchService.Instance;
@@ -208,11 +171,7 @@ namespace TacticsGame.Network
             if (player != null) player.ServerReturnToLobby();
         }
 
-        /// <summary>
-        /// Server: the connection <paramref name="conn"/> of <paramref name="playerId"/>
-        /// is gone (closed, or replaced by a newer login). Their match keeps the slot
-        /// for a rebind; a stale connection is ignored. Safe to call more than once.
-        /// </summary>
+        /// <summary>Server: the player's connection is gone; their match keeps the slot for a rebind.</summary>
         public void OnPlayerDisconnected(PlayerId playerId, NetworkConnectionToClient conn)
         {
             if (conn != null) _knownPlayers.Remove(conn);

@@ -18,12 +18,8 @@ using TacticsGame.Units.Data;
 namespace TacticsGame.Network
 {
     /// <summary>
-    /// The networked, authoritative half of a battle unit. Sits on the unit prefab next to
-    /// the TBSF <see cref="Unit"/> (a <see cref="NetworkTilemapUnit"/>) and holds the synced
-    /// combat state (owner, cell, health, movement/action points, stats, traits, progression),
-    /// the battle binding, and the unit's ability-command channel: the owning client sends a
-    /// serialized command, the server validates and executes it, and every client replays the
-    /// executed command's visuals.
+    /// The networked, authoritative half of a battle unit, next to the TBSF <see cref="Unit"/>:
+    /// synced combat state, the battle binding and the unit's ability-command channel.
     /// </summary>
     public class NetworkUnit : NetworkBehaviour
     {
@@ -154,11 +150,7 @@ namespace TacticsGame.Network
             }
         }
 
-        /// <summary>
-        /// Server: binds the unit to its battle (called before spawn and again on registration).
-        /// Stamps the battle id into the spawn payload, builds the unit's pathfinder, hands its
-        /// abilities their context and seeds its Temper memory from the battle journal.
-        /// </summary>
+        /// <summary>Server: binds the unit to its battle (before spawn and again on registration).</summary>
         public void SetBattleContext(BattleInstance battle)
         {
             if (battle == null) return;
@@ -183,11 +175,7 @@ namespace TacticsGame.Network
                 TryBindToThisBattleFromClient(battle);
         }
 
-        /// <summary>
-        /// Client: binds to <paramref name="battle"/> if not bound yet — registers the unit in the
-        /// battle's <see cref="UnitLookup"/>, points the TBSF unit at the battle grid, builds the
-        /// pathfinder and the unit's abilities.
-        /// </summary>
+        /// <summary>Client: binds to <paramref name="battle"/> if not bound yet.</summary>
         public void TryBindToThisBattleFromClient(BattleInstance battle)
         {
             if (battle == null || _battle == battle) return;
@@ -438,10 +426,7 @@ namespace TacticsGame.Network
             TargetAbilityCommandRefused(connectionToClient);
         }
 
-        /// <summary>
-        /// Server: validates and executes <paramref name="command"/> for this unit, then sends the
-        /// executed command (now carrying its results) to every client for the visuals.
-        /// </summary>
+        /// <summary>Server: validates and executes <paramref name="command"/>, then sends it to every client for the visuals.</summary>
         [Server]
         public bool ServerExecuteAbilityCommand(INetworkAbilityCommand command)
         {
@@ -532,10 +517,7 @@ namespace TacticsGame.Network
             ServerHealthChangedAny?.Invoke(this);
         }
 
-        /// <summary>
-        /// Server: the unit starts dying. Credits the killer, announces the death and waits for a
-        /// client to confirm the death animation before the unit is removed.
-        /// </summary>
+        /// <summary>Server: the unit starts dying; it is removed once a client confirms the death animation.</summary>
         [Server]
         public void ServerMarkPendingDeath(NetworkUnit killer)
         {
@@ -654,11 +636,7 @@ namespace TacticsGame.Network
             return level >= UnitPower.LevelCap ? 0 : 50 * Mathf.Max(1, level);
         }
 
-        /// <summary>
-        /// Server: adds experience; each level gained (up to <see cref="UnitPower.LevelCap"/>)
-        /// earns <see cref="UnitPower.EssencePerLevel"/> lifetime and
-        /// <see cref="UnitPower.SpendableEssencePerLevel"/> spendable essence.
-        /// </summary>
+        /// <summary>Server: adds experience; each level gained earns essence.</summary>
         [Server]
         public void ServerGrantExperience(int xp)
         {
@@ -676,10 +654,7 @@ namespace TacticsGame.Network
                 _currentXP = 0;
         }
 
-        /// <summary>
-        /// Server, before spawn: fills the synced state from the persistent unit's derived stats
-        /// and places the unit on <paramref name="cellCoords"/>, then builds its abilities.
-        /// </summary>
+        /// <summary>Server, before spawn: fills the synced state from the persistent unit and places it.</summary>
         [Server]
         public void ServerInitializeFromPersistent(int playerNumber, Vector2Int cellCoords,
             UnityCellManager cellManager, UnitData unitData, PersistentUnit persistentUnit)

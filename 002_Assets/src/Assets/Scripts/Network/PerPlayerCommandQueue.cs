@@ -7,19 +7,8 @@ using UnityEngine;
 namespace TacticsGame.Network
 {
     /// <summary>
-    /// Serialises one player's asynchronous server work (roster and deployment
-    /// commands that touch the database): items run one at a time in the order
-    /// they were enqueued, never concurrently. <see cref="Cancel"/> (a kick by a
-    /// newer login) drops every pending item and refuses new ones.
-    ///
-    /// Threading: the queued commands call back into Mirror (TargetRpcs,
-    /// <c>NetworkServer.Spawn</c>), which is main-thread only. Every item is
-    /// therefore started on the thread that created the queue (the server's main
-    /// thread, <c>TacticsPlayer.OnStartServer</c>): when an item finishes on another
-    /// thread the next one is posted back through the main thread's
-    /// <see cref="SynchronizationContext"/>.
-    ///
-    /// A faulted item is logged and the queue moves on to the next one.
+    /// Runs one player's asynchronous server work one item at a time, in order, each started on
+    /// the main thread (Mirror is main-thread only). A faulted item is logged and the queue moves on.
     /// </summary>
     public sealed class PerPlayerCommandQueue
     {
@@ -37,23 +26,7 @@ namespace TacticsGame.Network
             _mainThreadId = Thread.CurrentThread.ManagedThreadId;
         }
 
-        /// <summary>True once <see cref="Cancel"/> was called.</summary>
-        public bool IsCancelled
-        {
-            get { lock (_gate) { return _cancelled; } }
-        }
-
-        /// <summary>Number of items waiting (not counting the one running).</summary>
-        public int PendingCount
-        {
-            get { lock (_gate) { return _pending.Count; } }
-        }
-
-        /// <summary>
-        /// Appends <paramref name="work"/> to this player's queue. It starts when
-        /// every earlier item has finished (at once when the queue is idle).
-        /// Ignored after <see cref="Cancel"/>.
-        /// </summary>
+        /// <summary>Appends <paramref name="work"/>; it starts when every earlier item has finished. Ignored after <see cref="Cancel"/>.</summary>
         public void Enqueue(Func<Task> work)
         {
             if (work == null) throw new ArgumentNullException(nameof(work));
@@ -73,10 +46,7 @@ namespace TacticsGame.Network
             RunOnMainThread(Drain);
         }
 
-        /// <summary>
-        /// Drops every pending item and refuses new ones. An item already running
-        /// is not interrupted.
-        /// </summary>
+        /// <summary>Drops every pending item and refuses new ones (a running item is not interrupted).</summary>
         public void Cancel()
         {
             lock (_gate)

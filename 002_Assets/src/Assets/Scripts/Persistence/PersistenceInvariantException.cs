@@ -2,14 +2,7 @@ using System;
 
 namespace TacticsGame.Persistence
 {
-    /// <summary>
-    /// A database invariant was violated (a constraint, a trigger or a corrupt
-    /// stored value). <see cref="Cause"/> names the invariant in a machine-readable
-    /// form, e.g. <c>"foreign_key"</c>, <c>"check_constraint"</c>,
-    /// <c>"unique_constraint"</c>, <c>"monotonic_essence"</c>, <c>"gold_nonneg"</c>,
-    /// <c>"recruit_roll_corrupt"</c>, so callers can route the failure without
-    /// parsing the message.
-    /// </summary>
+    /// <summary>A database invariant was violated; <see cref="Cause"/> names it (e.g. <c>"gold_nonneg"</c>).</summary>
     [Serializable]
     public sealed class PersistenceInvariantException : Exception
     {

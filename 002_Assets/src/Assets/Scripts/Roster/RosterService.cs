@@ -15,21 +15,8 @@ using UnityEngine;
 namespace TacticsGame.Roster
 {
     /// <summary>
-    /// Server façade over persistence: player identities, the persistent roster,
-    /// gold, recruit rolls, the deployment lookups and the post-battle save.
-    ///
-    /// It is also the composition root of persistence: the moment the server is
-    /// active (first access of <see cref="Instance"/> on the server, or the next
-    /// <c>Update</c>) it reads <c>--db-provider</c>/<c>--db-connection</c>/<c>--data-dir</c>
-    /// (<see cref="PersistenceConfig.FromCommandLine"/>), builds the connection
-    /// factory, applies the migrations (<see cref="SchemaMigrator.Run"/>) and opens
-    /// the three SQLite repositories. When the server stops the repositories are
-    /// dropped. On clients <see cref="Instance"/> is null.
-    ///
-    /// Threading: the methods await the repositories without
-    /// <c>ConfigureAwait(false)</c>, so they finish on the caller's (main) thread and
-    /// callers may call Mirror right after awaiting them (see
-    /// <see cref="PerPlayerCommandQueue"/>).
+    /// Server façade over persistence (identities, roster, gold, recruit rolls, post-battle save).
+    /// Opens the database from the command line once the server is active; null on clients.
     /// </summary>
     public class RosterService : MonoBehaviour
     {
@@ -42,15 +29,11 @@ namespace TacticsGame.Roster
         /// <summary>Most living units a roster may hold; recruiting beyond it is refused.</summary>
         public const int MaxRosterSize = 12;
 
-        /// <summary>Most options one roll may offer.</summary>
-        public const int MaxOptionsPerRoll = 6;
-
         /// <summary>Outcome of <see cref="RerollAsync"/>.</summary>
         public enum RerollOutcomeStatus
         {
             Ok,
             InsufficientGold,
-            UnknownPlayer,
             InternalError,
         }
 
@@ -74,17 +57,14 @@ namespace TacticsGame.Roster
             public int GoldBalance;
         }
 
-        /// <summary>Result of a recruit from the outstanding roll; <see cref="Unit"/> is the new roster unit on success.</summary>
+        /// <summary>Result of a recruit from the outstanding roll.</summary>
         public sealed class RecruitResult
         {
             public RecruitOutcomeStatus Status;
-            public PersistentUnit Unit;
         }
 
-        private static RosterService s_component;
-        private static RosterService s_running;
+        private static RosterService _instance;
 
-        private IDbConnectionFactory _factory;
         private IRosterRepository _rosterRepository;
         private IRecruitRollRepository _recruitRollRepository;
         private IPlayerIdentityRepository _identityRepository;
@@ -92,51 +72,25 @@ namespace TacticsGame.Roster
         private bool _startFailed;
         private readonly System.Random _rng = new System.Random();
 
-        /// <summary>
-        /// The running service on the server (persistence started), or null on
-        /// clients and when persistence could not start. Starts persistence on
-        /// first access once the server is active; creates the component when the
-        /// scene has none.
-        /// </summary>
+        /// <summary>The scene's service with persistence started, or null on clients and when it could not start.</summary>
         public static RosterService Instance
         {
             get
             {
-                if (s_running != null && s_running._started) return s_running;
-                if (!NetworkServer.active) return null;
-
-                if (s_component == null)
-                {
-                    var go = new GameObject("RosterService");
-                    s_component = go.AddComponent<RosterService>();
-                }
-                return s_component.TryStartPersistence() ? s_component : null;
+                if (_instance == null) return null;
+                if (_instance._started) return _instance;
+                return NetworkServer.active && _instance.TryStartPersistence() ? _instance : null;
             }
         }
 
-        /// <summary>Message of the last failed persistence start (null when none failed).</summary>
-        public static string StartupError { get; private set; }
-
         /// <summary>Player accounts (username → PlayerId, gold, last login).</summary>
         public IPlayerIdentityRepository IdentityRepository => _identityRepository;
-
-        /// <summary>The persistent units of every player.</summary>
-        public IRosterRepository RosterRepository => _rosterRepository;
-
-        /// <summary>The outstanding recruit roll of every player.</summary>
-        public IRecruitRollRepository RecruitRollRepository => _recruitRollRepository;
 
         // ---- lifecycle ---------------------------------------------
 
         private void Awake()
         {
-            if (s_component != null && s_component != this)
-            {
-                Debug.LogWarning("[RosterService] a second RosterService was added; keeping the first");
-                Destroy(this);
-                return;
-            }
-            s_component = this;
+            _instance = this;
         }
 
         private void Update()
@@ -153,8 +107,7 @@ namespace TacticsGame.Roster
 
         private void OnDestroy()
         {
-            if (s_component == this) s_component = null;
-            if (s_running == this) s_running = null;
+            if (_instance == this) _instance = null;
         }
 
         private bool TryStartPersistence()
@@ -168,20 +121,16 @@ namespace TacticsGame.Roster
                 var factory = config.CreateConnectionFactory();
                 SchemaMigrator.Run(factory);
 
-                _factory = factory;
                 _rosterRepository = new SqliteRosterRepository(factory);
                 _recruitRollRepository = new SqliteRecruitRollRepository(factory);
                 _identityRepository = new SqlitePlayerIdentityRepository(factory);
                 _started = true;
-                s_running = this;
-                StartupError = null;
                 Debug.Log($"[RosterService] persistence ready (provider '{config.Provider}')");
                 return true;
             }
             catch (Exception e)
             {
                 _startFailed = true;
-                StartupError = e.Message;
                 Debug.LogError($"[RosterService] persistence failed to start: {e.Message}");
                 return false;
             }
@@ -190,22 +139,16 @@ namespace TacticsGame.Roster
         private void StopPersistence()
         {
             if (_started) Debug.Log("[RosterService] server stopped; persistence closed");
-            _factory = null;
             _rosterRepository = null;
             _recruitRollRepository = null;
             _identityRepository = null;
             _started = false;
             _startFailed = false;
-            if (s_running == this) s_running = null;
         }
 
         // ---- login -------------------------------------------------
 
-        /// <summary>
-        /// Loads the player's roster once at login so a corrupt roster is refused
-        /// before the player enters. Throws <see cref="RosterLoadException"/> when
-        /// the roster cannot be read.
-        /// </summary>
+        /// <summary>Loads the roster at login, so that a corrupt roster is refused (<see cref="RosterLoadException"/>).</summary>
         public async Task EnsureRosterLoadedAsync(PlayerId playerId)
         {
             if (!playerId.IsValid)
@@ -338,30 +281,15 @@ namespace TacticsGame.Roster
         /// <summary>True when the unit with <paramref name="guid"/> is in the player's roster.</summary>
         public async Task<bool> OwnsUnitAsync(PlayerId playerId, string guid)
         {
-            if (!playerId.IsValid || string.IsNullOrEmpty(guid)) return false;
-            try
-            {
-                return await _rosterRepository.GetUnitAsync(playerId, guid) != null;
-            }
-            catch (RosterLoadException e)
-            {
-                Debug.LogWarning($"[RosterService] OwnsUnitAsync({playerId}, {guid}): {e.Message}");
-                return false;
-            }
+            return await _rosterRepository.GetUnitAsync(playerId, guid) != null;
         }
 
         // ---- recruiting --------------------------------------------
 
-        /// <summary>
-        /// Debits the roll's price and stores a fresh roll of <paramref name="optionCount"/>
-        /// options (class, name, traits and, for a high roll, a larger essence seed)
-        /// under a new recruit token. <see cref="RerollOutcomeStatus.InsufficientGold"/>
-        /// (with the current balance) when the player cannot pay.
-        /// </summary>
+        /// <summary>Debits the roll's price and stores a fresh roll of <paramref name="optionCount"/> options under a new token.</summary>
         public async Task<RerollResult> RerollAsync(PlayerId playerId, bool isHighRoll, int optionCount)
         {
             int cost = isHighRoll ? HighRollCostGold : RerollCostGold;
-            optionCount = Math.Max(1, Math.Min(optionCount, MaxOptionsPerRoll));
 
             var classes = RecruitableClasses();
             if (classes.Count == 0)
@@ -407,7 +335,7 @@ namespace TacticsGame.Roster
                     case RecruitRollPersistResult.InsufficientGold:
                         return new RerollResult { Status = RerollOutcomeStatus.InsufficientGold, GoldBalance = outcome.NewGoldBalance };
                     default:
-                        return new RerollResult { Status = RerollOutcomeStatus.UnknownPlayer };
+                        return new RerollResult { Status = RerollOutcomeStatus.InternalError };
                 }
             }
             catch (PersistenceInvariantException e)
@@ -422,12 +350,7 @@ namespace TacticsGame.Roster
             }
         }
 
-        /// <summary>
-        /// Recruits option <paramref name="optionIndex"/> of the outstanding roll:
-        /// the token must match the stored roll, the index must exist and the
-        /// roster must have room. The roll is consumed and the unit stored in one
-        /// transaction.
-        /// </summary>
+        /// <summary>Recruits option <paramref name="optionIndex"/> of the outstanding roll (token checked, roster not full).</summary>
         public async Task<RecruitResult> RecruitFromRollAsync(PlayerId playerId, int optionIndex, string recruitToken)
         {
             try
@@ -456,7 +379,7 @@ namespace TacticsGame.Roster
                     option.PreseedEssence, OptionSeed(roll.RecruitToken, optionIndex));
                 await _recruitRollRepository.ConsumeRollAndUpsertUnitAsync(playerId, unit);
                 Debug.Log($"[RosterService] {playerId} recruited {unit}");
-                return new RecruitResult { Status = RecruitOutcomeStatus.Ok, Unit = unit };
+                return new RecruitResult { Status = RecruitOutcomeStatus.Ok };
             }
             catch (Exception e)
             {
@@ -467,11 +390,7 @@ namespace TacticsGame.Roster
 
         // ---- roster management -------------------------------------
 
-        /// <summary>
-        /// Buys one point of <paramref name="stat"/> for the unit from its unspent
-        /// essence, at the class's cost curve. False when the unit is unknown,
-        /// fallen, or the essence does not cover the next point.
-        /// </summary>
+        /// <summary>Buys one point of <paramref name="stat"/> from the unit's unspent essence; false when it cannot.</summary>
         public async Task<bool> AllocateStatAsync(PlayerId playerId, string guid, StatType stat)
         {
             try
@@ -500,10 +419,7 @@ namespace TacticsGame.Roster
             }
         }
 
-        /// <summary>
-        /// Prestiges a living unit of level 10 or more: back to level 1 with its
-        /// allocations cleared and <see cref="UnitPower.PrestigeSeed"/> essence to spend.
-        /// </summary>
+        /// <summary>Prestiges a living unit of level 10 or more: back to level 1 with fresh essence.</summary>
         public async Task<bool> TryPrestigeAsync(PlayerId playerId, string guid)
         {
             try
@@ -527,11 +443,7 @@ namespace TacticsGame.Roster
             }
         }
 
-        /// <summary>
-        /// The unit to deploy: the player's living unit <paramref name="persistentGuid"/>
-        /// (of class <paramref name="unitTypeId"/>), or, when the guid is empty, a new
-        /// recruit of that class added to the roster. Null when refused.
-        /// </summary>
+        /// <summary>The player's living unit <paramref name="persistentGuid"/>, or a new recruit when the guid is empty; null when refused.</summary>
         public async Task<PersistentUnit> GetOrCreateForDeploymentAsync(PlayerId playerId, string unitTypeId, string persistentGuid)
         {
             try
@@ -575,11 +487,7 @@ namespace TacticsGame.Roster
             }
         }
 
-        /// <summary>
-        /// Playtest bench: adds one unit for each tier (Bronze, Silver, Gold,
-        /// Diamond) the living roster does not hold yet, with that tier's essence
-        /// allocated, cycling through the recruitable classes.
-        /// </summary>
+        /// <summary>Playtest bench: adds one unit of each tier the living roster lacks.</summary>
         public async Task SeedRainbowRosterAsync(PlayerId playerId)
         {
             var roster = await _rosterRepository.GetRosterAsync(playerId);
@@ -608,13 +516,7 @@ namespace TacticsGame.Roster
 
         // ---- after battle ------------------------------------------
 
-        /// <summary>
-        /// Writes one battle's outcome for a player in a single transaction: every
-        /// surviving unit through <see cref="PersistentUnit.UpdateFromBattle"/> (healed to
-        /// full when <paramref name="healBetweenMaps"/>), and every fallen unit removed
-        /// (<paramref name="permadeath"/>) or kept as fallen. Units not in the roster
-        /// (spawned without a persistent record) are skipped.
-        /// </summary>
+        /// <summary>Saves one battle's survivors and fallen units for a player in a single transaction.</summary>
         public async Task SavePostBattleResultsAsync(PlayerId playerId, List<NetworkUnit> survivors, List<string> deadGuids,
             bool healBetweenMaps, bool permadeath)
         {
@@ -669,12 +571,11 @@ namespace TacticsGame.Roster
 
         // ---- helpers -----------------------------------------------
 
-        /// <summary>Maps a refused roll write to its outcome (a missing player row is a foreign-key breach).</summary>
+        /// <summary>Maps a refused roll write to its outcome.</summary>
         private static RerollOutcomeStatus ResultFromInvariant(PersistenceInvariantException e)
         {
             switch (e.Cause)
             {
-                case "foreign_key": return RerollOutcomeStatus.UnknownPlayer;
                 case "gold_nonneg": return RerollOutcomeStatus.InsufficientGold;
                 default: return RerollOutcomeStatus.InternalError;
             }
@@ -696,11 +597,7 @@ namespace TacticsGame.Roster
                 : _rng.Next(0, UnitPower.SilverThreshold);
         }
 
-        /// <summary>
-        /// A level-1 unit of <paramref name="unitData"/> with the given name and
-        /// traits, <paramref name="essence"/> earned and allocated by
-        /// <see cref="EssenceAllocator"/> from <paramref name="allocationSeed"/>, at full health.
-        /// </summary>
+        /// <summary>A level-1 unit at full health with <paramref name="essence"/> allocated from <paramref name="allocationSeed"/>.</summary>
         private static PersistentUnit BuildRecruit(UnitData unitData, string name, string bloodTraitId, string temperTraitId,
             int essence, int allocationSeed)
         {
@@ -752,10 +649,7 @@ namespace TacticsGame.Roster
             return ids;
         }
 
-        /// <summary>
-        /// Seed of an option's essence allocation, stable across processes (FNV-1a of
-        /// the token and the index), so the recruited unit is the one offered.
-        /// </summary>
+        /// <summary>Seed of an option's essence allocation, stable across processes (FNV-1a of token and index).</summary>
         private static int OptionSeed(string token, int optionIndex)
         {
             unchecked

@@ -5,12 +5,8 @@ using UnityEngine.UIElements;
 namespace TacticsGame.UI
 {
 	/// <summary>
-	/// The battle HUD's combat log: one line per event (combat start, turn start,
-	/// attack, combat end) written into the HUD's <c>combat-log-scroll</c> ScrollView,
-	/// newest at the bottom and kept in view, oldest dropped past
-	/// <see cref="MaxEntries"/>. Lines logged before the view is known are kept and
-	/// shown once <see cref="Initialize"/> is called. Added by TacticsController;
-	/// others reach it through <see cref="Instance"/>.
+	/// The battle HUD's combat log: one line per event in the <c>combat-log-scroll</c> view,
+	/// newest at the bottom, oldest dropped past <see cref="MaxEntries"/>.
 	/// </summary>
 	public class CombatLog : MonoBehaviour
 	{
@@ -23,9 +19,6 @@ namespace TacticsGame.UI
 		private readonly List<string> _lines = new List<string>();
 		private readonly Queue<Label> _labels = new Queue<Label>();
 		private ScrollView _scroll;
-
-		/// <summary>The lines currently in the log, oldest first.</summary>
-		public IReadOnlyList<string> Lines => _lines;
 
 		private void Awake()
 		{

@@ -2539,10 +2539,6 @@ namespace TacticsGame.UI
 			xpLabel.AddToClassList("reward-xp");
 			row.Add(xpLabel);
 
-			var killsLabel = new Label($"{unitResult.Kills} kills");
-			killsLabel.AddToClassList("reward-xp");
-			row.Add(killsLabel);
-
 			if (unitResult.LeveledUp)
 			{
 				row.AddToClassList("has-levelup");

@@ -1,13 +1,6 @@
 namespace TacticsGame.Traits
 {
-    /// <summary>
-    /// The stat bonus a unit's Temper trait currently grants (computed by
-    /// <see cref="TemperEvaluator"/>, pushed onto the unit through
-    /// <c>NetworkUnit.ServerSetTemperDelta</c> and synced to clients so their
-    /// effective-stat previews match the server). A struct on purpose:
-    /// <c>StatDelta d = StatDelta.Zero; d.Str += …</c> must never touch <see cref="Zero"/>.
-    /// Health has no entry: tempers never change it.
-    /// </summary>
+    /// <summary>The stat bonus a unit's Temper trait currently grants (synced to clients).</summary>
     [System.Serializable]
     public struct StatDelta
     {

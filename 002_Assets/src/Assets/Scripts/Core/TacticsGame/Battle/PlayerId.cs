@@ -3,11 +3,8 @@ using System;
 namespace TacticsGame.Battle
 {
     /// <summary>
-    /// Stable server-side account identity: the <c>players.player_id</c> of the
-    /// account (e.g. <c>"p_&lt;32 hex&gt;"</c>). Carried in
-    /// <c>NetworkConnectionToClient.authenticationData</c> and used as the key of
-    /// every per-player map on the server. Compared by value; <c>default</c> is
-    /// <see cref="None"/>.
+    /// Server-side account identity (the <c>players.player_id</c>), carried in
+    /// <c>authenticationData</c>; compared by value, <c>default</c> is <see cref="None"/>.
     /// </summary>
     [Serializable]
     public readonly struct PlayerId : IEquatable<PlayerId>
@@ -37,10 +34,6 @@ namespace TacticsGame.Battle
         public override bool Equals(object obj) => obj is PlayerId other && Equals(other);
 
         public override int GetHashCode() => IsValid ? StringComparer.Ordinal.GetHashCode(Value) : 0;
-
-        public static bool operator ==(PlayerId a, PlayerId b) => a.Equals(b);
-
-        public static bool operator !=(PlayerId a, PlayerId b) => !a.Equals(b);
 
         /// <summary>The id itself (empty for <see cref="None"/>), as the logs print it.</summary>
         public override string ToString() => Value ?? string.Empty;
