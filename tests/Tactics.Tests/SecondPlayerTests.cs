@@ -1,9 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Threading;
 using Mirror;
 using TacticsGame.Battle;
 using TacticsGame.Match;
@@ -13,59 +9,6 @@ using UnityEngine;
 using UnityEngine.StandIn;
 
 namespace Tactics.Tests;
-
-[CollectionDefinition("in-process game", DisableParallelization = true)]
-public class InProcessGameCollection { }
-
-/// <summary>
-/// The game in the test process, started as the host starts it, on its own main thread. The host's player
-/// logs in and plays through the device; a second player is a connection the server takes in, as a remote client's would be.
-/// </summary>
-internal static class InProcessGame
-{
-    static readonly BlockingCollection<Action> MainThread = new();
-    static int _nextConnectionId = 1000;
-
-    static InProcessGame()
-    {
-        var started = new ManualResetEventSlim();
-        new Thread(() =>
-        {
-            TacticsHost.Program.Start(new string[0]);
-            foreach (var c in GameRun.LogIn("hostess")) Device.Execute(c);
-            started.Set();
-            foreach (var work in MainThread.GetConsumingEnumerable()) work();
-        }) { IsBackground = true }.Start();
-        started.Wait();
-    }
-
-    /// <summary>Runs <paramref name="body"/> on the game's main thread and waits for it.</summary>
-    public static void Run(Action body)
-    {
-        ExceptionDispatchInfo error = null;
-        var done = new ManualResetEventSlim();
-        MainThread.Add(() => { try { body(); } catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); } done.Set(); });
-        done.Wait();
-        error?.Throw();
-    }
-
-    public static void Type(params string[] commands) { foreach (var c in commands) Device.Execute(c); }
-
-    /// <summary>A remote client connects, logs in as <paramref name="username"/>, gets ready and gets its player object.</summary>
-    public static NetworkConnectionToClient Connect(string username)
-    {
-        var conn = new NetworkConnectionToClient(_nextConnectionId++);
-        NetworkServer.AddConnection(conn);
-        typeof(TacticsAuthenticator).GetMethod("OnIdentityRequest", BindingFlags.Instance | BindingFlags.NonPublic)
-            .Invoke(NetworkManager.singleton.authenticator, new object[] { conn, new TacticsAuthenticator.IdentityRequestMessage { username = username } });
-        for (int i = 0; i < 600 && !conn.isAuthenticated; i++) Engine.Step();
-        Assert.True(conn.isAuthenticated);
-        NetworkManager.singleton.OnServerReady(conn);
-        NetworkManager.singleton.OnServerAddPlayer(conn);
-        Engine.Run(1);
-        return conn;
-    }
-}
 
 /// <summary>A second networked player: joining another player's match from the lobby, and a rejoin after a dropped connection.</summary>
 [Collection("in-process game")]

@@ -6,33 +6,24 @@ using UnityEngine;
 namespace TacticsGame.Network
 {
     /// <summary>
-    /// Match-scoped interest management (on the NetworkManager object): an object
-    /// that belongs to a match is seen only by the connections in that match; an
-    /// object of no match (match id 0: the match objects themselves, players in the
-    /// lobby) is seen by everyone; a connection always sees what it owns. The
-    /// lobby also sees the battles, whose state tells whether a match is joinable.
-    ///
-    /// Set an identity's match before <c>NetworkServer.Spawn</c>, since the spawn
-    /// asks this class for the first observers. Changing a match afterwards
-    /// rebuilds the observers concerned.
+    /// Match-scoped interest management: an object of a match is seen by that match's
+    /// connections (and a battle by the lobby too, to tell a joinable match); an object of
+    /// no match by everyone; a connection always sees what it owns. Set an identity's
+    /// match before <c>NetworkServer.Spawn</c>.
     /// </summary>
     public class TacticsMatchInterestManagement : InterestManagement
     {
-        private static TacticsMatchInterestManagement s_instance;
+        private static TacticsMatchInterestManagement _instance;
 
         private readonly Dictionary<NetworkIdentity, uint> _identityMatch = new Dictionary<NetworkIdentity, uint>();
         private readonly Dictionary<NetworkConnectionToClient, uint> _connectionMatch = new Dictionary<NetworkConnectionToClient, uint>();
 
         /// <summary>The interest management in the scene, or null when there is none.</summary>
-        public static TacticsMatchInterestManagement Instance
+        public static TacticsMatchInterestManagement Instance => _instance;
+
+        private void Awake()
         {
-            get
-            {
-                if (s_instance != null) return s_instance;
-                var found = FindObjectsByType<TacticsMatchInterestManagement>(FindObjectsSortMode.None);
-                s_instance = found.Length > 0 ? found[0] : null;
-                return s_instance;
-            }
+            _instance = this;
         }
 
         /// <summary>
