@@ -22,12 +22,12 @@ internal static class Program
 
         try
         {
-            TryApplyUpdate(logPath);
+            TryApplyUpdate(logPath, args);
 
             var unityExe = Path.Combine(dir, UnityExeName);
             if (!File.Exists(unityExe))
             {
-                File.WriteAllText(logPath, $"{DateTime.UtcNow:o} FATAL game exe not found: {unityExe}\n");
+                File.AppendAllText(logPath, $"{DateTime.UtcNow:o} FATAL game exe not found: {unityExe}\n");
                 return 2;
             }
 
@@ -44,7 +44,7 @@ internal static class Program
         }
         catch (Exception e)
         {
-            try { File.WriteAllText(logPath, $"{DateTime.UtcNow:o} FATAL {e}\n"); } catch { }
+            try { File.AppendAllText(logPath, $"{DateTime.UtcNow:o} FATAL {e}\n"); } catch { }
             return 1;
         }
     }
@@ -53,7 +53,7 @@ internal static class Program
     /// Checks the update feed and, when a newer release is available, downloads and applies it
     /// and restarts. Non-installed copies (plain `dotnet run`) skip this silently.
     /// </summary>
-    private static void TryApplyUpdate(string logPath)
+    private static void TryApplyUpdate(string logPath, string[] args)
     {
         try
         {
@@ -65,7 +65,7 @@ internal static class Program
             if (info is null) return;
 
             mgr.DownloadUpdatesAsync(info).GetAwaiter().GetResult();
-            mgr.ApplyUpdatesAndRestart(info);
+            mgr.ApplyUpdatesAndRestart(info, args);
             // ApplyUpdatesAndRestart never returns on success.
         }
         catch (Exception e)
