@@ -5,9 +5,11 @@ using System.Threading.Tasks;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using TacticsGame.Persistence;
+using UnityEngine.StandIn;
 
 namespace Tactics.Tests;
 
+[Collection("in-process game")] // one case points the Resources root elsewhere
 public class SchemaTests
 {
     [Fact]
@@ -54,5 +56,45 @@ public class SchemaTests
         conn.Execute("DELETE FROM players WHERE player_id = @p", new { p = player.Value });
         Assert.Equal(0, conn.ExecuteScalar<int>("SELECT COUNT(*) FROM persistent_units"));
         Assert.Equal(0, conn.ExecuteScalar<int>("SELECT COUNT(*) FROM persistent_unit_allocations"));
+    }
+
+    [Fact]
+    public void Every_connection_of_the_factory_gets_the_pragmas()
+    {
+        using var db = new TempDb();
+        var factory = new PersistenceConfig("sqlite", $"Data Source={Path.Combine(db.Dir, "plain.db")}").CreateConnectionFactory();
+        SchemaMigrator.Run(factory);
+        using var held = factory.Create();
+        using var conn = factory.Create(); // a second connection open at once, as the repositories' may be
+        Assert.Equal(new[] { 1L, 1L }, new[] { conn.ExecuteScalar<long>("PRAGMA foreign_keys"), conn.ExecuteScalar<long>("PRAGMA synchronous") });
+    }
+
+    [Fact]
+    public async Task A_migration_trigger_may_hold_a_case_expression()
+    {
+        using var db = new TempDb();
+        SchemaMigrator.RunInline(db.Factory, new[] { (2, "rich_cap", @"CREATE TRIGGER trg_rich_cap BEFORE UPDATE OF gold ON players
+            BEGIN SELECT CASE WHEN NEW.gold > 1000 THEN RAISE(ABORT, 'too rich') END; END;") });
+        var player = await db.NewPlayerAsync();
+        using var conn = db.Factory.Create();
+        var e = Assert.Throws<SqliteException>(() => conn.Execute("UPDATE players SET gold = 5000 WHERE player_id = @p", new { p = player.Value }));
+        Assert.Contains("too rich", e.Message);
+    }
+
+    [Fact]
+    public void Two_migration_files_of_one_version_are_refused()
+    {
+        using var db = new TempDb();
+        string root = Engine.ResourcesRoot, dir = Path.Combine(db.Dir, "Resources", SchemaMigrator.ResourcesFolder);
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "V001__a.sqlite.sql"), "CREATE TABLE a (x INTEGER);");
+        File.WriteAllText(Path.Combine(dir, "V001__b.sqlite.sql"), "CREATE TABLE b (x INTEGER);");
+        Engine.ResourcesRoot = Path.Combine(db.Dir, "Resources");
+        try
+        {
+            var factory = new PersistenceConfig("sqlite", $"Data Source={Path.Combine(db.Dir, "dup.db")}").CreateConnectionFactory();
+            Assert.Contains("V001", Assert.Throws<InvalidOperationException>(() => SchemaMigrator.Run(factory)).Message);
+        }
+        finally { Engine.ResourcesRoot = root; }
     }
 }

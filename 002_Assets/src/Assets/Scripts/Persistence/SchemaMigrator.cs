@@ -149,11 +149,10 @@ namespace TacticsGame.Persistence
 
                 if (byVersion.TryGetValue(version, out MigrationFile existing))
                 {
-                    // Same version, different (or one is provider-agnostic) provider — let the specific one win.
+                    // Same version, one of them provider-agnostic — let the specific one win; the same provider twice is refused.
                     if (string.IsNullOrEmpty(existing.Provider) && !string.IsNullOrEmpty(provider))
                         byVersion[version] = file;
-                    else if (!string.Equals(existing.Provider, provider, StringComparison.OrdinalIgnoreCase)
-                             && !string.IsNullOrEmpty(existing.Provider) && !string.IsNullOrEmpty(provider))
+                    else if (string.Equals(existing.Provider, provider, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidOperationException(
                             $"Two migration files claim version V{version:D3} for provider '{providerName}': " +
                             $"'{existing.Name}' and '{file.Name}'.");
@@ -339,6 +338,14 @@ namespace TacticsGame.Persistence
                     beginDepth++;
                     current.Append(sql, i, 5);
                     i += 5;
+                    continue;
+                }
+                // A CASE expression closes with END too, so it counts as one more level.
+                if (IsKeywordAt(sql, i, "CASE"))
+                {
+                    beginDepth++;
+                    current.Append(sql, i, 4);
+                    i += 4;
                     continue;
                 }
                 if (beginDepth > 0 && IsKeywordAt(sql, i, "END"))

@@ -8,8 +8,8 @@ namespace TacticsGame.Persistence
 {
     /// <summary>
     /// <see cref="IDbConnectionFactory"/> for SQLite via <c>Microsoft.Data.Sqlite</c>. Inits the
-    /// SQLitePCL batteries on first use, opens a connection, and applies the pragmas below on the
-    /// first connection the factory opens.
+    /// SQLitePCL batteries on first use, opens a connection, and applies the pragmas below on
+    /// every connection the factory opens (SQLite holds them per connection).
     ///
     /// Pragmas applied:
     /// <list type="bullet">
@@ -24,8 +24,6 @@ namespace TacticsGame.Persistence
     public sealed class SqliteConnectionFactory : IDbConnectionFactory
     {
         private readonly string _connectionString;
-        private bool _pragmasApplied;
-        private readonly object _pragmaLock = new object();
 
         public SqliteConnectionFactory(string connectionString)
         {
@@ -46,18 +44,8 @@ namespace TacticsGame.Persistence
             SqliteConnection conn = new SqliteConnection(_connectionString);
             conn.Open();
 
-            // Pragmas are applied once, on the first connection this factory opens.
-            if (!_pragmasApplied)
-            {
-                lock (_pragmaLock)
-                {
-                    if (!_pragmasApplied)
-                    {
-                        ApplyConnectionPragmas(conn);
-                        _pragmasApplied = true;
-                    }
-                }
-            }
+            // Pragmas hold per connection, so each connection this factory opens gets them.
+            ApplyConnectionPragmas(conn);
 
             return conn;
         }

@@ -115,6 +115,9 @@ namespace TacticsGame.Units.Data
                 return;
             }
 
+            if (!_initialized)
+                Initialize();
+
             string typeId = unitData.name;
             if (_registry.ContainsKey(typeId))
             {

@@ -103,16 +103,13 @@ namespace TacticsGame.Roster
 
                 // Weighted pick
                 double pick = rng.NextDouble() * totalWeight;
-                int chosenIdx = AllStats.Length - 1;   // fallback if loop doesn't break early
+                int chosenIdx = AllStats.Length - 1;
                 for (int i = 0; i < AllStats.Length; i++)
                 {
                     if (weights[i] <= 0) continue;
+                    chosenIdx = i;   // the last affordable stat stays chosen if rounding leaves the pick above 0
                     pick -= weights[i];
-                    if (pick <= 0)
-                    {
-                        chosenIdx = i;
-                        break;
-                    }
+                    if (pick <= 0) break;
                 }
 
                 StatType chosen = AllStats[chosenIdx];
