@@ -2,16 +2,22 @@ using System.Collections.Generic;
 using System.Linq;
 using TacticsGame.Abilities;
 using TacticsGame.Abilities.Shapes;
+using TacticsGame.Abilities.Targeting;
 using TacticsGame.Combat;
 using TacticsGame.Grid;
+using TacticsGame.Match;
 using TacticsGame.Network;
+using TacticsGame.Battle;
+using TacticsGame.Units.Data;
 using TurnBasedStrategyFramework.Common.Cells;
 using TurnBasedStrategyFramework.Common.Utilities;
 using UnityEngine;
+using UnityEngine.StandIn;
 
 namespace Tactics.Tests;
 
 /// <summary>The battle rules jobs 7–8 rest on, through the game's own classes on a small grid.</summary>
+[Collection("in-process game")]
 public class CombatRulesTests
 {
     /// <summary>A 6×4 grid of open cells; the listed walls cost 1000 (impassable, block sight).</summary>
@@ -108,7 +114,30 @@ public class CombatRulesTests
         Assert.Equal(new[] { V(2, 0), V(2, 1), V(2, 2) }, Cells(AbilityShapeType.Cone3, 1, 1, 0));
         Assert.Equal(new[] { V(1, 0) }, Cells(AbilityShapeType.Line, 4, 0, -1));
         Assert.Equal(new[] { V(0, 0), V(0, 2), V(2, 0), V(2, 2) }, Cells(AbilityShapeType.DiagCross, 1, 0, 1));
+        Assert.Equal(new[] { V(3, 1), V(3, 3) }, Cells(AbilityShapeType.Star8, 2, 0, 1).Where(v => v.x == 3));  // rays, not the square
         Assert.Equal(new[] { V(2, 1), V(3, 1), V(4, 0), V(4, 2) },
             Cells(AbilityShapeType.Custom, 0, 1, 0, V(0, 1), V(0, 2), V(-1, 3), V(1, 3)));
+    }
+
+    [Fact]
+    public void A_unit_ability_that_may_target_self_takes_its_caster()
+    {
+        InProcessGame.Run(() =>
+        {
+            var eve = InProcessGame.Connect("eve");
+            var player = eve.identity.GetComponent<TacticsPlayer>();
+            player.CmdCreateMatch(LobbyService.Instance.AvailableCampaigns[0].name);
+            Engine.Run(2);
+            player.CmdDeployPersistentUnit(new Vector2Int(0, 2), "Vanguard", "");
+            Engine.Run(2);
+            var caster = MatchService.Instance.GetMatchOfPlayer((PlayerId)eve.authenticationData).CurrentBattle.Units
+                .Single(u => u.PlayerNumber == player.PlayerNumber);
+            var data = ScriptableObject.CreateInstance<AbilityData>();
+            data.targeting.canTargetSelf = true;
+            var handler = new UnitTargetingHandler();
+            handler.OnAbilitySelected(caster, data);
+
+            Assert.True(handler.OnUnitClicked(caster.Unit, caster, data).IsConfirmed);
+        });
     }
 }

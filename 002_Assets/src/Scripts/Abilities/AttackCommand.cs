@@ -168,6 +168,7 @@ namespace TacticsGame.Abilities
             }
 
             // Check for kill
+            TargetDied = false;
             if (_targetUnit.Health <= 0)
             {
                 TargetDied = true;

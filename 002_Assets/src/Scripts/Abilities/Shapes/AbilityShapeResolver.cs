@@ -101,7 +101,7 @@ namespace TacticsGame.Abilities.Shapes
             for (int dy = -radius; dy <= radius; dy++)
             {
                 if (dx == 0 && dy == 0 && !includeAnchor) continue;
-                if (Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dy)) <= radius)
+                if (dx == 0 || dy == 0 || Mathf.Abs(dx) == Mathf.Abs(dy))
                     results.Add(anchor + new Vector2Int(dx, dy));
             }
         }

@@ -158,7 +158,7 @@ namespace TacticsGame.Abilities.Targeting
                 if (targetCell == null) continue;
 
                 int dist = casterCell.GetDistance(targetCell);
-                if (dist <= effectiveRange && dist >= data.minRange && _rangeCells.Contains(targetCell))
+                if (dist <= effectiveRange && dist >= data.minRange && (isSelf || _rangeCells.Contains(targetCell)))
                 {
                     if (targetNet.Unit != null)
                         _validTargets.Add(targetNet.Unit);

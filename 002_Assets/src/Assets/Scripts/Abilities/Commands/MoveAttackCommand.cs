@@ -148,6 +148,11 @@ namespace TacticsGame.Abilities
                 Debug.LogWarning($"[MoveAttackCommand] Turn sequence mismatch. Command turn: {TurnNumber}, current turn: {gameState.TurnNumber}");
                 return false;
             }
+            if (ActionCost < 1)
+            {
+                Debug.LogWarning($"[MoveAttackCommand] Invalid action cost: {ActionCost}");
+                return false;
+            }
             if (unit.ActionPoints < ActionCost)
             {
                 Debug.LogWarning("[MoveAttackCommand] Not enough action points");
@@ -181,14 +186,14 @@ namespace TacticsGame.Abilities
                 return false;
             }
 
-            // Check move target is not occupied
+            // Check move target is not occupied (by another unit: attacking in place stays on the source cell)
             if (lookup == null)
             {
                 Debug.LogError("[MoveAttackCommand] UnitLookup not initialized - failing closed");
                 return false;
             }
 
-            if (lookup.IsCellOccupiedByLivingUnit(MoveTargetCell))
+            if (MoveTargetCell != SourceCell && lookup.IsCellOccupiedByLivingUnit(MoveTargetCell))
             {
                 Debug.LogWarning("[MoveAttackCommand] Move target cell is occupied");
                 return false;
@@ -342,7 +347,7 @@ namespace TacticsGame.Abilities
             // Re-verify the move target is still free, since state may have changed
             // between validation and execution.
             var lookup = unit.BattleContext?.UnitLookup;
-            if (lookup == null || lookup.IsCellOccupiedByLivingUnit(MoveTargetCell))
+            if (lookup == null || (MoveTargetCell != SourceCell && lookup.IsCellOccupiedByLivingUnit(MoveTargetCell)))
             {
                 Debug.LogWarning("[MoveAttackCommand] Move target cell became occupied between validate and execute (or UnitLookup missing)");
                 return;
@@ -369,6 +374,7 @@ namespace TacticsGame.Abilities
             }
 
             // Check if target died
+            TargetDied = false;
             if (_attackTargetUnit.Health <= 0)
             {
                 TargetDied = true;
