@@ -1,5 +1,10 @@
 using System.Linq;
 using System.Text.RegularExpressions;
+using TacticsGame.Battle;
+using TacticsGame.Match;
+using TacticsGame.Network;
+using UnityEngine;
+using UnityEngine.StandIn;
 
 namespace Tactics.Tests;
 
@@ -54,5 +59,32 @@ public class BattleTests
         Assert.Matches("\\[PvEAI\\] #\\d+ (attacked|move\\+attacked|follow-up attacked|used)", run.Log);
         Assert.Contains("Starting AI turn for player 1", run.Log);
         Assert.Contains("#auto-battle-button \"Auto: Off\"", s[1]);
+    }
+}
+
+/// <summary>Job 8 through server calls: auto-battle switched on by the battle itself, as a scenario script does.</summary>
+[Collection("in-process game")]
+public class ServerBattleTests
+{
+    [Fact]
+    public void Auto_battle_turned_on_by_the_battle_keeps_playing_the_players_later_turns()
+    {
+        InProcessGame.Run(() =>
+        {
+            var gus = InProcessGame.Connect("gus");
+            var player = gus.identity.GetComponent<TacticsPlayer>();
+            player.CmdCreateMatch(LobbyService.Instance.AvailableCampaigns[0].name);
+            Engine.Run(2);
+            player.CmdDeployPersistentUnit(new Vector2Int(0, 2), "Vanguard", "");
+            Engine.Run(2);
+            player.CmdSetReady(true);
+            Engine.Run(1);
+            var battle = MatchService.Instance.GetMatchOfPlayer((PlayerId)gus.authenticationData).CurrentBattle;
+
+            battle.ServerSetAutoBattle(player.PlayerNumber, true);
+            Engine.Run(40);
+
+            Assert.True(battle.GameState.TurnNumber >= 3, $"stuck at turn {battle.GameState.TurnNumber}");
+        });
     }
 }

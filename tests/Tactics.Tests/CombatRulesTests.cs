@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using TacticsGame.Abilities;
+using TacticsGame.Animation;
 using TacticsGame.Abilities.Shapes;
 using TacticsGame.Combat;
 using TacticsGame.Grid;
@@ -110,5 +111,18 @@ public class CombatRulesTests
         Assert.Equal(new[] { V(0, 0), V(0, 2), V(2, 0), V(2, 2) }, Cells(AbilityShapeType.DiagCross, 1, 0, 1));
         Assert.Equal(new[] { V(2, 1), V(3, 1), V(4, 0), V(4, 2) },
             Cells(AbilityShapeType.Custom, 0, 1, 0, V(0, 1), V(0, 2), V(-1, 3), V(1, 3)));
+    }
+
+    [Fact]
+    public void A_one_shot_animation_started_as_the_last_one_ends_plays_instead_of_idle()
+    {
+        var animator = new GameObject("unit").AddComponent<SpriteRenderer>().gameObject.AddComponent<UnitAnimator>();
+        animator.Initialize(new TacticsGame.Units.Data.UnitAnimationSet { idleFrames = new Sprite[1], attackFrames = new Sprite[2], hitFrames = new Sprite[2] });
+        animator.AnimationComplete += s => { if (s == UnitAnimationState.Attack) _ = animator.PlayAnimationAsync(UnitAnimationState.Hit); };
+        _ = animator.PlayAnimationAsync(UnitAnimationState.Attack);
+        var update = typeof(UnitAnimator).GetMethod("Update", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        for (int frame = 0; frame < 12; frame++) update.Invoke(animator, null);      // the attack's two frames at 12 fps
+
+        Assert.Equal((UnitAnimationState.Hit, true), (animator.CurrentState, animator.IsPlaying));
     }
 }

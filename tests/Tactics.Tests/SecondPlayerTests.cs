@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Mirror;
 using TacticsGame.Battle;
+using TacticsGame.Deployment;
 using TacticsGame.Match;
 using TacticsGame.Network;
 using TacticsGame.Network.Identity;
@@ -67,6 +68,31 @@ public class SecondPlayerTests
             Assert.Contains(unit, battle.Units);
             Assert.Same(again, unit.netIdentity.connectionToClient);
             Assert.Equal(number, Player(again).PlayerNumber);
+        });
+    }
+
+    [Fact]
+    public void A_campaigns_next_map_for_one_player_is_not_joinable_once_its_player_is_in()
+    {
+        InProcessGame.Run(() =>
+        {
+            var config = TacticsHost.Prefabs.BattleLayout.GetComponent<MapConfig>();
+            var ann = InProcessGame.Connect("ann");
+            Player(ann).CmdCreateMatch(LobbyService.Instance.AvailableCampaigns.Single(c => c.campaignName == "Long Road").name);
+            Engine.Run(2);
+            var match = MatchService.Instance.GetMatchOfPlayer(Id(ann));
+            Assert.True(match.IsJoinable);
+
+            config.maxPlayers = 1;                                 // the campaign's second map takes one player
+            try
+            {
+                match.OnBattleEnded(new BattleResult { WinnerPlayerNumber = 1, IsPvE = true });
+                Player(ann).CmdContinue();
+                Engine.Run(2);
+                Assert.Equal((1, BattleState.Deployment), (match.CurrentBattleIndex, match.CurrentBattle.State));
+                Assert.False(match.IsJoinable);
+            }
+            finally { config.maxPlayers = 2; }
         });
     }
 }

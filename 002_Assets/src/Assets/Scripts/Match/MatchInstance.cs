@@ -46,10 +46,10 @@ namespace TacticsGame.Match
     private bool _lastBattleWasVictory;
 
     // Coroutines and server-side transition state.
-    // These fields are NOT SyncVars - only the server uses them.
+    // These fields are NOT SyncVars - only the server uses them - save _maxPlayers, which IsJoinable reads on clients too.
     private Coroutine _autoAdvanceCoroutine;
     private bool _advancing;  // Guard against double-advance; set true on entry to AdvanceToNextBattle until StartBattleAtIndex
-    private int _maxPlayers = 2;        // Max players for current battle (set from MapConfig)
+    [SyncVar] private int _maxPlayers = 2;        // Max players for current battle (set from MapConfig)
 
     // ===== PUBLIC PROPERTIES =====
 
@@ -376,6 +376,7 @@ namespace TacticsGame.Match
         Destroy(battleObj);
         return;
       }
+      _maxPlayers = mapConfig.maxPlayers;
 
       var networkIdentity = battleObj.GetComponent<NetworkIdentity>();
       if (networkIdentity == null) networkIdentity = battleObj.AddComponent<NetworkIdentity>();

@@ -192,6 +192,13 @@ namespace TacticsGame.Network
         }
 
         [Server]
+        public void ServerSetAutoBattle(bool enabled)
+        {
+            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerSetAutoBattle(System.Boolean)' called when server was not active"); return; }
+            _autoBattleEnabled = enabled;
+        }
+
+        [Server]
         public void ServerAssignToMatch(uint matchId)
         {
             if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerAssignToMatch(System.UInt32)' called when server was not active"); return; }
@@ -903,13 +910,13 @@ namespace TacticsGame.Network
             _commandQueue?.Enqueue(async () =>
             {
                 if (!string.IsNullOrEmpty(persistentGuid) &&
-                    !await rosterService.OwnsUnitAsync(playerId, persistentGuid).ConfigureAwait(false))
+                    !await rosterService.OwnsUnitAsync(playerId, persistentGuid).ConfigureAwait(true))
                 {
                     Debug.LogWarning($"[TacticsPlayer] Security: GUID '{persistentGuid}' does not belong to player {playerNumberSnapshot}");
                     return;
                 }
 
-                var persistent = await rosterService.GetOrCreateForDeploymentAsync(playerId, unitTypeId, persistentGuid).ConfigureAwait(false);
+                var persistent = await rosterService.GetOrCreateForDeploymentAsync(playerId, unitTypeId, persistentGuid).ConfigureAwait(true);
 
                 if (persistent == null)
                 {
@@ -980,13 +987,13 @@ namespace TacticsGame.Network
             _commandQueue?.Enqueue(async () =>
             {
                 if (!string.IsNullOrEmpty(persistentGuid) &&
-                    !await rosterService.OwnsUnitAsync(playerId, persistentGuid).ConfigureAwait(false))
+                    !await rosterService.OwnsUnitAsync(playerId, persistentGuid).ConfigureAwait(true))
                 {
                     Debug.LogWarning($"[TacticsPlayer] Security: GUID '{persistentGuid}' does not belong to player {playerNumber}");
                     return;
                 }
 
-                var persistent = await rosterService.GetOrCreateForDeploymentAsync(playerId, unitTypeId, persistentGuid).ConfigureAwait(false);
+                var persistent = await rosterService.GetOrCreateForDeploymentAsync(playerId, unitTypeId, persistentGuid).ConfigureAwait(true);
                 if (persistent == null)
                 {
                     Debug.LogWarning("[TacticsPlayer] Failed to get or create persistent unit for swap");

@@ -29,6 +29,7 @@ namespace TacticsGame.VFX
         private Vector3 _startPosition;
         private float _elapsed;
         private Color _baseColor;
+        private float _scaleMultiplier = 1f;
 
         private static DamagePopup _prefab;
         private static Queue<DamagePopup> _pool = new Queue<DamagePopup>();
@@ -173,8 +174,8 @@ namespace TacticsGame.VFX
                 _textMesh.ForceMeshUpdate();
 
                 // Reset scale (strong hits are bigger)
-                float scaleMultiplier = type == DamagePopupType.StrongHit ? 1.3f : 1f;
-                transform.localScale = Vector3.one * (_scaleCurve.Evaluate(0f) * scaleMultiplier);
+                _scaleMultiplier = type == DamagePopupType.StrongHit ? 1.3f : 1f;
+                transform.localScale = Vector3.one * (_scaleCurve.Evaluate(0f) * _scaleMultiplier);
             }
 
             // Cache main camera
@@ -199,7 +200,7 @@ namespace TacticsGame.VFX
 
                 // Scale
                 float scale = _scaleCurve.Evaluate(t);
-                transform.localScale = Vector3.one * scale;
+                transform.localScale = Vector3.one * (scale * _scaleMultiplier);
 
                 // Fade
                 if (_textMesh != null)

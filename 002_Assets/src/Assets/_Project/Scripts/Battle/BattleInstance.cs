@@ -626,14 +626,14 @@ namespace TacticsGame.Battle
             var rosterService = RosterService.Instance;
             if (rosterService != null && _deploymentManager != null)
             {
-                foreach (var kvp in _playerConnections)
+                foreach (var kvp in _playerConnections.ToList())
                 {
                     int playerNumber = kvp.Key;
-                    var conn = kvp.Value;
                     var playerId = GetPlayerId(playerNumber);
                     if (!playerId.IsValid) continue;
 
                     var roster = await rosterService.GetVeteranRosterAsync(playerId);
+                    if (!_playerConnections.TryGetValue(playerNumber, out var conn)) continue;
                     var availablePositions = _deploymentManager.GetAvailableSpawnPositions(playerNumber).ToList();
                     int unitCap = _mapConfig?.maxUnitsPerPlayer ?? availablePositions.Count;
                     int spawnIndex = 0;
@@ -793,8 +793,9 @@ namespace TacticsGame.Battle
         /// <summary>
         /// Scenario-script entry point for AutoBattle. Directly enables or
         /// disables the per-battle <see cref="PvEAIController"/> for a
-        /// player, bypassing <see cref="TacticsPlayer"/>'s
-        /// command/SyncVar channel.
+        /// player, bypassing <see cref="TacticsPlayer"/>'s command channel;
+        /// the player's AutoBattleEnabled SyncVar is set to match, so the
+        /// turn-start reconcile keeps the choice.
         ///
         /// Enabling also calls <see cref="PvEAIController.TryKickIfMyTurn"/>
         /// so an already-active player begins their AI turn on the same
@@ -809,6 +810,9 @@ namespace TacticsGame.Battle
                 Debug.LogWarning($"[BattleInstance] ServerSetAutoBattle: refusing to toggle PvE AI");
                 return;
             }
+
+            if (_playerConnections.TryGetValue(playerNumber, out var conn))
+                conn?.identity?.GetComponent<TacticsPlayer>()?.ServerSetAutoBattle(enabled);
 
             if (enabled)
             {

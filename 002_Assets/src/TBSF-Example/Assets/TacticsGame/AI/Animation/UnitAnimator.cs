@@ -354,12 +354,13 @@ namespace TacticsGame.Animation
 
         private void OnAnimationComplete()
         {
+            var completionSource = _animationCompletionSource;
+            _animationCompletionSource = null;
             AnimationComplete?.Invoke(_currentState);
             // Signal completion for one-shot animations
-            _animationCompletionSource?.TrySetResult(true);
-            _animationCompletionSource = null;
-            // Return to idle after non-looping animation (except death)
-            if (_currentState != UnitAnimationState.Death)
+            completionSource?.TrySetResult(true);
+            // Return to idle after non-looping animation (except death), unless another animation has started meanwhile
+            if (_animationComplete && _currentState != UnitAnimationState.Death)
             {
                 SetState(UnitAnimationState.Idle);
             }
