@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using TacticsGame.Abilities;
+using TacticsGame.Animation;
 using TacticsGame.Abilities.Shapes;
 using TacticsGame.Abilities.Targeting;
 using TacticsGame.Combat;
@@ -139,5 +140,18 @@ public class CombatRulesTests
 
             Assert.True(handler.OnUnitClicked(caster.Unit, caster, data).IsConfirmed);
         });
+    }
+
+    [Fact]
+    public void A_one_shot_animation_started_as_the_last_one_ends_plays_instead_of_idle()
+    {
+        var animator = new GameObject("unit").AddComponent<SpriteRenderer>().gameObject.AddComponent<UnitAnimator>();
+        animator.Initialize(new TacticsGame.Units.Data.UnitAnimationSet { idleFrames = new Sprite[1], attackFrames = new Sprite[2], hitFrames = new Sprite[2] });
+        animator.AnimationComplete += s => { if (s == UnitAnimationState.Attack) _ = animator.PlayAnimationAsync(UnitAnimationState.Hit); };
+        _ = animator.PlayAnimationAsync(UnitAnimationState.Attack);
+        var update = typeof(UnitAnimator).GetMethod("Update", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        for (int frame = 0; frame < 12; frame++) update.Invoke(animator, null);      // the attack's two frames at 12 fps
+
+        Assert.Equal((UnitAnimationState.Hit, true), (animator.CurrentState, animator.IsPlaying));
     }
 }
