@@ -1,5 +1,13 @@
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using TacticsGame.Abilities;
+using TacticsGame.Network;
+using TacticsGame.UI;
+using TacticsGame.Units.Data;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UIElements;
 
 namespace Tactics.Tests;
 
@@ -43,6 +51,15 @@ public class BattleTests
     }
 
     [Fact]
+    public void Cells_on_the_maps_bottom_and_top_rows_take_clicks_clear_of_the_hud()
+    {
+        var run = GameRun.Play(ToCombat("dina", "cell 1 3", "cell 1 0", "cell 1 4", "cell 1 7", "screen"));
+
+        Assert.NotNull(At(run.LastScreen, 1, 0));                              // the Vanguard moved down, above the bottom bar
+        Assert.NotNull(At(run.LastScreen, 1, 7));                              // the Ranger moved up, far from the bottom bar
+    }
+
+    [Fact]
     public void Auto_battle_plays_the_players_turns_until_it_is_turned_off()
     {
         var run = GameRun.Play(ToCombat("cleo", "click auto-battle-button", "wait 25", "screen",
@@ -54,5 +71,41 @@ public class BattleTests
         Assert.Matches("\\[PvEAI\\] #\\d+ (attacked|move\\+attacked|follow-up attacked|used)", run.Log);
         Assert.Contains("Starting AI turn for player 1", run.Log);
         Assert.Contains("#auto-battle-button \"Auto: Off\"", s[1]);
+    }
+}
+
+/// <summary>Job 7's battle HUD in the running game, on a document of its own.</summary>
+[Collection("in-process game")]
+public class BattleHudTests
+{
+    sealed class Hud : TacticsController
+    {
+        public void ShowAbilities(NetworkUnit unit) => UpdateAbilityBar(unit);
+    }
+
+    [Fact]
+    public void A_hud_whose_document_tree_comes_after_awake_binds_its_buttons_and_shows_a_nameless_ability()
+    {
+        InProcessGame.Run(() =>
+        {
+            var go = new GameObject("late-hud");
+            go.AddComponent<Hud>();                                            // its UIDocument has no tree yet at Awake
+            go.GetComponent<UIDocument>().visualTreeAsset = VisualTreeAsset.LoadFromFile(Path.Combine(Engine.UiRoot, "Main.uxml"));
+            Engine.Run(1);
+            var root = go.GetComponent<UIDocument>().rootVisualElement;
+            InProcessGame.Type("click menu-button 2");                         // the first is the game's own HUD
+            Assert.False(root.Q<VisualElement>("settings-panel").ClassListContains("hidden"));
+
+            var unit = new GameObject("unit").AddComponent<NetworkUnit>();
+            var data = ScriptableObject.CreateInstance<AbilityData>();
+            data.displayName = "";                                             // Unity's value for a name left blank
+            unit.gameObject.AddComponent<NetworkMoveAbility>().Configure(data);
+            go.GetComponent<Hud>().ShowAbilities(unit);
+            Assert.Equal("?", root.Q<VisualElement>("ability-bar").Q<Label>().text);
+
+            UnityEngine.Object.Destroy(go);
+            UnityEngine.Object.Destroy(unit.gameObject);
+            Engine.Step();
+        });
     }
 }

@@ -58,6 +58,10 @@ namespace TacticsGame.Lobby
             TacticsPlayer.OnLocalPlayerReady -= OnLocalPlayerReady;
             MatchInstance.MatchSpawnedOnClient -= OnMatchChanged;
             MatchInstance.MatchDespawnedOnClient -= OnMatchChanged;
+            if (_localPlayer != null)
+                _localPlayer.LobbyStateChanged -= OnLobbyStateChanged;
+            foreach (var match in UnityEngine.Object.FindObjectsByType<MatchInstance>(FindObjectsSortMode.None))
+                match.MatchStateChanged -= OnMatchStateRefresh;
         }
 
         private void OnLocalPlayerReady(TacticsPlayer player)

@@ -291,7 +291,7 @@ namespace TacticsGame.UI
 		{
 			if (_bottomUnitPanel == null)
 			{
-				QueryUIElements();
+				InitializeUI();
 			}
 		}
 
@@ -344,6 +344,8 @@ namespace TacticsGame.UI
 			UnsubscribeFromHealthChanges();
 			UnsubscribeFromHoverHealthChanges();
 			OnSelectedTraitUnitChanged(null);
+			if (_selectedUnit != null)
+				_selectedUnit.AbilityExecuted -= OnAbilityExecuted;
 			NetworkAbility.CommandSent -= OnAbilityCommandSent;
 			NetworkUnit.AnyUnitActed -= OnAnyUnitActed;
 			NetworkUnit.PendingDeathStarted -= OnUnitPendingDeath;
@@ -646,6 +648,7 @@ namespace TacticsGame.UI
 				_gameState.CombatEnded += OnCombatEnded;
 				_gameState.CombatStateChanged += OnCombatStateChanged;
 				_gameState.DeploymentStarted += OnDeploymentStarted;
+				_gameState.TurnChanged += OnTurnChangedForPlayerUI;
 			}
 
 			// Subscribe to continue state changes (MatchInstance holds the synced state)
@@ -666,6 +669,7 @@ namespace TacticsGame.UI
 				_gameState.CombatEnded -= OnCombatEnded;
 				_gameState.CombatStateChanged -= OnCombatStateChanged;
 				_gameState.DeploymentStarted -= OnDeploymentStarted;
+				_gameState.TurnChanged -= OnTurnChangedForPlayerUI;
 			}
 
 			if (_matchInstance != null)
@@ -684,12 +688,6 @@ namespace TacticsGame.UI
 			TacticsPlayer.OnLocalPlayerReady += OnLocalPlayerReadyForPlayerUI;
 			TacticsPlayer.OnLocalPlayerReady += OnLocalPlayerReadyForAutoBattle;
 			NetworkUnit.PendingDeathStarted += OnAnyUnitPendingDeath;
-
-			// Subscribe to turn changes to update player UI panels
-			if (_gameState != null)
-			{
-				_gameState.TurnChanged += OnTurnChangedForPlayerUI;
-			}
 		}
 
 		/// <summary>
@@ -708,12 +706,6 @@ namespace TacticsGame.UI
 				_autoBattleSubscribedPlayer = null;
 			}
 			NetworkUnit.PendingDeathStarted -= OnAnyUnitPendingDeath;
-
-			// Unsubscribe from turn changes
-			if (_gameState != null)
-			{
-				_gameState.TurnChanged -= OnTurnChangedForPlayerUI;
-			}
 
 			// Unsubscribe from player number changes
 			foreach (var kvp in _playerNumberHandlers)
@@ -2157,7 +2149,7 @@ namespace TacticsGame.UI
 					}
 					else
 					{
-						var fallbackLabel = new Label(abilityData?.displayName?.Substring(0, 1) ?? "?");
+						var fallbackLabel = new Label(string.IsNullOrEmpty(abilityData?.displayName) ? "?" : abilityData.displayName.Substring(0, 1));
 						fallbackLabel.style.fontSize = 32;
 						fallbackLabel.style.color = new Color(0.9f, 0.9f, 0.95f);
 						slot.Add(fallbackLabel);
@@ -2209,7 +2201,7 @@ namespace TacticsGame.UI
 				return ability.GetType().Name;
 
 			// Ability name + hotkey
-			string name = data.displayName ?? data.name;
+			string name = string.IsNullOrEmpty(data.displayName) ? data.name : data.displayName;
 			string hotkey = slotIndex < 6 ? $" [{slotIndex + 1}]" : "";
 
 			// Stats line
@@ -2302,6 +2294,8 @@ namespace TacticsGame.UI
 				_hoverPlayerBadge.text = $"P{unit.PlayerNumber}";
 				_hoverPlayerBadge.RemoveFromClassList("player-1");
 				_hoverPlayerBadge.RemoveFromClassList("player-2");
+				_hoverPlayerBadge.RemoveFromClassList("player-3");
+				_hoverPlayerBadge.RemoveFromClassList("player-4");
 				_hoverPlayerBadge.AddToClassList($"player-{unit.PlayerNumber}");
 			}
 

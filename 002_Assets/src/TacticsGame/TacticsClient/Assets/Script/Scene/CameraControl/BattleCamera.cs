@@ -284,7 +284,8 @@ namespace TacticsGame.CameraControl
             if (battle != null)
             {
                 battle.GridReady -= OnGridReadyForFrame;
-                FrameFromBattleInstance(battle);
+                if (this != null && battle.BattleId == _boundBattleId)
+                    FrameFromBattleInstance(battle);
             }
         }
 
@@ -481,7 +482,7 @@ namespace TacticsGame.CameraControl
 
             float zoomRatio = _targetOrthoSize / _camera.orthographicSize;
             Vector3 cameraPos = worldUnderCursor -
-                new Vector3(_logicalCenter.x, _logicalCenter.y + GetBarOffset(), 0f);
+                new Vector3(_logicalCenter.x, _logicalCenter.y - GetBarOffset(), 0f);
             Vector3 scaledOffset = cameraPos * zoomRatio;
             Vector3 correction = cameraPos - scaledOffset;
             _logicalCenter += correction;
@@ -751,7 +752,7 @@ namespace TacticsGame.CameraControl
             float barOffset = GetBarOffset();
             Vector3 transformPos = new Vector3(
                 _logicalCenter.x,
-                _logicalCenter.y + barOffset,
+                _logicalCenter.y - barOffset,
                 transform.position.z);
 
             transform.position = transformPos;
@@ -762,7 +763,7 @@ namespace TacticsGame.CameraControl
             float barOffset = GetBarOffset();
             Vector3 transformPos = new Vector3(
                 _logicalCenter.x,
-                _logicalCenter.y + barOffset,
+                _logicalCenter.y - barOffset,
                 transform.position.z);
 
             transform.position = transformPos;
