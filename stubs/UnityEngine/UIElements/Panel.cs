@@ -68,11 +68,11 @@ namespace UnityEngine.UIElements
 
     public static class RuntimePanelUtils
     {
-        /// <summary>Screen position (origin bottom left, pixels) to panel position (origin top left, panel units).</summary>
+        /// <summary>Screen position (origin top left, pixels) to panel position (origin top left, panel units).</summary>
         public static Vector2 ScreenToPanel(IPanel panel, Vector2 screenPosition)
         {
             float scale = panel is Panel p ? p.Scale : 1f;
-            return new Vector2(screenPosition.x / scale, (Screen.height - screenPosition.y) / scale);
+            return new Vector2(screenPosition.x / scale, screenPosition.y / scale);
         }
     }
 

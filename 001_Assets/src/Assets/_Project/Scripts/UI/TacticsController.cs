@@ -1173,9 +1173,10 @@ namespace TacticsGame.UI
 			if (_root == null || _root.panel == null) return false;
 			if (UnityEngine.InputSystem.Mouse.current == null) return false;
 
-			// Mouse.position is screen-space; VisualElement.worldBound is in panel coordinates,
-			// so convert with RuntimePanelUtils.ScreenToPanel.
+			// Mouse.position is screen-space (origin bottom-left); VisualElement.worldBound is in panel
+			// coordinates, so flip Y to a top-left origin and convert with RuntimePanelUtils.ScreenToPanel.
 			var screen = UnityEngine.InputSystem.Mouse.current.position.ReadValue();
+			screen.y = Screen.height - screen.y;
 			var panel  = UnityEngine.UIElements.RuntimePanelUtils.ScreenToPanel(_root.panel, screen);
 
 			foreach (var name in _hudBlockerNames)

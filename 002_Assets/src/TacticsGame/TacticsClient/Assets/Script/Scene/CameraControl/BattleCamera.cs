@@ -506,7 +506,8 @@ namespace TacticsGame.CameraControl
                 IPanel panel = doc.rootVisualElement?.panel;
                 if (panel == null) continue;
 
-                Vector2 panelPos = RuntimePanelUtils.ScreenToPanel(panel, screenPos);
+                Vector2 panelPos = RuntimePanelUtils.ScreenToPanel(panel,
+                    new Vector2(screenPos.x, Screen.height - screenPos.y));
                 if (panel.Pick(panelPos) != null)
                     return true;
             }
