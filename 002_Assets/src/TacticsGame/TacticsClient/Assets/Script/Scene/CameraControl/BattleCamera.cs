@@ -284,7 +284,8 @@ namespace TacticsGame.CameraControl
             if (battle != null)
             {
                 battle.GridReady -= OnGridReadyForFrame;
-                FrameFromBattleInstance(battle);
+                if (this != null && battle.BattleId == _boundBattleId)
+                    FrameFromBattleInstance(battle);
             }
         }
 
@@ -481,7 +482,7 @@ namespace TacticsGame.CameraControl
 
             float zoomRatio = _targetOrthoSize / _camera.orthographicSize;
             Vector3 cameraPos = worldUnderCursor -
-                new Vector3(_logicalCenter.x, _logicalCenter.y + GetBarOffset(), 0f);
+                new Vector3(_logicalCenter.x, _logicalCenter.y - GetBarOffset(), 0f);
             Vector3 scaledOffset = cameraPos * zoomRatio;
             Vector3 correction = cameraPos - scaledOffset;
             _logicalCenter += correction;
@@ -505,7 +506,8 @@ namespace TacticsGame.CameraControl
                 IPanel panel = doc.rootVisualElement?.panel;
                 if (panel == null) continue;
 
-                Vector2 panelPos = RuntimePanelUtils.ScreenToPanel(panel, screenPos);
+                Vector2 panelPos = RuntimePanelUtils.ScreenToPanel(panel,
+                    new Vector2(screenPos.x, Screen.height - screenPos.y));
                 if (panel.Pick(panelPos) != null)
                     return true;
             }
@@ -751,7 +753,7 @@ namespace TacticsGame.CameraControl
             float barOffset = GetBarOffset();
             Vector3 transformPos = new Vector3(
                 _logicalCenter.x,
-                _logicalCenter.y + barOffset,
+                _logicalCenter.y - barOffset,
                 transform.position.z);
 
             transform.position = transformPos;
@@ -762,7 +764,7 @@ namespace TacticsGame.CameraControl
             float barOffset = GetBarOffset();
             Vector3 transformPos = new Vector3(
                 _logicalCenter.x,
-                _logicalCenter.y + barOffset,
+                _logicalCenter.y - barOffset,
                 transform.position.z);
 
             transform.position = transformPos;
