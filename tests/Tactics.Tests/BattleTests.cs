@@ -87,13 +87,9 @@ public class ServerBattleTests
         {
             var gus = InProcessGame.Connect("gus");
             var player = gus.identity.GetComponent<TacticsPlayer>();
-            player.CmdCreateMatch(LobbyService.Instance.AvailableCampaigns[0].name);
-            Engine.Run(2);
-            player.CmdDeployPersistentUnit(new Vector2Int(0, 2), "Vanguard", "");
-            Engine.Run(2);
+            var battle = InProcessGame.DeployVanguard(gus);
             player.CmdSetReady(true);
             Engine.Run(1);
-            var battle = MatchService.Instance.GetMatchOfPlayer((PlayerId)gus.authenticationData).CurrentBattle;
 
             battle.ServerSetAutoBattle(player.PlayerNumber, true);
             Engine.Run(40);

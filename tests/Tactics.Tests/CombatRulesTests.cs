@@ -127,12 +127,7 @@ public class CombatRulesTests
         {
             var eve = InProcessGame.Connect("eve");
             var player = eve.identity.GetComponent<TacticsPlayer>();
-            player.CmdCreateMatch(LobbyService.Instance.AvailableCampaigns[0].name);
-            Engine.Run(2);
-            player.CmdDeployPersistentUnit(new Vector2Int(0, 2), "Vanguard", "");
-            Engine.Run(2);
-            var caster = MatchService.Instance.GetMatchOfPlayer((PlayerId)eve.authenticationData).CurrentBattle.Units
-                .Single(u => u.PlayerNumber == player.PlayerNumber);
+            var caster = InProcessGame.DeployVanguard(eve).Units.Single(u => u.PlayerNumber == player.PlayerNumber);
             var data = ScriptableObject.CreateInstance<AbilityData>();
             data.targeting.canTargetSelf = true;
             var handler = new UnitTargetingHandler();

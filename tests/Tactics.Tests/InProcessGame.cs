@@ -4,7 +4,11 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using Mirror;
+using TacticsGame.Battle;
+using TacticsGame.Match;
+using TacticsGame.Network;
 using TacticsGame.Network.Identity;
+using UnityEngine;
 using UnityEngine.StandIn;
 
 namespace Tactics.Tests;
@@ -60,5 +64,16 @@ internal static class InProcessGame
         NetworkManager.singleton.OnServerAddPlayer(conn);
         Engine.Run(1);
         return conn;
+    }
+
+    /// <summary>The player of <paramref name="conn"/> creates a match on the first campaign and deploys a Vanguard at (0,2).</summary>
+    public static BattleInstance DeployVanguard(NetworkConnectionToClient conn)
+    {
+        var player = conn.identity.GetComponent<TacticsPlayer>();
+        player.CmdCreateMatch(LobbyService.Instance.AvailableCampaigns[0].name);
+        Engine.Run(2);
+        player.CmdDeployPersistentUnit(new Vector2Int(0, 2), "Vanguard", "");
+        Engine.Run(2);
+        return MatchService.Instance.GetMatchOfPlayer((PlayerId)conn.authenticationData).CurrentBattle;
     }
 }

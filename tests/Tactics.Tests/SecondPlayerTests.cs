@@ -51,11 +51,7 @@ public class SecondPlayerTests
         InProcessGame.Run(() =>
         {
             var dora = InProcessGame.Connect("dora");
-            Player(dora).CmdCreateMatch(LobbyService.Instance.AvailableCampaigns[0].name);
-            Engine.Run(2);
-            Player(dora).CmdDeployPersistentUnit(new Vector2Int(0, 2), "Vanguard", "");
-            Engine.Run(2);
-            var battle = MatchService.Instance.GetMatchOfPlayer(Id(dora)).CurrentBattle;
+            var battle = InProcessGame.DeployVanguard(dora);
             int number = battle.GetPlayerNumber(Id(dora));
             var unit = battle.Units.Single(u => u.PlayerNumber == number);
             Assert.Same(dora, unit.netIdentity.connectionToClient);
