@@ -196,7 +196,7 @@ namespace TacticsGame.UI
 		private Dictionary<TacticsPlayer, System.Action<uint>> _playerMatchHandlers = new Dictionary<TacticsPlayer, System.Action<uint>>();
 		private HashSet<TacticsPlayer> _trackedPlayers = new HashSet<TacticsPlayer>();
 
-		/// <summary>Class names of HUD panels that should swallow cell clicks (i.e. clicking on
+		/// <summary>Element names of HUD panels that should swallow cell clicks (i.e. clicking on
 		/// the panel must not also select/interact with the unit beneath the cursor).</summary>
 		private static readonly string[] _hudBlockerNames = new string[]
 		{
@@ -592,7 +592,7 @@ namespace TacticsGame.UI
 		{
 			if (_uiScaleSlider == null) return;
 
-			float current = UIScaleController.Instance?.Scale ?? 1f;
+			float current = UIScaleController.Instance?.Scale ?? UIScaleController.DefaultScale;
 			_uiScaleSlider.SetValueWithoutNotify(current);
 			UpdateScaleValueLabel(current);
 
@@ -628,7 +628,7 @@ namespace TacticsGame.UI
 		{
 			if (_settingsPanel == null) return;
 			// Sync slider with current value before showing (in case another code path changed the scale)
-			float current = UIScaleController.Instance?.Scale ?? 1f;
+			float current = UIScaleController.Instance?.Scale ?? UIScaleController.DefaultScale;
 			_uiScaleSlider?.SetValueWithoutNotify(current);
 			UpdateScaleValueLabel(current);
 			_settingsPanel.RemoveFromClassList("hidden");
@@ -1177,14 +1177,14 @@ namespace TacticsGame.UI
 			// coordinates, so flip Y to a top-left origin and convert with RuntimePanelUtils.ScreenToPanel.
 			var screen = UnityEngine.InputSystem.Mouse.current.position.ReadValue();
 			screen.y = Screen.height - screen.y;
-			var panel  = UnityEngine.UIElements.RuntimePanelUtils.ScreenToPanel(_root.panel, screen);
+			var pointerInPanel = RuntimePanelUtils.ScreenToPanel(_root.panel, screen);
 
 			foreach (var name in _hudBlockerNames)
 			{
 				var panelEl = _root.Q<VisualElement>(name);
 				if (panelEl == null) continue;
 				if (panelEl.resolvedStyle.display == DisplayStyle.None) continue;
-				if (panelEl.worldBound.Contains(panel)) return true;
+				if (panelEl.worldBound.Contains(pointerInPanel)) return true;
 			}
 			return false;
 		}
@@ -1354,7 +1354,7 @@ namespace TacticsGame.UI
 			Vector2Int offset = DirectionOffsets[direction];
 			Vector2Int targetPos = unitPos + offset;
 
-			// Get cell manager
+			// Get the target cell
 			var cell = cellManager.GetCellAt(new Vector2IntImpl(targetPos.x, targetPos.y));
 			if (cell == null)
 			{
@@ -1366,9 +1366,9 @@ namespace TacticsGame.UI
 			while (true)
 			{
 				var unitAtTarget = BattleUnitLookup?.GetUnitAt(targetPos);
-				bool isDeadOrEnemy = (unitAtTarget != null && !unitAtTarget.IsPendingDeath
+				bool isLivingEnemy = (unitAtTarget != null && !unitAtTarget.IsPendingDeath
 					&& unitAtTarget.PlayerNumber != _selectedUnit.PlayerNumber);
-				if (unitAtTarget == null || unitAtTarget.IsPendingDeath || isDeadOrEnemy)
+				if (unitAtTarget == null || unitAtTarget.IsPendingDeath || isLivingEnemy)
 					break;
 
 				// Friendly unit at target position - move past it
@@ -1459,11 +1459,11 @@ namespace TacticsGame.UI
 			if (_selectedUnit == null)
 				return;
 
-			var unit = _selectedUnit.GetComponent<TurnBasedStrategyFramework.Unity.Units.Unit>();
+			var unit = _selectedUnit.GetComponent<Unit>();
 			if (unit == null)
 				return;
 
-			var animator = unit.GetComponentInChildren<TacticsGame.Animation.UnitAnimator>();
+			var animator = unit.GetComponentInChildren<UnitAnimator>();
 			if (animator == null)
 				return;
 
@@ -1487,7 +1487,7 @@ namespace TacticsGame.UI
 			_selectedUnit.AbilityExecuted += OnAbilityExecuted;
 
 			// Visually mark the unit
-			var unitComponent = unit.GetComponent<TurnBasedStrategyFramework.Unity.Units.Unit>();
+			var unitComponent = unit.GetComponent<Unit>();
 			if (unitComponent != null)
 				unitComponent.MarkAsSelected();
 
@@ -1554,7 +1554,7 @@ namespace TacticsGame.UI
 			}
 
 			// Unmark unit
-			var unitComponent = _selectedUnit.GetComponent<TurnBasedStrategyFramework.Unity.Units.Unit>();
+			var unitComponent = _selectedUnit.GetComponent<Unit>();
 			if (unitComponent != null)
 				unitComponent.UnMark();
 
@@ -2195,7 +2195,7 @@ namespace TacticsGame.UI
 		/// <summary>
 		/// Build a rich tooltip string for an ability showing stats and description.
 		/// </summary>
-		private string BuildAbilityTooltip(TacticsGame.Abilities.NetworkAbility ability,
+		private string BuildAbilityTooltip(NetworkAbility ability,
 			TacticsGame.Units.Data.AbilityData data, int slotIndex)
 		{
 			if (data == null)
@@ -2210,7 +2210,7 @@ namespace TacticsGame.UI
 			stats.Append(name).Append(hotkey);
 
 			// Action Point cost (movement abilities = 0 AP, skip it)
-			var statParts = new System.Collections.Generic.List<string>();
+			var statParts = new List<string>();
 			if (data.abilityType != TacticsGame.Units.Data.AbilityType.Move)
 			{
 				statParts.Add($"AP: {data.actionPointCost:0.#}");
@@ -2251,7 +2251,7 @@ namespace TacticsGame.UI
 					}
 
 					// Target info
-					var targets = new System.Collections.Generic.List<string>();
+					var targets = new List<string>();
 					if (effect.affectEnemies) targets.Add("enemies");
 					if (effect.affectAllies) targets.Add("allies");
 					if (effect.affectSelf) targets.Add("self");
@@ -2333,11 +2333,11 @@ namespace TacticsGame.UI
 
 			if (showDamagePreview && _hoverDamageLabel != null)
 			{
-				var (dmgMin, dmgMax) = TacticsGame.Combat.CombatFormulas.CalculateDamageRange(
+				var (dmgMin, dmgMax) = CombatFormulas.CalculateDamageRange(
 					_selectedUnit, unit, TacticsGame.Abilities.Effects.DamageType.Physical);
-				float avg = TacticsGame.Combat.CombatFormulas.CalculateDamageExpected(
+				float avg = CombatFormulas.CalculateDamageExpected(
 					_selectedUnit, unit, TacticsGame.Abilities.Effects.DamageType.Physical);
-				float targetDodge = unit.EffectiveDex / (unit.EffectiveDex + TacticsGame.Combat.CombatFormulas.DodgeK) * 100f;
+				float targetDodge = unit.EffectiveDex / (unit.EffectiveDex + CombatFormulas.DodgeK) * 100f;
 				_hoverDamageLabel.text =
 					$"Est. Damage: {Mathf.RoundToInt(dmgMin)}–{Mathf.RoundToInt(dmgMax)}  (avg {Mathf.RoundToInt(avg)})\n" +
 					$"Crit 12%  •  Miss 1%  •  Target dodge {Mathf.RoundToInt(targetDodge)}%";
