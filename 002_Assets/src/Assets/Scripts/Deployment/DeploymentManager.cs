@@ -144,11 +144,6 @@ namespace TacticsGame.Deployment
         [Server]
         private NetworkUnit SpawnUnit(NetworkConnectionToClient owner, int playerNumber, Vector2Int cellCoords, UnitData unitData, int powerScore = 0, System.Random rng = null, int traitSeed = 0)
         {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("[Server] function 'TacticsGame.Network.NetworkUnit TacticsGame.Deployment.DeploymentManager::SpawnUnit(Mirror.NetworkConnectionToClient,System.Int32,UnityEngine.Vector2Int,TacticsGame.Units.Data.UnitData,System.Int32,System.Random,System.Int32)' called when server was not active");
-                return default;
-            }
             if (unitData == null)
             {
                 Debug.LogError($"[DeploymentManager] SpawnUnit called with null UnitData at {cellCoords}");
@@ -194,11 +189,6 @@ namespace TacticsGame.Deployment
         [Server]
         public void SpawnPvEUnits()
         {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("[Server] function 'System.Void TacticsGame.Deployment.DeploymentManager::SpawnPvEUnits()' called when server was not active");
-                return;
-            }
             if (_currentMapConfig == null || !_currentMapConfig.hasPvEUnits)
             {
                 return;
@@ -258,11 +248,6 @@ namespace TacticsGame.Deployment
         private NetworkUnit SpawnFromPersistent(NetworkConnectionToClient owner, int playerNumber,
             Vector2Int cellCoords, UnitData unitData, PersistentUnit persistentUnit)
         {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("[Server] function 'TacticsGame.Network.NetworkUnit TacticsGame.Deployment.DeploymentManager::SpawnFromPersistent(Mirror.NetworkConnectionToClient,System.Int32,UnityEngine.Vector2Int,TacticsGame.Units.Data.UnitData,TacticsGame.Roster.PersistentUnit)' called when server was not active");
-                return default;
-            }
             // === Validation ===
             var cellManager = _battleContext?.CellManager;
             if (cellManager == null)
@@ -354,11 +339,6 @@ namespace TacticsGame.Deployment
         public NetworkUnit DeployPersistentUnit(NetworkConnectionToClient owner, int playerNumber,
             Vector2Int cellCoords, UnitData unitData, PersistentUnit persistentUnit)
         {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("[Server] function 'TacticsGame.Network.NetworkUnit TacticsGame.Deployment.DeploymentManager::DeployPersistentUnit(Mirror.NetworkConnectionToClient,System.Int32,UnityEngine.Vector2Int,TacticsGame.Units.Data.UnitData,TacticsGame.Roster.PersistentUnit)' called when server was not active");
-                return default;
-            }
             if (IsGuidDeployed(playerNumber, persistentUnit.Guid))
             {
                 Debug.LogWarning($"[DeploymentManager] Rejected duplicate GUID '{persistentUnit.Guid}' for player {playerNumber}");
@@ -394,11 +374,6 @@ namespace TacticsGame.Deployment
             NetworkConnectionToClient owner, Vector2Int cellCoords, UnitData unitData,
             PersistentUnit persistentUnit)
         {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("[Server] function 'TacticsGame.Network.NetworkUnit TacticsGame.Deployment.DeploymentManager::SwapPersistentUnit(System.Int32,System.UInt32,Mirror.NetworkConnectionToClient,UnityEngine.Vector2Int,TacticsGame.Units.Data.UnitData,TacticsGame.Roster.PersistentUnit)' called when server was not active");
-                return default;
-            }
             if (IsGuidDeployed(playerNumber, persistentUnit.Guid, existingUnitNetId))
             {
                 Debug.LogWarning($"[DeploymentManager] Rejected duplicate GUID swap '{persistentUnit.Guid}'");
@@ -488,11 +463,6 @@ namespace TacticsGame.Deployment
         [Server]
         public bool UndeployUnit(int playerNumber, uint netId)
         {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("[Server] function 'System.Boolean TacticsGame.Deployment.DeploymentManager::UndeployUnit(System.Int32,System.UInt32)' called when server was not active");
-                return default;
-            }
             // Cross-match guard: a peer can't undeploy a unit they don't own.
             uint matchId = (Battle?.BattleId ?? 0);
             var unit = CrossMatchGuard.ResolveOwnedUnitInBattle(netId, playerNumber, matchId, "DeploymentManager.UndeployUnit");
@@ -556,11 +526,6 @@ namespace TacticsGame.Deployment
         public NetworkUnit SwapUnit(int playerNumber, uint existingUnitNetId,
             NetworkConnectionToClient owner, Vector2Int cellCoords, UnitData unitData)
         {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("[Server] function 'TacticsGame.Network.NetworkUnit TacticsGame.Deployment.DeploymentManager::SwapUnit(System.Int32,System.UInt32,Mirror.NetworkConnectionToClient,UnityEngine.Vector2Int,TacticsGame.Units.Data.UnitData)' called when server was not active");
-                return default;
-            }
             // === Validation: Unit exists and belongs to player ===
             // Cross-match guard: (netId, playerNumber, matchId) — rejects the
             // stale-netId-leak path where Mirror reused a netId across matches.
@@ -619,11 +584,6 @@ namespace TacticsGame.Deployment
         [Server]
         public bool IsGuidDeployed(int playerNumber, string persistentGuid, uint excludeNetId = 0)
         {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("[Server] function 'System.Boolean TacticsGame.Deployment.DeploymentManager::IsGuidDeployed(System.Int32,System.String,System.UInt32)' called when server was not active");
-                return default;
-            }
             if (string.IsNullOrEmpty(persistentGuid))
             {
                 return false;
@@ -694,11 +654,6 @@ namespace TacticsGame.Deployment
         [Server]
         public bool ValidateReadyForCombat(int playerNumber)
         {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("[Server] function 'System.Boolean TacticsGame.Deployment.DeploymentManager::ValidateReadyForCombat(System.Int32)' called when server was not active");
-                return default;
-            }
             var map = CurrentMap;
 
             if (!HasMinimumUnits(playerNumber))
@@ -740,11 +695,6 @@ namespace TacticsGame.Deployment
         [Server]
         private void SyncAddGuid(string guid)
         {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("[Server] function 'System.Void TacticsGame.Deployment.DeploymentManager::SyncAddGuid(System.String)' called when server was not active");
-                return;
-            }
             if (!string.IsNullOrEmpty(guid))
             {
                 _syncedDeployedGuids.Add(guid);
@@ -754,11 +704,6 @@ namespace TacticsGame.Deployment
         [Server]
         private void SyncRemoveGuid(string guid)
         {
-            if (!NetworkServer.active)
-            {
-                Debug.LogWarning("[Server] function 'System.Void TacticsGame.Deployment.DeploymentManager::SyncRemoveGuid(System.String)' called when server was not active");
-                return;
-            }
             if (!string.IsNullOrEmpty(guid))
             {
                 _syncedDeployedGuids.Remove(guid);

@@ -64,7 +64,6 @@ namespace TacticsGame.Network
         [Server]
         public void ServerMarkKicked()
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerMarkKicked()' called when server was not active"); return; }
             _kicked = true;
             _commandQueue?.Cancel();
         }
@@ -79,7 +78,6 @@ namespace TacticsGame.Network
         [Server]
         private bool ServerValidateCmd([System.Runtime.CompilerServices.CallerMemberName] string caller = null)
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Boolean TacticsGame.Network.TacticsPlayer::ServerValidateCmd(System.String)' called when server was not active"); return default; }
             if (_kicked)
             {
                 Debug.LogWarning($"[TacticsPlayer] {caller}: refusing — session was kicked by a newer login");
@@ -166,42 +164,36 @@ namespace TacticsGame.Network
         [Server]
         public void ServerSetPlayerNumber(int playerNumber)
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerSetPlayerNumber(System.Int32)' called when server was not active"); return; }
             _playerNumber = playerNumber;
         }
 
         [Server]
         public void ServerSetGameState(GameState gameState)
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerSetGameState(TacticsGame.Network.GameState)' called when server was not active"); return; }
             _gameState = gameState;
         }
 
         [Server]
         public void ServerSetDeploymentManager(DeploymentManager deploymentManager)
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerSetDeploymentManager(TacticsGame.Deployment.DeploymentManager)' called when server was not active"); return; }
             _deploymentManager = deploymentManager;
         }
 
         [Server]
         public void ServerResetReadyState()
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerResetReadyState()' called when server was not active"); return; }
             _isReady = false;
         }
 
         [Server]
         public void ServerSetAutoBattle(bool enabled)
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerSetAutoBattle(System.Boolean)' called when server was not active"); return; }
             _autoBattleEnabled = enabled;
         }
 
         [Server]
         public void ServerAssignToMatch(uint matchId)
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerAssignToMatch(System.UInt32)' called when server was not active"); return; }
             _currentMatchId = matchId;
             _lobbyState = PlayerLobbyState.InBattle;
             Debug.Log($"[TacticsPlayer] Player {_playerNumber} assigned to match {matchId}");
@@ -213,14 +205,12 @@ namespace TacticsGame.Network
         [Server]
         public void ServerSetBattleNetId(uint battleNetId)
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerSetBattleNetId(System.UInt32)' called when server was not active"); return; }
             _battleNetId = battleNetId;
         }
 
         [Server]
         public void ServerAssignToBattle(uint battleId)
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerAssignToBattle(System.UInt32)' called when server was not active"); return; }
             _currentBattleId = battleId;
             _lobbyState = PlayerLobbyState.InBattle;
             Debug.Log($"[TacticsPlayer] Player {_playerNumber} assigned to battle {battleId}");
@@ -232,7 +222,6 @@ namespace TacticsGame.Network
         [Server]
         public void ServerReturnToLobby()
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerReturnToLobby()' called when server was not active"); return; }
             _currentBattleId = 0;
             _currentMatchId = 0;
             _battleNetId = 0;
@@ -248,7 +237,6 @@ namespace TacticsGame.Network
         [Server]
         public void ServerSendRosterToClient(List<RosterUnitInfo> roster, bool allowRecruits)
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void TacticsGame.Network.TacticsPlayer::ServerSendRosterToClient(System.Collections.Generic.List`1<TacticsGame.Roster.RosterUnitInfo>,System.Boolean)' called when server was not active"); return; }
             TargetReceiveRoster(connectionToClient, roster.ToArray(), allowRecruits);
         }
 
