@@ -328,8 +328,7 @@ namespace TacticsGame.Network
                     xp = unit.KillsThisCombat * KillExperience + SurvivalExperience + (won ? VictoryExperience : 0);
                     unit.ServerGrantExperience(xp);
                 }
-                var entry = BuildUnitResult(unit, survived, xp, oldLevel);
-                unitResults.Add(entry);
+                unitResults.Add(BuildUnitResult(unit, survived, xp, oldLevel));
             }
 
             var result = new CombatResult

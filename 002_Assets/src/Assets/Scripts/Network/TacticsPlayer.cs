@@ -101,7 +101,7 @@ namespace TacticsGame.Network
 
         public uint CurrentMatchId => _currentMatchId;
         public bool AutoBattleEnabled => _autoBattleEnabled;
-        public event System.Action<bool>? AutoBattleChanged;
+        public event Action<bool>? AutoBattleChanged;
 
         /// <summary>Gets the current match instance if in battle.</summary>
        public MatchInstance? CurrentMatch
@@ -144,18 +144,18 @@ namespace TacticsGame.Network
 
         #region Events
 
-        public event System.Action<int>? PlayerNumberAssigned;
-        public event System.Action<bool>? ReadyStateChanged;
-        public static event System.Action<TacticsPlayer>? OnPlayerStartedClient;
-        public static event System.Action<TacticsPlayer>? OnPlayerStoppedClient;
-        public static event System.Action<TacticsPlayer>? OnLocalPlayerReady;
-        public event System.Action<PlayerLobbyState>? LobbyStateChanged;
-        public event System.Action<uint>? BattleIdChanged;
-        public event System.Action<uint>? MatchIdChanged;
-        public static event System.Action<BattleInstance?>? OnLocalBattleChanged;
+        public event Action<int>? PlayerNumberAssigned;
+        public event Action<bool>? ReadyStateChanged;
+        public static event Action<TacticsPlayer>? OnPlayerStartedClient;
+        public static event Action<TacticsPlayer>? OnPlayerStoppedClient;
+        public static event Action<TacticsPlayer>? OnLocalPlayerReady;
+        public event Action<PlayerLobbyState>? LobbyStateChanged;
+        public event Action<uint>? BattleIdChanged;
+        public event Action<uint>? MatchIdChanged;
+        public static event Action<BattleInstance?>? OnLocalBattleChanged;
 
         /// <summary>Fired on local player when roster data is received from server.</summary>
-        public static event System.Action<List<RosterUnitInfo>, bool>? RosterReceived;
+        public static event Action<List<RosterUnitInfo>, bool>? RosterReceived;
 
         #endregion
 
@@ -381,13 +381,13 @@ namespace TacticsGame.Network
         #region Recruit / Full Roster
 
         /// <summary>Fired on local player when full roster data is received from server.</summary>
-        public static event System.Action<List<FullRosterUnitInfo>>? FullRosterReceived;
+        public static event Action<List<FullRosterUnitInfo>>? FullRosterReceived;
 
         /// <summary>Fires on the local client when the server returns a fresh dice offer.</summary>
-        public static event System.Action<List<RecruitOption>, string, int>? RecruitOptionsReceived;
+        public static event Action<List<RecruitOption>, string, int>? RecruitOptionsReceived;
 
         /// <summary>Fires on the local client when a recruit/reroll command fails server-side.</summary>
-        public static event System.Action<RecruitErrorCode, int>? RecruitOperationFailed;
+        public static event Action<RecruitErrorCode, int>? RecruitOperationFailed;
 
         /// <summary>Error/status codes the server can send back to the client for recruit ops.
         /// Value 0 (None/Ok) is never dispatched on the error channel — treat as defensive default.</summary>
@@ -404,7 +404,7 @@ namespace TacticsGame.Network
 
         /// <summary>Fires on the local client whenever the server reports a new gold balance —
         /// on roster requests, recruit options, recruits, and insufficient-gold rerolls.</summary>
-        public static event System.Action<int>? GoldBalanceReceived;
+        public static event Action<int>? GoldBalanceReceived;
 
         /// <summary>
         /// Client-side: request full roster from server.
@@ -970,7 +970,6 @@ namespace TacticsGame.Network
             var conn           = connectionToClient;
             var playerNumber   = _playerNumber;
             var deploymentMgr  = _deploymentManager;
-            var existingUnitNetIdCopy = existingUnitNetId;
 
             _commandQueue?.Enqueue(async () =>
             {
@@ -988,13 +987,13 @@ namespace TacticsGame.Network
                     return;
                 }
 
-                if (deploymentMgr.IsGuidDeployed(playerNumber, persistent.Guid, existingUnitNetIdCopy))
+                if (deploymentMgr.IsGuidDeployed(playerNumber, persistent.Guid, existingUnitNetId))
                 {
                     Debug.LogWarning($"[TacticsPlayer] Cannot swap - GUID '{persistent.Guid}' already on field");
                     return;
                 }
 
-                deploymentMgr.SwapPersistentUnit(playerNumber, existingUnitNetIdCopy, conn, cellCoords, unitData, persistent);
+                deploymentMgr.SwapPersistentUnit(playerNumber, existingUnitNetId, conn, cellCoords, unitData, persistent);
             });
         }
 
@@ -1066,14 +1065,14 @@ namespace TacticsGame.Network
                 return;
             }
 
-            var matchState = LobbyService.Instance.CreateMatchForPlayers(campaign, new List<PlayerId> { _ownerPlayerId });
-            if (matchState == null)
+            var match = LobbyService.Instance.CreateMatchForPlayers(campaign, new List<PlayerId> { _ownerPlayerId });
+            if (match == null)
             {
                 Debug.LogError("[TacticsPlayer] Failed to create match");
                 return;
             }
 
-            Debug.Log($"[TacticsPlayer] Player {_playerNumber} created match {matchState.MatchId}");
+            Debug.Log($"[TacticsPlayer] Player {_playerNumber} created match {match.MatchId}");
         }
 
         /// <summary>

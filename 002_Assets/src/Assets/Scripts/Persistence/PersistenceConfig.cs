@@ -95,8 +95,8 @@ namespace TacticsGame.Persistence
         /// <summary>Default sqlite connection string joined from <see cref="GetServerDataRoot"/> + file name.</summary>
         public static string GetDefaultConnectionString()
         {
-            string dataDir = Path.Combine(GetServerDataRoot(), DefaultDbFileName);
-            return $"Data Source={dataDir};Foreign Keys=True";
+            string dbPath = Path.Combine(GetServerDataRoot(), DefaultDbFileName);
+            return $"Data Source={dbPath};Foreign Keys=True";
         }
 
         /// <summary>
@@ -108,7 +108,7 @@ namespace TacticsGame.Persistence
             if (string.IsNullOrEmpty(name))
                 return null;
             string[] args;
-            try { args = System.Environment.GetCommandLineArgs(); }
+            try { args = Environment.GetCommandLineArgs(); }
             catch { return null; }
             for (int i = 0; i < args.Length - 1; i++)
             {

@@ -106,7 +106,7 @@ namespace TacticsGame.Persistence
         // ============================================================
         // Microsoft.Data.Sqlite needs the SQLitePCL native binding registered before the first
         // connection. Init is idempotent so we lazy-once per process.
-        private static readonly System.Lazy<bool> s_batteriesInitialized = new System.Lazy<bool>(() =>
+        private static readonly Lazy<bool> s_batteriesInitialized = new Lazy<bool>(() =>
         {
             Batteries_V2.Init();
             return true;

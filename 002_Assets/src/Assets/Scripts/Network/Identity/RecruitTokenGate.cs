@@ -4,12 +4,12 @@ namespace TacticsGame.Network.Identity
 {
     /// <summary>
     /// Pure token-mint + constant-time-compare helpers for the
-    /// server-owned <c>ObservedTerritoryState.RecruitToken</c> rail.
+    /// server-owned <c>StoredRecruitRoll.RecruitToken</c> rail.
     /// </summary>
     public static class RecruitTokenGate
     {
         /// <summary>
-        /// Length of every token emitted by <see cref="Mint"/>: 32 hex
+        /// Format of every token emitted by <see cref="Mint"/>: 32 hex
         /// characters (16 random bytes).
         /// </summary>
         public const string TokenFormatHint = "GUID-N (32 hex chars)";

@@ -57,7 +57,7 @@ namespace TacticsGame.Network.Identity
             new System.Text.RegularExpressions.Regex(@"^[A-Za-z0-9_\-]{1,32}$",
                 System.Text.RegularExpressions.RegexOptions.Compiled);
 
-        private System.Threading.Tasks.TaskScheduler _mainThreadScheduler;
+        private TaskScheduler _mainThreadScheduler;
         private readonly KickOnDuplicateLoginRegistry<NetworkConnectionToClient> _activeSessions =
             new KickOnDuplicateLoginRegistry<NetworkConnectionToClient>();
 
@@ -70,8 +70,8 @@ namespace TacticsGame.Network.Identity
 
         public override void OnStartServer()
         {
-            try { _mainThreadScheduler = System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext(); }
-            catch { _mainThreadScheduler = System.Threading.Tasks.TaskScheduler.Default; }
+            try { _mainThreadScheduler = TaskScheduler.FromCurrentSynchronizationContext(); }
+            catch { _mainThreadScheduler = TaskScheduler.Default; }
 
             NetworkServer.RegisterHandler<IdentityRequestMessage>(OnIdentityRequest, requireAuthentication: false);
         }
@@ -226,10 +226,10 @@ namespace TacticsGame.Network.Identity
 
         private Task HopToMainThread()
         {
-            var sched = _mainThreadScheduler ?? System.Threading.Tasks.TaskScheduler.Default;
-            return System.Threading.Tasks.Task.Factory.StartNew(
+            var sched = _mainThreadScheduler ?? TaskScheduler.Default;
+            return Task.Factory.StartNew(
                 () => { }, System.Threading.CancellationToken.None,
-                System.Threading.Tasks.TaskCreationOptions.None, sched);
+                TaskCreationOptions.None, sched);
         }
 
         /// <summary>
