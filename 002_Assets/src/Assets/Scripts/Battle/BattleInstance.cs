@@ -906,8 +906,8 @@ namespace TacticsGame.Battle
         {
             if (u == null) return false;
             if (string.IsNullOrEmpty(u.TemperTraitId)) return false;
-            var unit = TacticsGame.Traits.TraitDataRegistry.Get(u.TemperTraitId);
-            return unit != null && unit.Trigger == TacticsGame.Traits.TraitTrigger.AttackingTargetBelowHpFraction;
+            var trait = TacticsGame.Traits.TraitDataRegistry.Get(u.TemperTraitId);
+            return trait != null && trait.Trigger == TacticsGame.Traits.TraitTrigger.AttackingTargetBelowHpFraction;
         }
 
         /// <summary>
@@ -1024,9 +1024,6 @@ namespace TacticsGame.Battle
 
                 await rosterService.SavePostBattleResultsAsync(playerId, survivors, deadGuids, healBetweenMaps, permadeath).ConfigureAwait(true);
                 Debug.Log($"[BattleInstance] Persisted roster for P{playerNumber}: {survivors.Count} survivors, {deadGuids.Count} dead");
-
-                survivors = null;
-                deadGuids = null;
             }
         }
 

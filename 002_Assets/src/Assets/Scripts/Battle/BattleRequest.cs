@@ -18,14 +18,13 @@ namespace TacticsGame.Battle
 
         public static BattleRequest CreatePvP(string mapDataId, PlayerId player1, PlayerId player2)
         {
-            var request = new BattleRequest
+            return new BattleRequest
             {
                 MapDataId = mapDataId,
                 PlayerIds = new List<PlayerId> { player1, player2 },
                 MaxPlayers = 2,
                 IsPvE = false
             };
-            return request;
         }
 
         public static BattleRequest CreatePvE(string mapDataId, PlayerId player)

@@ -28,7 +28,7 @@ namespace TacticsGame.Deployment
         private readonly SyncHashSet<string> _syncedDeployedGuids = new SyncHashSet<string>();
 
         private GameState _gameState;
-        private IBattleContext _battleContext; // v3: replaces MatchContext; scoped to this battle instance
+        private IBattleContext _battleContext; // scoped to this battle instance
         private MapConfig _currentMapConfig;
 
         public event Action<int, NetworkUnit> UnitDeployed;
@@ -169,8 +169,8 @@ namespace TacticsGame.Deployment
                 rng ??= new System.Random();
                 persistentUnit.TotalEssenceEarned = powerScore;
                 persistentUnit.EssencePointsSpent = EssenceAllocator.Allocate(
-                    unitData, powerScore, rng, out var remainder);
-                persistentUnit.EssenceUnspent = powerScore - remainder;
+                    unitData, powerScore, rng, out var essenceSpent);
+                persistentUnit.EssenceUnspent = powerScore - essenceSpent;
             }
             var rolled = TraitRoller.RollWithSeed(traitSeed, unitData.UnitTypeId);
             persistentUnit.SetTraits(rolled.BloodId, rolled.TemperId);
@@ -183,7 +183,7 @@ namespace TacticsGame.Deployment
         /// <summary>
         /// Spawn all PvE units from the active tilemap using PvE spawn zones.
         /// The tilemap tells us both where (position) and what/how strong (tile underneath).
-        /// Cells without a unit type get a random class; the tile's level value is used as power.
+        /// Cells without a unit type get a random class; the tile's power score is used as power.
         /// A single rng is shared by all random class picks.
         /// </summary>
         [Server]
@@ -205,11 +205,11 @@ namespace TacticsGame.Deployment
             UnitData[] cachedRandomPool = null;
             // Combat base for trait rolls. BattleId participates so two back-to-back
             // matches roll differently; the per-spawn XOR keeps enemies in one match distinct.
-            uint traitBase = (uint)(Battle != null ? Battle.BattleId : 0);
+            uint traitBase = Battle != null ? Battle.BattleId : 0;
             int spawnedCount = 0;
             int spawnIndex = 0;
 
-            foreach (var (position, tileUnitData, levelIndex) in cellManager.GetPvESpawnsFromTilemap())
+            foreach (var (position, tileUnitData, powerScore) in cellManager.GetPvESpawnsFromTilemap())
             {
                 UnitData unitData = tileUnitData;
                 if (unitData == null)
@@ -226,10 +226,9 @@ namespace TacticsGame.Deployment
                     unitData = cachedRandomPool[rng.Next(cachedRandomPool.Length)];
                 }
 
-                int power = levelIndex;
                 int traitSeed = (int)(traitBase * 397u ^ (uint)spawnIndex * 31u
                               ^ ((uint)position.x * 7919u + (uint)position.y * 6271u));
-                var spawned = SpawnUnit(null, 0, position, unitData, power, rng, traitSeed);
+                var spawned = SpawnUnit(null, 0, position, unitData, powerScore, rng, traitSeed);
                 if (spawned != null)
                 {
                     spawnedCount++;
@@ -312,11 +311,10 @@ namespace TacticsGame.Deployment
             // Set data before spawn
             networkUnit.ServerInitializeFromPersistent(playerNumber, cellCoords, cellManager, unitData, persistentUnit);
 
-            // v3: stamp match interest AFTER ServerInitializeFromPersistent (CellPosition is final)
+            // Stamp match interest AFTER ServerInitializeFromPersistent (CellPosition is final)
             // and BEFORE Spawn.
-            uint matchId;
-            uint? matchIdNullable = Battle?.ParentMatch?.MatchId;
-            if ((matchId = matchIdNullable ?? 0) != 0)
+            uint matchId = Battle?.ParentMatch?.MatchId ?? 0;
+            if (matchId != 0)
             {
                 var ident = unitGO.GetComponent<NetworkIdentity>();
                 TacticsMatchInterestManagement.Instance?.SetIdentityMatch(ident, matchId);
@@ -382,8 +380,8 @@ namespace TacticsGame.Deployment
 
             // Cross-match-leak guard: validate existingUnitNetId belongs to this
             // player's match before destroying.
-            uint matchId = (Battle?.BattleId ?? 0);
-            var existingUnit = CrossMatchGuard.ResolveOwnedUnitInBattle(existingUnitNetId, playerNumber, matchId, "DeploymentManager.SwapPersistentUnit");
+            uint battleId = (Battle?.BattleId ?? 0);
+            var existingUnit = CrossMatchGuard.ResolveOwnedUnitInBattle(existingUnitNetId, playerNumber, battleId, "DeploymentManager.SwapPersistentUnit");
             if (existingUnit == null)
             {
                 return null;
@@ -396,8 +394,8 @@ namespace TacticsGame.Deployment
             if (icell != null)
             {
                 icell.IsTaken = false;
-                var unity = existingUnit.GetComponent<TurnBasedStrategyFramework.Unity.Units.Unit>();
-                if (unity != null) icell.CurrentUnits.Remove(unity);
+                var tbsfUnit = existingUnit.GetComponent<TurnBasedStrategyFramework.Unity.Units.Unit>();
+                if (tbsfUnit != null) icell.CurrentUnits.Remove(tbsfUnit);
             }
 
             _gameState.UnregisterUnit(existingUnit);
@@ -464,8 +462,8 @@ namespace TacticsGame.Deployment
         public bool UndeployUnit(int playerNumber, uint netId)
         {
             // Cross-match guard: a peer can't undeploy a unit they don't own.
-            uint matchId = (Battle?.BattleId ?? 0);
-            var unit = CrossMatchGuard.ResolveOwnedUnitInBattle(netId, playerNumber, matchId, "DeploymentManager.UndeployUnit");
+            uint battleId = (Battle?.BattleId ?? 0);
+            var unit = CrossMatchGuard.ResolveOwnedUnitInBattle(netId, playerNumber, battleId, "DeploymentManager.UndeployUnit");
             if (unit == null)
             {
                 return false;
@@ -480,8 +478,8 @@ namespace TacticsGame.Deployment
             if (icell != null)
             {
                 icell.IsTaken = false;
-                var unity = unit.GetComponent<TurnBasedStrategyFramework.Unity.Units.Unit>();
-                if (unity != null) icell.CurrentUnits.Remove(unity);
+                var tbsfUnit = unit.GetComponent<TurnBasedStrategyFramework.Unity.Units.Unit>();
+                if (tbsfUnit != null) icell.CurrentUnits.Remove(tbsfUnit);
             }
 
             _gameState.UnregisterUnit(unit);
@@ -527,10 +525,10 @@ namespace TacticsGame.Deployment
             NetworkConnectionToClient owner, Vector2Int cellCoords, UnitData unitData)
         {
             // === Validation: Unit exists and belongs to player ===
-            // Cross-match guard: (netId, playerNumber, matchId) — rejects the
+            // Cross-match guard: (netId, playerNumber, battleId) — rejects the
             // stale-netId-leak path where Mirror reused a netId across matches.
-            uint matchId = (Battle?.BattleId ?? 0);
-            var existingUnit = CrossMatchGuard.ResolveOwnedUnitInBattle(existingUnitNetId, playerNumber, matchId, "DeploymentManager.SwapUnit");
+            uint battleId = (Battle?.BattleId ?? 0);
+            var existingUnit = CrossMatchGuard.ResolveOwnedUnitInBattle(existingUnitNetId, playerNumber, battleId, "DeploymentManager.SwapUnit");
             if (existingUnit == null)
             {
                 return null;
@@ -546,8 +544,8 @@ namespace TacticsGame.Deployment
             if (icell != null)
             {
                 icell.IsTaken = false;
-                var unity = existingUnit.GetComponent<TurnBasedStrategyFramework.Unity.Units.Unit>();
-                if (unity != null) icell.CurrentUnits.Remove(unity);
+                var tbsfUnit = existingUnit.GetComponent<TurnBasedStrategyFramework.Unity.Units.Unit>();
+                if (tbsfUnit != null) icell.CurrentUnits.Remove(tbsfUnit);
             }
 
             _gameState.UnregisterUnit(existingUnit);

@@ -28,7 +28,7 @@ namespace TacticsGame.Match
     [SyncVar(hook = nameof(OnMatchStateChanged))] private MatchState _state;
 
     // Campaign sync - clients receive campaign ID to look up cached data
-    [SyncVar] private int _currentBattleIndex;  // Index into campaign.mapLayouts
+    [SyncVar] private int _currentBattleIndex;  // Index into campaign.mapEntries
     [SyncVar] private string _campaignId;       // CampaignData asset name
     [SyncVar] private int _totalMaps;           // Cached for label
     [SyncVar] private string _campaignName;     // For UI lookup

@@ -43,7 +43,7 @@ namespace TacticsGame.Deployment.UI
         /// <summary>Gets the cell manager for spawn tile operations.</summary>
         private TacticsCellManager CellManager => _gridContext?.TacticsCellManager;
 
-        /// <summary>Gets the unity cell manager for spawn tile operations.</summary>
+        /// <summary>Gets the Unity cell manager for cell lookups and cell click events.</summary>
         private UnityCellManager UnityCellManager => _gridContext?.CellManager;
 
         [Header("UI Document")]
