@@ -141,7 +141,7 @@ namespace TacticsGame.Abilities
                 // Classify passability ONLY.
                 // MovementCost >= 1000 → obstacles, hazards, impassable terrain
                 // MovementCost < 1000 → passable tiles
-                if (cell.MovementCost >= 1000f)
+                if (cell.MovementCost >= LineOfSightService.WALL_MOVEMENT_COST_THRESHOLD)
                 {
                     _blockedRangeCells.Add(cell);
                 }
@@ -331,10 +331,10 @@ namespace TacticsGame.Abilities
             NetworkUnit networkUnit = unitLookup.GetUnitAt(cellVector);
             if (networkUnit == null) return;
 
-            Unit controlleredUnit = networkUnit.Unit;
-            if (controlleredUnit == null) return;
+            Unit tbsfUnit = networkUnit.Unit;
+            if (tbsfUnit == null) return;
 
-            if (!_moveAttackTargets.TryGetValue(controlleredUnit, out var moveAttackTarget))
+            if (!_moveAttackTargets.TryGetValue(tbsfUnit, out var moveAttackTarget))
                 return;
 
             var tacticsCellManager = GetTacticsCellManager();

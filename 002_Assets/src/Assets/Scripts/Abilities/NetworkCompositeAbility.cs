@@ -159,8 +159,7 @@ namespace TacticsGame.Abilities
                         impactWorldPosition = cell.WorldPosition.ToVector3();
                 }
 
-                var task = CompositeVisualPlayer.Play(composite.Results, NetworkUnit, this, impactWorldPosition);
-                await task;
+                await CompositeVisualPlayer.Play(composite.Results, NetworkUnit, this, impactWorldPosition);
             }
             finally
             {

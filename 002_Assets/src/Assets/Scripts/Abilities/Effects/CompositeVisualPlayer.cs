@@ -7,7 +7,6 @@ using TacticsGame.UI;
 using TacticsGame.VFX;
 using TurnBasedStrategyFramework.Unity.Units;
 using UnityEngine;
-using AbilityAnimationType = TacticsGame.Animation.AbilityAnimationType;
 
 namespace TacticsGame.Abilities.Effects
 {
@@ -18,8 +17,8 @@ namespace TacticsGame.Abilities.Effects
         {
             var casterAnimator = caster.transform.GetComponentInChildren<UnitAnimator>();
             var abilityData = ability.AbilityData;
-            AbilityAnimationType anim_type = abilityData?.animationType ?? default(AbilityAnimationType);
-            UnitAnimationState attackAnim = casterAnimator?.ResolveAbilityAnimation(anim_type)
+            AbilityAnimationType animationType = abilityData?.animationType ?? default(AbilityAnimationType);
+            UnitAnimationState attackAnim = casterAnimator?.ResolveAbilityAnimation(animationType)
                                             ?? UnitAnimationState.Attack;
 
             // Start caster animation immediately

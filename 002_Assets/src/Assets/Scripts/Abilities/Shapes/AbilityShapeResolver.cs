@@ -109,12 +109,12 @@ namespace TacticsGame.Abilities.Shapes
         private static void ResolveCone3(List<Vector2Int> results, Vector2Int anchor, Vector2Int facing)
         {
             Vector2Int fwd = NormalizeCardinal(facing);
-            Vector2Int right = new Vector2Int(-fwd.y, fwd.x);
-            Vector2Int left = new Vector2Int(fwd.y, -fwd.x);
+            Vector2Int left = new Vector2Int(-fwd.y, fwd.x);
+            Vector2Int right = new Vector2Int(fwd.y, -fwd.x);
 
             results.Add(anchor + fwd);
-            results.Add(anchor + fwd + right);
             results.Add(anchor + fwd + left);
+            results.Add(anchor + fwd + right);
         }
 
         private static void ResolveCustom(List<Vector2Int> results, Vector2Int anchor, Vector2Int facing, Vector2Int[] offsets, bool includeAnchor)

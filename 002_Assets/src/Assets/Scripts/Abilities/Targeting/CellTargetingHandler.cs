@@ -66,7 +66,7 @@ namespace TacticsGame.Abilities.Targeting
         public TargetingResult OnUnitClicked(IUnit unit, NetworkUnit caster, AbilityData data)
         {
             // Clicking a unit targets the cell it stands on.
-            var clickedNet = ((unit as Unit))?.GetComponent<NetworkUnit>();
+            var clickedNet = (unit as Unit)?.GetComponent<NetworkUnit>();
             if (clickedNet == null) return TargetingResult.None;
             var clickedCell = clickedNet.CurrentCell;
             if (clickedCell == null) return TargetingResult.None;

@@ -70,7 +70,7 @@ namespace TacticsGame.Abilities.Targeting
         {
             // Clicking a unit picks the direction to it — compute facing as the
             // unit's cell relative to the caster's, clamped to cardinal.
-            var unitNet = ((unit as Unit))?.GetComponent<NetworkUnit>();
+            var unitNet = (unit as Unit)?.GetComponent<NetworkUnit>();
             if (unitNet == null) return TargetingResult.None;
             var unitCell = unitNet.CellPosition;
             var rel = unitCell - caster.CellPosition;

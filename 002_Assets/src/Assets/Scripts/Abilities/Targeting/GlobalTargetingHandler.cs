@@ -55,7 +55,7 @@ namespace TacticsGame.Abilities.Targeting
 
         public TargetingResult OnUnitClicked(IUnit unit, NetworkUnit caster, AbilityData data)
         {
-            var clickedNet = ((unit as TurnBasedStrategyFramework.Unity.Units.Unit))?.GetComponent<NetworkUnit>();
+            var clickedNet = (unit as Unit)?.GetComponent<NetworkUnit>();
             if (clickedNet == null) return TargetingResult.None;
             if (clickedNet == caster) return TargetingResult.Confirmed(_casterPos, Vector2Int.up);
             if (clickedNet.CurrentCell != null && _targetCells.Contains(clickedNet.CurrentCell))

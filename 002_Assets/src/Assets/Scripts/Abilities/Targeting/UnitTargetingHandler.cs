@@ -102,8 +102,8 @@ namespace TacticsGame.Abilities.Targeting
                     unit.UnMark();
                     // Force-restore any sprite renderer highlights applied during the
                     // targeting preview. Prevents leaked-tint artifacts.
-                    TacticsGame.VFX.SpriteRendererHighlighter.RestoreAll(unit.gameObject);
-                    TacticsGame.VFX.SpriteSwapHighlighter.RestoreAll(unit.gameObject);
+                    SpriteRendererHighlighter.RestoreAll(unit.gameObject);
+                    SpriteSwapHighlighter.RestoreAll(unit.gameObject);
                 }
             }
             _validTargets.Clear();
@@ -126,7 +126,7 @@ namespace TacticsGame.Abilities.Targeting
                 int dist = casterCell.GetDistance(cell);
                 if (dist <= 0 || dist > effectiveRange || dist < data.minRange) continue;
 
-                if (cell.MovementCost >= 1000f)
+                if (cell.MovementCost >= LineOfSightService.WALL_MOVEMENT_COST_THRESHOLD)
                 {
                     _blockedCells.Add(cell);
                     continue;
