@@ -320,9 +320,9 @@ namespace TacticsGame.AI
                 float allyDist = GetMinAllyDist(target.ApproachCell, context.Allies);
                 if (allyDist > 3f)
                 {
-                    float priorThreat = PathDistToNearestEnemy(approachCellRef, context.Enemies, context.CellManager);
+                    float nearestDist = PathDistToNearestEnemy(approachCellRef, context.Enemies, context.CellManager);
                     float tScale = Mathf.Lerp(10f, 15f,
-                        Mathf.Clamp01(1f - (priorThreat - 8f) / 4f));
+                        Mathf.Clamp01(1f - (nearestDist - 8f) / 4f));
                     score -= (allyDist - 3f) * tScale;
                 }
             }
@@ -362,19 +362,19 @@ namespace TacticsGame.AI
         {
             if (context.Enemies.Count == 0) return 0f;
 
-            float currentThreat = PathDistToNearestEnemy(unit.CurrentCell, context.Enemies, context.CellManager);
-            float newThreat     = PathDistToNearestEnemy(cell.Cell, context.Enemies, context.CellManager);
+            float currentEnemyDist = PathDistToNearestEnemy(unit.CurrentCell, context.Enemies, context.CellManager);
+            float newEnemyDist     = PathDistToNearestEnemy(cell.Cell, context.Enemies, context.CellManager);
             AIRole roleMove = unit.UnitData != null ? unit.UnitData.aiRole : AIRole.Default;
 
             // Units that respect the tanker's front earn no approach credit for
             // closing in past it: the new distance is capped at the tanker's.
-            float effectiveNewThreat = newThreat;
+            float effectiveNewEnemyDist = newEnemyDist;
             if (weights.ChokeRespect > 0f &&
                 context.TankerFrontDist < float.MaxValue &&
-                newThreat < context.TankerFrontDist)
-                effectiveNewThreat = context.TankerFrontDist;
+                newEnemyDist < context.TankerFrontDist)
+                effectiveNewEnemyDist = context.TankerFrontDist;
 
-            float score = weights.ApproachProgress * ApproachDelta(currentThreat, effectiveNewThreat);
+            float score = weights.ApproachProgress * ApproachDelta(currentEnemyDist, effectiveNewEnemyDist);
 
             float threat = ComputeThreat(cell.Cell, context.Enemies);
             if (roleMove == AIRole.Ranged && context.TankerFrontDist < float.MaxValue &&
@@ -551,20 +551,19 @@ namespace TacticsGame.AI
 
             // Urgency window: a unit already near a choke only values it when
             // enemies are close; one approaching a choke values it from farther out.
-            NetworkUnit mover = unit;
-            bool alreadyDefending = IsNearAnyChoke(mover.CellPosition, context.Choke);
+            bool alreadyDefending = IsNearAnyChoke(unit.CellPosition, context.Choke);
             foreach (var point in context.Choke.Points)
             {
                 int dist = ManhattanDist(landingPos, point.Position);
                 if (dist > 1) continue;
 
                 float roleMul = GetChokeRoleMultiplier(role, point.Width);
-                float citizenshipMul = dist == 0 ? 1f : 0.4f;
+                float proximityMul = dist == 0 ? 1f : 0.4f;
                 float threatDist = PathDistToNearestEnemy(landingCell, context.Enemies, context.CellManager);
                 float urgency = alreadyDefending
                     ? Mathf.Clamp01(1f - (threatDist - 4f) / 6f)
                     : Mathf.Clamp01(1f - (threatDist - 6f) / 6f);
-                bonus += weights.ChokeBonus * point.Score * roleMul * citizenshipMul * urgency;
+                bonus += weights.ChokeBonus * point.Score * roleMul * proximityMul * urgency;
             }
 
             return bonus;
@@ -652,9 +651,9 @@ namespace TacticsGame.AI
                     if (tanker != null)
                     {
                         Vector2Int enemyPos = nearestEnemy.CellPosition;
-                        Vector2Int aC   = tanker.CellPosition - enemyPos;
-                        Vector2Int lC   = landingPos - enemyPos;
-                        float cross     = Mathf.Abs(aC.x * lC.y - aC.y * lC.x);
+                        Vector2Int toTanker = tanker.CellPosition - enemyPos;
+                        Vector2Int toLanding = landingPos - enemyPos;
+                        float cross     = Mathf.Abs(toTanker.x * toLanding.y - toTanker.y * toLanding.x);
                         if (cross > 0)
                             bonus += weights.PositioningBonus * Mathf.Min(cross * 0.5f, 1.5f);
                     }
@@ -827,8 +826,8 @@ namespace TacticsGame.AI
             List<Vector2Int> candidates,
             ICellManager cellMgr,
             ScoringContext context,
-            System.Action<NetworkUnit, Vector2Int> preWarmWithHypothetical,
-            System.Action preWarmBaseline,
+            Action<NetworkUnit, Vector2Int> preWarmWithHypothetical,
+            Action preWarmBaseline,
             Dictionary<Vector2Int, float> output)
         {
             output.Clear();

@@ -55,7 +55,7 @@ namespace TacticsGame.AI
             if (scale <= 0f) return 0f;
             if (_threadRandom == null)
                 _threadRandom = new System.Random(
-                    System.Threading.Thread.CurrentThread.ManagedThreadId ^ Environment.TickCount);
+                    Thread.CurrentThread.ManagedThreadId ^ Environment.TickCount);
             return (float)((_threadRandom.NextDouble() * 2.0 - 1.0) * scale);
         }
 
@@ -176,7 +176,7 @@ namespace TacticsGame.AI
             if (u.UnitData?.aiRole == AIRole.Ranged && actions.DirectAttackTargets.Count > 0)
                 return 1;
 
-            if (u.UnitData?.aiRole == AIRole.Ranged || (u.MaxHealth > 0f && u.Health / (float)u.MaxHealth < 0.4f))
+            if (u.UnitData?.aiRole == AIRole.Ranged || (u.MaxHealth > 0f && u.Health / u.MaxHealth < 0.4f))
                 return 2;
 
             return u.UnitData?.aiRole switch
@@ -258,7 +258,7 @@ namespace TacticsGame.AI
             return ChokeAnalyzer.Analyze(ctx, pos =>
             {
                 ICell cell = refUnit.CellManager.GetCellAt(new Vector2IntImpl(pos.x, pos.y));
-                return cell != null && cell.MovementCost < 1000f;
+                return cell != null && cell.MovementCost < LineOfSightService.WALL_MOVEMENT_COST_THRESHOLD;
             });
         }
 
@@ -901,7 +901,7 @@ namespace TacticsGame.AI
                             if (target.MaxHealth > 0f)
                             {
                                 score += weights.DamageEfficiency * (damage / target.MaxHealth);
-                                float healthFraction = target.Health / (float)target.MaxHealth;
+                                float healthFraction = target.Health / target.MaxHealth;
                                 score += weights.FocusFire * (1f - healthFraction) * (1f - healthFraction);
                             }
                             if (weights.CommitmentPenalty > 0f && context.CommittedTargets != null &&
@@ -918,7 +918,7 @@ namespace TacticsGame.AI
                     else if (effect.effectType == AbilityEffectType.Heal && !isEnemy)
                     {
                         float healAmount = effect.healAmount + target.MaxHealth * effect.healPercentage;
-                        float healthFraction = target.MaxHealth > 0f ? target.Health / (float)target.MaxHealth : 1f;
+                        float healthFraction = target.MaxHealth > 0f ? target.Health / target.MaxHealth : 1f;
                         score += 60f * (1f - healthFraction) + healAmount * 0.5f;
                     }
                 }

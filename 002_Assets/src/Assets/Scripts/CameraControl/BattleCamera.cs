@@ -481,10 +481,10 @@ namespace TacticsGame.CameraControl
             _targetOrthoSize = CalculateOrthoSize(_zoomLevel);
 
             float zoomRatio = _targetOrthoSize / _camera.orthographicSize;
-            Vector3 cameraPos = worldUnderCursor -
+            Vector3 cursorOffset = worldUnderCursor -
                 new Vector3(_logicalCenter.x, _logicalCenter.y - GetBarOffset(), 0f);
-            Vector3 scaledOffset = cameraPos * zoomRatio;
-            Vector3 correction = cameraPos - scaledOffset;
+            Vector3 scaledOffset = cursorOffset * zoomRatio;
+            Vector3 correction = cursorOffset - scaledOffset;
             _logicalCenter += correction;
 
             _isZoomLerping = true;
@@ -579,19 +579,19 @@ namespace TacticsGame.CameraControl
             // -> mai snap.
             if (isNewTarget)
             {
-                float visibleHalfWidth = _camera.orthographicSize * _camera.aspect * 2f;
+                float visibleWidth = _camera.orthographicSize * _camera.aspect * 2f;
                 Vector3 unitWorldPos = targetTransform.position;
                 unitWorldPos.z = 0f;
                 float distBeforeClamp = Vector3.Distance(_logicalCenter, unitWorldPos);
 
-                if (distBeforeClamp > visibleHalfWidth * 1.5f)
+                if (distBeforeClamp > visibleWidth * 1.5f)
                 {
                     Vector3 direction = unitWorldPos - _logicalCenter;
                     direction.z = 0f;
                     if (direction.sqrMagnitude > 0.0001f)
                     {
                         direction.Normalize();
-                        Vector3 target = unitWorldPos - direction * (visibleHalfWidth * 0.6f);
+                        Vector3 target = unitWorldPos - direction * (visibleWidth * 0.6f);
                         target.z = 0f;
                         // Riposiziona solo il centro; l'inerzia critica porta
                         // poi il centro verso l'unita in modo continuo.
@@ -630,9 +630,9 @@ namespace TacticsGame.CameraControl
             float currentOrtho = _camera.orthographicSize;
             float barOffset = GetBarOffset();
             float visibleOrtho = currentOrtho - barOffset;
-            float visibleWorldWidth = currentOrtho * _camera.aspect;
+            float visibleHalfWidth = currentOrtho * _camera.aspect;
 
-            return _mapWorldSize.x <= visibleWorldWidth * 2f &&
+            return _mapWorldSize.x <= visibleHalfWidth * 2f &&
                    _mapWorldSize.y <= visibleOrtho * 2f;
         }
 
@@ -692,14 +692,13 @@ namespace TacticsGame.CameraControl
             float visibleHalfWidth = currentOrtho * _camera.aspect;
             float barOffset = GetBarOffset();
             float visibleOrtho = currentOrtho - barOffset;
-            float visibleWorldWidth = currentOrtho * _camera.aspect;
 
             float minX = _mapWorldBounds.min.x;
             float maxX = _mapWorldBounds.max.x;
             float minY = _mapWorldBounds.min.y;
             float maxY = _mapWorldBounds.max.y;
 
-            if (_mapWorldSize.x <= visibleWorldWidth * 2f)
+            if (_mapWorldSize.x <= visibleHalfWidth * 2f)
             {
                 _logicalCenter.x = _mapCenter.x;
             }

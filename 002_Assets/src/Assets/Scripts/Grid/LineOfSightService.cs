@@ -47,29 +47,29 @@ namespace TacticsGame.Grid
 
             int cx = x0;
             int cy = y0;
-            int cErr = 0;
-            int cErr2 = 0;
+            int stepsX = 0;
+            int stepsY = 0;
 
             while (true)
             {
-                long left = (long)(1 + 2 * cErr) * dy;
-                long right = (long)(1 + 2 * cErr2) * dx;
+                long left = (long)(1 + 2 * stepsX) * dy;
+                long right = (long)(1 + 2 * stepsY) * dx;
                 if (left < right)
                 {
                     cx += sx;
-                    cErr++;
+                    stepsX++;
                 }
                 else if (right < left)
                 {
                     cy += sy;
-                    cErr2++;
+                    stepsY++;
                 }
                 else
                 {
                     cx += sx;
                     cy += sy;
-                    cErr++;
-                    cErr2++;
+                    stepsX++;
+                    stepsY++;
                 }
 
                 if (cx == x1 && cy == y1)

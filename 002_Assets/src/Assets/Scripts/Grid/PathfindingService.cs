@@ -209,9 +209,6 @@ namespace TacticsGame.Grid
             }
             _graph.Clear();
 
-            // Store the unit being moved for ZoC and blocking checks
-            NetworkUnit excludedUnit = movingUnit;
-
             // Get unit lookup once (single battle-scoped lookup).
             var unitLookup = GetUnitLookup();
 
@@ -220,8 +217,8 @@ namespace TacticsGame.Grid
             foreach (var cell in allCells)
             {
                 // Check if cell is in ZoC (adjacent to enemy with DEF >= unit's DEX)
-                bool isInZoC = !ignoreZoC && excludedUnit != null && !cell.Equals(origin) &&
-                               IsCellInZoC(cell, excludedUnit, unitLookup, hypotheticalUnit, hypotheticalPos);
+                bool isInZoC = !ignoreZoC && movingUnit != null && !cell.Equals(origin) &&
+                               IsCellInZoC(cell, movingUnit, unitLookup, hypotheticalUnit, hypotheticalPos);
 
                 // Graph build is pure — edge dictionaries reused from pool.
                 Dictionary<ICell, float> edges = _edgeDictPool.Count > 0
@@ -234,10 +231,10 @@ namespace TacticsGame.Grid
                     foreach (var neighbor in cell.GetNeighbours(_cellManager))
                     {
                         // Entry cost 1000 marks the cell as physically impassable (wall / void).
-                        if (neighbor.MovementCost >= 1000f)
+                        if (neighbor.MovementCost >= LineOfSightService.WALL_MOVEMENT_COST_THRESHOLD)
                             continue;
                         var neighborPos = new Vector2Int(neighbor.GridCoordinates.x, neighbor.GridCoordinates.y);
-                        if (!ignoreOccupancy && IsEnemyBlocking(neighborPos, excludedUnit, unitLookup, hypotheticalUnit, hypotheticalPos) && !neighbor.Equals(origin))
+                        if (!ignoreOccupancy && IsEnemyBlocking(neighborPos, movingUnit, unitLookup, hypotheticalUnit, hypotheticalPos) && !neighbor.Equals(origin))
                         {
                             continue;
                         }

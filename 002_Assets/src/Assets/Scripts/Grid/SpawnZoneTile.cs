@@ -15,7 +15,7 @@ namespace TacticsGame.Grid
     /// 4. For PvE zones, assign pveUnitData — units auto-spawn during deployment
     /// 
     /// This tile does NOT modify grid cell MovementCost, walkability, or occupancy.
-    /// The game reads the SpawnZonesLayer tilemap directly to find spawn positions.
+    /// The game reads the SpawnZoneLayer tilemap directly to find spawn positions.
     /// </summary>
     [CreateAssetMenu(fileName = "NewSpawnZoneTile", menuName = "TacticsGame/Spawn Zone Tile")]
     public class SpawnZoneTile : Tile

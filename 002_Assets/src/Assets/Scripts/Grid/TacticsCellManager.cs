@@ -121,7 +121,7 @@ namespace TacticsGame.Grid
        }
        
        /// <summary>
-       /// Call this to set the spawn zone layer (created by TilemapCellInitializer)
+       /// Call this to set the spawn zone layer (MapLayout calls it on Awake)
        /// </summary>
        public void SetSpawnZoneLayer(Tilemap spawnZoneLayer)
        {
@@ -131,7 +131,7 @@ namespace TacticsGame.Grid
        }
        
        /// <summary>
-       /// Call this to set the highlight layer (created by TilemapCellInitializer)
+       /// Call this to set the highlight layer (MapGridWiring calls it on Awake)
        /// </summary>
        public void SetHighlightLayer(Tilemap highlightLayer)
        {
@@ -139,7 +139,7 @@ namespace TacticsGame.Grid
        }
        
        /// <summary>
-       /// Call this to set the arrow layer (created by TilemapCellInitializer)
+       /// Call this to set the arrow layer (MapGridWiring calls it on Awake)
        /// </summary>
        public void SetArrowLayer(Tilemap arrowLayer)
        {
@@ -273,7 +273,7 @@ namespace TacticsGame.Grid
                return false;
            }
            
-           var cell = _cellManager.GetCellAt((IVector2Int)new Vector2IntImpl(gridCoords.x, gridCoords.y));
+           var cell = _cellManager.GetCellAt(new Vector2IntImpl(gridCoords.x, gridCoords.y));
            if (cell == null)
            {
                return false;
@@ -743,17 +743,16 @@ namespace TacticsGame.Grid
            var cellList = cells.ToList();
            foreach (var cell in cellList)
            {
-               var cellIndex = index;
-               var cellGridCoordinates = cellList[cellIndex].GridCoordinates;
-               var previousCellGridCoordinates = cellIndex > 0
-                   ? cellList[cellIndex - 1].GridCoordinates
+               var cellGridCoordinates = cellList[index].GridCoordinates;
+               var previousCellGridCoordinates = index > 0
+                   ? cellList[index - 1].GridCoordinates
                    : originCell.GridCoordinates;
-               var nextCellGridCoordinates = cellIndex < cellList.Count - 1
-                   ? cellList[cellIndex + 1].GridCoordinates
+               var nextCellGridCoordinates = index < cellList.Count - 1
+                   ? cellList[index + 1].GridCoordinates
                    : cellGridCoordinates;
                
                // Last cell is the destination, so show arrow head
-               var pathItemSprite = cellIndex == cellList.Count - 1
+               var pathItemSprite = index == cellList.Count - 1
                    ? GetArrowHeadSprite(previousCellGridCoordinates, cellGridCoordinates)
                    : GetArrowSegmentSprite(previousCellGridCoordinates, cellGridCoordinates,
                        nextCellGridCoordinates);

@@ -18,16 +18,16 @@ namespace TacticsGame.AI
 
     public struct ScoringContext
     {
-        public System.Collections.Generic.List<TacticsGame.Network.NetworkUnit> Enemies;
-        public System.Collections.Generic.List<TacticsGame.Network.NetworkUnit> Allies;
+        public List<TacticsGame.Network.NetworkUnit> Enemies;
+        public List<TacticsGame.Network.NetworkUnit> Allies;
         public float TankerFrontDist;
         public bool IsUnitFrontliner;
         public ChokeData Choke;
-        public System.Collections.Generic.HashSet<uint> CommittedTargets;
+        public HashSet<uint> CommittedTargets;
         public int IdleTurns;
         public TeamPhase Phase;
         public float EngagedRatio;
-        public System.Collections.Generic.Dictionary<UnityEngine.Vector2Int, float> DefenseBonusByCell;
+        public Dictionary<Vector2Int, float> DefenseBonusByCell;
         public ICellManager CellManager;
     }
 
