@@ -56,7 +56,7 @@ namespace TacticsGame.Audio
                 if (clips.Length == 1)
                     return clips[0];
                 
-                return clips[UnityEngine.Random.Range(0, clips.Length)];
+                return clips[Random.Range(0, clips.Length)];
             }
             
             [Range(0f, 1f)]

@@ -16,10 +16,10 @@ namespace TacticsGame.Combat
             float abilityMult,
             out HitOutcome outcome)
         {
-            float base_ = ComputeBaseDamage(attacker, target, type);
+            float baseDamage = ComputeBaseDamage(attacker, target, type);
             int dex = target.EffectiveDex;
-            float dodge = dex / ((float)dex + DodgeK);
-            float afterDodge = base_ * (1f - dodge);
+            float dodge = dex / (dex + DodgeK);
+            float afterDodge = baseDamage * (1f - dodge);
 
             float roll = Random.value;
             if (roll < 0.01f)
@@ -60,9 +60,9 @@ namespace TacticsGame.Combat
         {
             int sum = atkStat + defStat;
             if (sum <= 0) return 0f;
-            float base_ = atkStat * ((float)atkStat / sum);
+            float baseDamage = atkStat * ((float)atkStat / sum);
             float dodge = targetDex / (targetDex + DodgeK);
-            return Mathf.Max(0f, base_ * (1f - dodge));
+            return Mathf.Max(0f, baseDamage * (1f - dodge));
         }
 
         public static float CalculateDamageExpected(int atkStat, int defStat, int targetDex, float targetMaxHp)

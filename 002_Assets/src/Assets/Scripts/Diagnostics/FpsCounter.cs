@@ -12,7 +12,7 @@ namespace TacticsGame.Diagnostics
     ///
     /// Displays (rolling-window average):
     ///   FPS        — 1/avgDeltaTime
-    ///   Frame ms   — average frame duration in milliseconds
+    ///   Last ms    — duration of the most recent frame in milliseconds
     ///   Min / Max  — best and worst frames in the current window (ms)
     ///
     /// "Spike" logging: if a single frame exceeds 200 ms, a warning is

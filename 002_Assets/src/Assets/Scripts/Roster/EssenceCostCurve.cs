@@ -30,8 +30,8 @@ namespace TacticsGame.Roster
         {
             if (pointCount <= 0) return 0;
             // Sum_{i=0}^{n-1} affinityCost * (i + 1) = affinityCost * n(n+1)/2
-            int primaryCost = (byte)affinity;
-            return (primaryCost * pointCount * (pointCount + 1)) / 2;
+            int affinityCost = (byte)affinity;
+            return (affinityCost * pointCount * (pointCount + 1)) / 2;
         }
 
         /// <summary>

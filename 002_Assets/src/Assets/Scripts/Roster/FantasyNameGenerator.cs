@@ -25,7 +25,7 @@ namespace TacticsGame.Roster
         private readonly int _order;
         private readonly Dictionary<string, List<char>> _chain = new Dictionary<string, List<char>>();
         private readonly List<string> _starts = new List<string>();
-        private readonly System.Random _rng;
+        private readonly Random _rng;
         private readonly int _minLen;
         private readonly int _maxLen;
 
@@ -46,7 +46,7 @@ namespace TacticsGame.Roster
             _order = order;
             _minLen = minLen;
             _maxLen = maxLen;
-            _rng = seed < 0 ? new System.Random() : new System.Random(seed);
+            _rng = seed < 0 ? new Random() : new Random(seed);
             Train(trainingData);
         }
 

@@ -100,7 +100,7 @@ namespace TacticsGame.Roster
 
             var derived = new DerivedStats
             {
-                MaxHealth = baseStats.health + PointsIn(StatType.Hp) * 2,
+                MaxHealth = baseStats.health + PointsIn(StatType.Hp) * UnitPower.HpPerPoint,
                 MovementPoints = baseStats.movementPoints + unitData.statGrowth.movementPerLevel * levelsUp,
                 ActionPoints = baseStats.actionPoints + unitData.statGrowth.actionPointsPerLevel * levelsUp,
                 AttackRange = baseStats.attackRange,

@@ -303,11 +303,11 @@ namespace TacticsGame.Roster
             for (int i = 0; i < optionCount; i++)
             {
                 var unitData = classes[_rng.Next(classes.Count)];
-                int seed = RollSeedEssence(isHighRoll);
+                int seedEssence = RollSeedEssence(isHighRoll);
                 var traits = TraitRoller.Roll(_rng, unitData.UnitTypeId);
                 var unit = BuildRecruit(unitData, FantasyNameGenerator.Default.Next(), traits.BloodId, traits.TemperId,
-                    seed, OptionSeed(token, i));
-                options.Add(ToOption(unit, unitData, seed));
+                    seedEssence, OptionSeed(token, i));
+                options.Add(ToOption(unit, unitData, seedEssence));
             }
 
             var roll = new StoredRecruitRoll

@@ -13,7 +13,7 @@ using TacticsGame.Persistence;
 namespace TacticsGame.Roster
 {
     /// <summary>
-    /// Slice 20.3 SQLite implementation of <see cref="IRecruitRollRepository"/>.
+    /// SQLite implementation of <see cref="IRecruitRollRepository"/>.
     /// Shares its open pattern + invariant re-wrapping with the roster
     /// repository (`SqliteRosterRepository`) — same pre-flight FKs, same
     /// `PersistenceInvariantException` translation, same 5s Dapper command

@@ -40,7 +40,7 @@ namespace TacticsGame.Traits
         private const int TemperRareWeight = 5;
 
         private const string ClassVanguard = "Vanguard";
-        private const string ClassIroncladd = "Ironclad";
+        private const string ClassIronclad = "Ironclad";
         private const string ClassRanger = "Ranger";
         private const string ClassArcanist = "Arcanist";
 
@@ -128,11 +128,11 @@ namespace TacticsGame.Traits
                 case "phantom":
                     return classId == ClassRanger ? 3 : 1;
                 case "adamantine":
-                    return classId == ClassIroncladd ? 3 : 1;
+                    return classId == ClassIronclad ? 3 : 1;
                 case "scholar":
                     return classId == ClassArcanist ? 3 : 1;
                 case "war-forged":
-                    return (classId == ClassVanguard || classId == ClassIroncladd) ? 2 : 1;
+                    return (classId == ClassVanguard || classId == ClassIronclad) ? 2 : 1;
                 default:
                     return 1;
             }

@@ -425,7 +425,7 @@ namespace TacticsGame.Roster.UI
                     _detailPrestigeBtn.text = u.PrestigeCount > 0
                         ? $"Prestige ★{u.PrestigeCount + 1}  (+{nextSeed}e seed)"
                         : $"Prestige  (+{nextSeed}e seed)";
-                    _detailPrestigeBtn.tooltip = $"Reset to Lv 1 with a starting Essence seed.";
+                    _detailPrestigeBtn.tooltip = "Reset to Lv 1 with a starting Essence seed.";
                 }
                 else
                 {
@@ -558,7 +558,7 @@ namespace TacticsGame.Roster.UI
         }
 
         // Detail-panel PRESTIGE button only acts once the selected unit
-        // has reached the level cap.
+        // has reached level 10.
         private void OnDetailPrestigeClicked()
         {
             if (!_hasSelection) return;
@@ -701,13 +701,13 @@ namespace TacticsGame.Roster.UI
             UpdateGoldHeader();
             if (_rerollBtn != null)
             {
-                _rerollBtn.SetEnabled(_goldBalance >= 50);
-                _rerollBtn.text = $"Reroll ({50}g)";
+                _rerollBtn.SetEnabled(_goldBalance >= RosterService.RerollCostGold);
+                _rerollBtn.text = $"Reroll ({RosterService.RerollCostGold}g)";
             }
             if (_highRollBtn != null)
             {
-                _highRollBtn.SetEnabled(_goldBalance >= 200);
-                _highRollBtn.text = $"High Roll ({200}g)";
+                _highRollBtn.SetEnabled(_goldBalance >= RosterService.HighRollCostGold);
+                _highRollBtn.text = $"High Roll ({RosterService.HighRollCostGold}g)";
             }
         }
 
